@@ -64,7 +64,7 @@ namespace WorldKernel
             int s = seedi ^ (seedi >> 13);
             // This product is formed in double and can reach about 2^61, so its low bits are
             // rounded before wrapping. A 32-bit integer multiply would give different hashes and
-            // change which columns get ore.
+            // change which columns get crystal.
             double mulf = s * 1274126177.0;
             int muli = JsMath.ToInt32(mulf);
             int v = muli ^ (muli >> 16);
@@ -96,8 +96,8 @@ namespace WorldKernel
                 for (double z = 23; z <= 25; z++)
                 {
                     for (int dy = 0; dy <= 3; dy++)
-                        place(x, topY + dy, z, BlockType.Air);
-                    place(x, topY - 1, z, BlockType.Stone);
+                        place(x, topY + dy, z, Block.Air);
+                    place(x, topY - 1, z, Block.Stone);
                 }
 
                 // Rises 1, 4 and 7 (x=59, 62, 65). This runs after the air loop, so the lantern
@@ -105,7 +105,7 @@ namespace WorldKernel
                 if (rise % 3 == 1)
                 {
                     // a lantern every third step so the stair isn't featureless
-                    place(x, topY + 2, 23, BlockType.Lantern);
+                    place(x, topY + 2, 23, Block.Torch);
                 }
 
                 if (topY == floorY) break;
@@ -117,8 +117,8 @@ namespace WorldKernel
                 // One column before the stair, at z 22 and 26, just outside the 23..25 opening.
                 double x = 57;
                 int surface = heightField.GetSurfaceHeight(x, z);
-                place(x, surface, z, BlockType.Wood);
-                place(x, surface + 1, z, BlockType.Lantern);
+                place(x, surface, z, Block.Wood);
+                place(x, surface + 1, z, Block.Torch);
             }
 
             // Five interconnected rooms.
@@ -128,13 +128,13 @@ namespace WorldKernel
                     for (double z = room.Z0; z <= room.Z1; z++)
                     {
                         for (int dy = 0; dy < RoomHeight; dy++)
-                            place(x, floorY + dy, z, BlockType.Air);
-                        place(x, floorY - 1, z, BlockType.Stone);
-                        // A later room's floor air overwrites an earlier room's ore where rooms
-                        // overlap. den_door gets no ore of its own, and its cells shared with hall
-                        // and crawler_den end up free of ore.
+                            place(x, floorY + dy, z, Block.Air);
+                        place(x, floorY - 1, z, Block.Stone);
+                        // A later room's floor air overwrites an earlier room's crystal where rooms
+                        // overlap. den_door gets no crystal of its own, and its cells shared with hall
+                        // and crawler_den end up free of crystal.
                         if (room.Name != "den_door" && Hash01(x, z) > 0.9)
-                            place(x, floorY, z, BlockType.Ore);
+                            place(x, floorY, z, Block.Crystal);
                     }
 
                 // pillars
@@ -146,7 +146,7 @@ namespace WorldKernel
                 {
                     // Only lanterns are placed, in the four corner cells two blocks above the
                     // floor.
-                    place(px, floorY + 2, pz, BlockType.Lantern);
+                    place(px, floorY + 2, pz, Block.Torch);
                 }
             }
 
@@ -159,25 +159,25 @@ namespace WorldKernel
                 (-2, -1), (2, 1), (-1, 2), (1, -2)
             })
             {
-                place(bx + dx, floorY, bz + dz, BlockType.Ore);
+                place(bx + dx, floorY, bz + dz, Block.Crystal);
             }
 
             // Keep the boss center and its neighborhood clear.
             for (int dx = -1; dx <= 1; dx++)
                 for (int dz = -1; dz <= 1; dz++)
                 {
-                    // Runs after all ore placement. Only ore is reset to air; other blocks at
+                    // Runs after all crystal placement. Only crystal is reset to air; other blocks at
                     // floor level are left.
                     var key = ((int)(bx + dx), floorY, (int)(bz + dz));
-                    if (blocks.TryGetValue(key, out var b) && b == BlockType.Ore)
-                        blocks[key] = BlockType.Air;
+                    if (blocks.TryGetValue(key, out var b) && b == Block.Crystal)
+                        blocks[key] = Block.Air;
                 }
             foreach (var (x, z) in Info.MobSpots)
             {
-                // Only the exact floor cell of each mob spot is cleared, and only of ore.
+                // Only the exact floor cell of each mob spot is cleared, and only of crystal.
                 var k = ((int)x, floorY, (int)z);
-                if (blocks.TryGetValue(k, out var b) && b == BlockType.Ore)
-                    blocks[k] = BlockType.Air;
+                if (blocks.TryGetValue(k, out var b) && b == Block.Crystal)
+                    blocks[k] = Block.Air;
             }
 
             return blocks;

@@ -35,14 +35,14 @@ namespace WorldKernel
             // Wheat: a grid of columns spaced WheatStep apart.
             for (double x = WheatX0; x <= WheatX1; x += WheatStep)
                 for (double z = WheatZ0; z <= WheatZ1; z += WheatStep)
-                    list.Add(new CropColumn(x, z, BlockType.Wheat));
+                    list.Add(new CropColumn(x, z, Block.Wheat));
 
             // Sweet berries: a small clump around each clump center.
             foreach (var (bx, bz) in BerryClumps)
             {
                 // Center plus three diagonal neighbours; (-1,-1) is not among them.
                 foreach (var (dx, dz) in new (int, int)[] {(0,0), (1,1), (-1,1), (1,-1)})
-                    list.Add(new CropColumn(bx + dx, bz + dz, BlockType.SweetBerries));
+                    list.Add(new CropColumn(bx + dx, bz + dz, Block.BerryBush));
             }
 
             return list;

@@ -139,7 +139,7 @@ public static class ResourceNodes
         return out_;
     }
 
-    /// <summary>ComputeResourceNodes(): walk trees, boulders, farmland, dungeon planks,
+    /// <summary>ComputeResourceNodes(): walk trees, boulders, farmland, dungeon crystals,
     /// then remove cells that belong to village structures.</summary>
     public static Dictionary<(int X, int Y, int Z), ResourceNode> ComputeResourceNodes(
         HeightField heightField, int size, double seed)
@@ -166,7 +166,7 @@ public static class ResourceNodes
         foreach (var o in OreBoulders(heightField, size))
         {
             // Unlike trees, later steps overwrite any key already present, so ore, crops and
-            // planks replace tree cells at the same position.
+            // crystals replace tree cells at the same position.
             nodes[((int)o.X, (int)o.Y, (int)o.Z)] = new ResourceNode(14, OreRegrowMs);
         }
 
@@ -180,12 +180,12 @@ public static class ResourceNodes
             nodes[((int)col.X, sh - 1, (int)col.Z)] = new ResourceNode(col.Type, CropRegrowMs);
         }
 
-        // 4. Dungeon planks
+        // 4. Dungeon crystals
         foreach (var kv in Dungeon.ComputeDungeonBlocks(heightField))
         {
             var (key, type) = kv;
             if (type != 11) continue;
-            // A null timer means planks never regrow.
+            // A null timer means crystals never regrow.
             nodes[key] = new ResourceNode(11, null);
         }
 
