@@ -168,7 +168,7 @@ public partial class Main
                 // The shop contents are refreshed from the inventory before the panel is made
                 // visible.
                 _hud.UpdateShopPanel(_inventory);
-                _hud.SetShopPanelVisible(open: true);
+                _hud.SetShopPanelVisible(visible: true);
                 _autoTestTimer = 0.3;
                 _autoTestStep = 18;
                 break;

@@ -173,7 +173,7 @@ public partial class Main : Node3D
             ClearTargetBar();
             _currentTargetId = mob.Id;
             _autoAttackActive = true;
-            mob.RefreshHealthBar(isTarget: true);
+            mob.RefreshHealthBar(targeted: true);
             _hud.UpdateTargetFrame(mob.MobType.Replace('_', ' '), mob.Health, mob.MaxHealth);
             // Clicking a mob always selects it and turns on auto-attack. An immediate swing is
             // only sent when it is in range and the shared 0.55 cooldown has run out; otherwise
@@ -198,7 +198,7 @@ public partial class Main : Node3D
     private void ClearTargetBar()
     {
         if (_currentTargetId is not null && _mobs.TryGetValue(_currentTargetId, out var prev))
-            prev.RefreshHealthBar(isTarget: false);
+            prev.RefreshHealthBar(targeted: false);
     }
 
     private void TargetNearestMob()
@@ -227,7 +227,7 @@ public partial class Main : Node3D
         ClearTargetBar();
         _currentTargetId = best.Id;
         _autoAttackActive = true;
-        best.RefreshHealthBar(isTarget: true);
+        best.RefreshHealthBar(targeted: true);
         _hud.UpdateTargetFrame(best.MobType.Replace('_', ' '), best.Health, best.MaxHealth);
         _hud.Toast($"Target: {best.MobType.Replace('_', ' ')}", 1.0);
     }

@@ -131,7 +131,6 @@ public partial class Hud : CanvasLayer
     private VBoxContainer _guildMemberList = null!;
     private Button _guildLeaveButton = null!;
     private Button _guildDisbandButton = null!;
-    private string? _myGuildKey;
     private Panel _guildInvitePanel = null!;
     private Label _guildInviteLabel = null!;
     private Action? _guildInviteAccept;

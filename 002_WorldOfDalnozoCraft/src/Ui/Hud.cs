@@ -54,34 +54,11 @@ public partial class Hud : CanvasLayer
 
     private Panel _settingsPanel = null!;
 
-    private VBoxContainer _dailyTracker = null!;
-    private int _streak;
-    private int _bestStreak;
-
-    private VBoxContainer _partyFrame = null!;
-    private Label _partyTitleLabel = null!;
-    private VBoxContainer _partyMemberList = null!;
     public event Action? PartyLeaveRequested;
 
-    private Panel _partyInvitePanel = null!;
-    private Label _partyInviteLabel = null!;
-    private Action? _partyInviteAccept;
-    private Action? _partyInviteDecline;
-
-    private Panel _guildPanel = null!;
-    private Label _guildNameLabel = null!;
-    private HBoxContainer _guildCreateRow = null!;
-    private LineEdit _guildCreateInput = null!;
-    private VBoxContainer _guildMemberList = null!;
-    private Button _guildLeaveButton = null!, _guildDisbandButton = null!;
     public event Action<string>? GuildCreateRequested;
     public event Action? GuildLeaveRequested, GuildDisbandRequested;
     public event Action<string>? GuildKickRequested, GuildPromoteRequested, GuildDemoteRequested;
-
-    private Panel _guildInvitePanel = null!;
-    private Label _guildInviteLabel = null!;
-    private Action? _guildInviteAccept;
-    private Action? _guildInviteDecline;
 
     private Panel _tradePanel = null!;
     private Label _tradeTitleLabel = null!;
@@ -99,16 +76,6 @@ public partial class Hud : CanvasLayer
 
     private VBoxContainer _chatLog = null!;
     private LineEdit _chatInput = null!;
-    private Panel _pauseMenuPanel = null!;
-    private Button _adminMenuButton = null!;
-    private Panel _adminPanel = null!;
-    private VBoxContainer _adminLog = null!;
-    private LineEdit _adminInput = null!;
-    private Panel _characterPanel = null!;
-    private Label _characterLabel = null!;
-    private Panel _mapPanel = null!;
-    private WorldMapView _mapView = null!;
-    private WorldMapView _minimapView = null!;
     public event Action<string, string>? ChatSendRequested;
 
     public event Action<int>? AbilityCastRequested;

@@ -57,10 +57,10 @@ public static partial class ResourceNodeSpawner
             bool mountain = heightField.ColumnAt(tree.X, tree.Z).Biome == 3;
             var node = BuildTree(trunkHeight, mountain);
             // Adding 0.5 centres the node in its block column, so block X = 10 sits at 10.5.
-            node.Position = new Vector3(tree.X + 0.5f, tree.BaseY, tree.Z + 0.5f);
+            node.Position = new Vector3((float)tree.X + 0.5f, (float)tree.BaseY, (float)tree.Z + 0.5f);
             // Cells keeps the whole footprint, trunk and leaves, so the node maps to every block
             // it occupies.
-            node.Cells = footprint.Select(c => (c.X, c.Y, c.Z)).ToList();
+            node.Cells = footprint.Select(c => ((int)c.X, (int)c.Y, (int)c.Z)).ToList();
             node.NodeKind = "tree";
             parent.AddChild(node);
             nodes.Add(node);
@@ -69,8 +69,8 @@ public static partial class ResourceNodeSpawner
         {
             if (ore.X < minX || ore.X > maxX || ore.Z < minZ || ore.Z > maxZ) continue;
             var node = BuildOre();
-            node.Position = new Vector3(ore.X + 0.5f, ore.Y, ore.Z + 0.5f);
-            node.Cells = new List<(int, int, int)> { (ore.X, ore.Y, ore.Z) };
+            node.Position = new Vector3((float)ore.X + 0.5f, (float)ore.Y, (float)ore.Z + 0.5f);
+            node.Cells = new List<(int, int, int)> { ((int)ore.X, (int)ore.Y, (int)ore.Z) };
             node.NodeKind = "ore";
             parent.AddChild(node);
             nodes.Add(node);
@@ -91,10 +91,10 @@ public static partial class ResourceNodeSpawner
             // Only block type 12 is wheat; every other farm column type becomes a berry bush.
             bool wheat = crop.Type == 12;
             var node = wheat ? BuildWheat() : BuildBerryBush();
-            node.Position = new Vector3(crop.X + 0.5f, surface, crop.Z + 0.5f);
+            node.Position = new Vector3((float)crop.X + 0.5f, surface, (float)crop.Z + 0.5f);
             // The crop stands on top of the surface, but its cell is the block one below, e.g.
             // surface 20 records y = 19.
-            node.Cells = new List<(int, int, int)> { (crop.X, surface - 1, crop.Z) };
+            node.Cells = new List<(int, int, int)> { ((int)crop.X, surface - 1, (int)crop.Z) };
             node.NodeKind = wheat ? "wheat" : "berry";
             parent.AddChild(node);
             nodes.Add(node);

@@ -214,7 +214,7 @@ public static class SettlementBuilder
         // shared rng, so reordering changes every later villager.
         var rig = NpcRigs.Create(new(rng.Randf() < 0.5, rng.Randf() < 0.3 ? "Ranger" : "Peasant",
             Cloth[rng.RandiRange(0, Cloth.Length - 1)].Lerp(tint, 0.35f), job,
-            HandProp: null, PropBone: "hand_r", Scale: 1.25f, Skin: rng.RandiRange(1, 6)));
+            HeldProp: null, HeldBone: "hand_r", Bright: 1.25f, HairStyle: rng.RandiRange(1, 6)));
         // Creation can return null; that villager is skipped but its rng draws are already spent.
         if (rig is null) return;
         var node = rig.Model;

@@ -30,7 +30,7 @@ public partial class Phase1TerrainTest : Node3D
     {
         GD.Print("=== Phase 1 terrain test starting ===");
 
-        _heightField = new HeightField(seed: 280, waterLevel: 18);
+        _heightField = new HeightField(280, 18, 20260704.0);
 
         // The collider below uses the same chunk and the same WorldCenter position as the mesh, so
         // what is seen and what is walked on line up.

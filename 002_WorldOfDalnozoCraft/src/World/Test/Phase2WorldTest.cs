@@ -31,7 +31,7 @@ public partial class Phase2WorldTest : Node3D
     {
         GD.Print("=== Phase 2 world test starting ===");
 
-        _heightField = new HeightField(seed: 280, waterLevel: 18);
+        _heightField = new HeightField(280, 18, 20260704.0);
 
         // TestX and TestZ must lie inside this -10..65 region, or there is no collider under the
         // player and the drop never settles.
