@@ -659,6 +659,7 @@ public partial class Main
                 _hud.ToggleGearPanel();
                 break;
             case "craft":
+                _hud.UpdateCraftPanel(_inventory);
                 _hud.ToggleCraftPanel();
                 break;
             case "talents":
@@ -678,6 +679,7 @@ public partial class Main
             case "character":
                 if (_character != null)
                 {
+                    _character.Gold = _gold;
                     _hud.UpdateCharacterPanel(_character, _classData, _bonuses, _talents, _skillPoints, _currentStreak, _bestStreak);
                 }
                 _hud.ToggleCharacterPanel();

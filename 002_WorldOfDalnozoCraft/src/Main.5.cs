@@ -60,6 +60,7 @@ public partial class Main : Node3D
         _duelOpponentName = null;
         _partyId = null;
         _inventory.Clear();
+        _questManager.Reset();
         _gearItems = new();
         _equipped = new();
         _bonuses = new();

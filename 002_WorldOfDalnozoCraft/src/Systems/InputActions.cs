@@ -15,6 +15,23 @@ public static class InputActions
         AddKey("target_nearest", Key.Tab);
         AddKey("guard", Key.X);
         AddMouseButton("attack_or_interact", MouseButton.Left);
+        // The keys the HUD hint and pause menu name.
+        AddKey("move_forward", Key.W);
+        AddKey("move_back", Key.S);
+        AddKey("move_left", Key.A);
+        AddKey("move_right", Key.D);
+        AddKey("jump", Key.Space);
+        AddKey("ability_1", Key.Key1);
+        AddKey("ability_2", Key.Key2);
+        AddKey("ability_3", Key.Key3);
+        AddKey("toggle_gear", Key.I);
+        AddKey("toggle_craft", Key.K);
+        AddKey("toggle_shop", Key.B);
+        AddKey("toggle_talents", Key.T);
+        AddKey("toggle_quest_log", Key.L);
+        AddKey("toggle_character", Key.C);
+        AddKey("toggle_map", Key.M);
+        AddKey("toggle_guild", Key.G);
 
         // Negative LeftY is the stick pushed up, hence forward.
         AddJoyAxis("move_forward", JoyAxis.LeftY, -1f);

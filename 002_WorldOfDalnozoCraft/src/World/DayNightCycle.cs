@@ -175,6 +175,76 @@ public partial class DayNightCycle : Node
     /// </summary>
     public bool IsNight => Mathf.Sin(_currentTime * Mathf.Tau) < -0.1;
 
+    /// <summary>
+    /// Fraction of the remaining gap to the server's time closed per second. Gaps above 0.05 were
+    /// already snapped by SyncTarget, so a drift lasts about a second and is never seen as a jump.
+    /// </summary>
+    private const double DriftRate = 3.0;
+    private const float DayFogDensity = 0.0045f;
+
+    /// <summary>
+    /// Called every physics frame: drifts the shown time toward the server's, then lights the
+    /// scene for it (or for the cave) and keeps the lantern at <paramref name="position"/>, the
+    /// player's position under the same parent as the lights.
+    /// </summary>
+    public void Update(double delta, Vector3 position)
+    {
+        // The gap is taken the short way round the circle, so a drift never runs back across the
+        // whole day at midnight.
+        var gap = Mathf.PosMod(_targetTime - _currentTime + 0.5, 1.0) - 0.5;
+        _currentTime = Mathf.PosMod(_currentTime + gap * Math.Min(1.0, delta * DriftRate), 1.0);
+
+        // The lantern hangs just above head height; it only shows underground (SetUnderground).
+        _lanternLight.Position = position + Vector3.Up * 2.2f;
+        if (_underground)
+        {
+            ApplyUnderground();
+            return;
+        }
+
+        // Sun height: +1 at noon (t = 0.25), 0 at dawn and dusk, -1 at midnight (t = 0.75).
+        var angle = (float)(_currentTime * Mathf.Tau);
+        var height = Mathf.Sin(angle);
+        // 0 at night, 1 by day, blending across the band around the horizon.
+        var day = Mathf.Clamp(height / (float)DawnDuskBand * 0.5f + 0.5f, 0f, 1f);
+        // 1 with the sun on the horizon, 0 once it is a band's width above or below.
+        var dusk = Mathf.Clamp(1f - Mathf.Abs(height) / (float)DawnDuskBand, 0f, 1f);
+        var night = 1f - day;
+
+        // The sun tilts down around the X axis with the time; the moon stands opposite it. Each
+        // light is hidden once well below the horizon.
+        _sun.Rotation = new Vector3(-angle, Mathf.DegToRad(-35f), 0f);
+        _sun.Visible = height > -0.1f;
+        _sun.LightEnergy = 1.25f * day;
+        _sun.LightColor = DuskSunColor.Lerp(NoonSunColor, Mathf.Clamp(height / (float)DawnDuskBand, 0f, 1f));
+        _moon.Rotation = new Vector3(-angle + Mathf.Pi, Mathf.DegToRad(-35f), 0f);
+        _moon.Visible = height < 0.1f;
+        _moon.LightEnergy = 0.35f * night;
+        _moon.LightColor = _bloodMoon ? MoonColor.Lerp(BloodTint, 0.75f) : MoonColor;
+
+        var top = NightTopSky.Lerp(DayTopSky, day);
+        var horizon = NightHorizonSky.Lerp(DayHorizonSky, day).Lerp(DuskSunColor, dusk * 0.45f);
+        var fog = NightFog.Lerp(DayFog, day).Lerp(DuskSunColor, dusk * 0.25f);
+        if (_bloodMoon)
+        {
+            // The blood moon reddens only the night; by day its tint has faded to nothing.
+            top = top.Lerp(BloodTint, night * 0.55f);
+            horizon = horizon.Lerp(BloodTint, night * 0.65f);
+            fog = fog.Lerp(BloodTint, night * 0.5f);
+        }
+        // The zone's fog colour takes over by the zone's amount, and its density adds on top.
+        fog = fog.Lerp(_zoneFogTint, _zoneAmount);
+
+        _sky.SkyTopColor = top;
+        _sky.SkyHorizonColor = horizon;
+        _sky.GroundBottomColor = NightGround.Lerp(DayGround, day);
+        _sky.GroundHorizonColor = horizon;
+        var env = _envNode.Environment;
+        env.AmbientLightEnergy = Mathf.Lerp(0.3f, 1.0f, day);
+        env.FogLightColor = fog;
+        env.FogDensity = DayFogDensity + _zoneDensityAdd;
+    }
+
     private void ApplyUnderground()
     {
         // Underground, both celestial lights are hidden and every sky and ground colour is set to

@@ -50,3 +50,15 @@ public sealed record SetClassMsg(string ClassId)
 {
     public string Type => "setClass";
 }
+
+/// <summary>Der Spieler ist gestorben; Reason ist z. B. "defeated".</summary>
+public sealed record DeathMsg(string Reason)
+{
+    public string Type => "death";
+}
+
+/// <summary>Admin: lässt ein Mob des Typs MobType beim Spieler erscheinen.</summary>
+public sealed record AdminSpawnMsg(string MobType)
+{
+    public string Type => "adminSpawn";
+}

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace WorldOfDalnozoCraft.Net.Protocol;
 
 public sealed record EquipGearMsg(string ItemId, string Slot)
@@ -61,4 +63,76 @@ public sealed record DuelRespondMsg(string FromId, bool Accept)
 public sealed record AttackPlayerMsg(string TargetId, string Tool)
 {
     public string Type => "attackPlayer";
+}
+
+// Guild
+public sealed record GuildInviteMsg(string TargetName)
+{
+    public string Type => "guildInvite";
+}
+public sealed record GuildRespondMsg(string FromId, bool Accept)
+{
+    public string Type => "guildRespond";
+}
+public sealed record GuildCreateMsg(string Name)
+{
+    public string Type => "guildCreate";
+}
+public sealed record GuildLeaveMsg
+{
+    public string Type => "guildLeave";
+}
+public sealed record GuildDisbandMsg
+{
+    public string Type => "guildDisband";
+}
+/// <summary>
+/// TargetKey is the member's "email::characterId", as in the guild roster; the same for promote
+/// and demote.
+/// </summary>
+public sealed record GuildKickMsg(string TargetKey)
+{
+    public string Type => "guildKick";
+}
+public sealed record GuildPromoteMsg(string TargetKey)
+{
+    public string Type => "guildPromote";
+}
+public sealed record GuildDemoteMsg(string TargetKey)
+{
+    public string Type => "guildDemote";
+}
+
+// Trade
+public sealed record TradeRequestMsg(string TargetName)
+{
+    public string Type => "tradeRequest";
+}
+public sealed record TradeRespondMsg(string FromId, bool Accept)
+{
+    public string Type => "tradeRespond";
+}
+/// <summary>
+/// Replaces the player's whole offer: the gold and the gear item ids put on the table.
+/// </summary>
+public sealed record TradeOfferMsg(int Gold, List<string> ItemIds)
+{
+    public string Type => "tradeOffer";
+}
+public sealed record TradeConfirmMsg
+{
+    public string Type => "tradeConfirm";
+}
+public sealed record TradeCancelMsg
+{
+    public string Type => "tradeCancel";
+}
+
+// Chat
+/// <summary>
+/// Channel is "global" or "guild".
+/// </summary>
+public sealed record ChatMsg(string Text, string Channel)
+{
+    public string Type => "chat";
 }

@@ -126,7 +126,7 @@ public partial class Phase1TerrainTest : Node3D
         _done = true;
         // Deferred so the capture runs outside the physics step; _done stops any further frames
         // from scheduling it again.
-        CallDeferred(MethodName.TakeScreenshotAndQuit);
+        CallDeferred(nameof(TakeScreenshotAndQuit));
     }
 
     private void TakeScreenshotAndQuit()

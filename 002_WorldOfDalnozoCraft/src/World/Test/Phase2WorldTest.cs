@@ -117,7 +117,7 @@ public partial class Phase2WorldTest : Node3D
 
         _done = true;
         // Deferred out of the physics step; _done keeps it from being scheduled more than once.
-        CallDeferred(MethodName.TakeScreenshotAndQuit);
+        CallDeferred(nameof(TakeScreenshotAndQuit));
     }
 
     private void TakeScreenshotAndQuit()
