@@ -119,6 +119,8 @@ public partial class Main : Node3D
         // range.
         _player.GlobalPosition = new Vector3((float)nearest.X + 1f, _player.GlobalPosition.Y, (float)nearest.Z);
         _currentVendorId = nearest.Id;
+        // The server checks the range from the last move it got, so the new position goes first.
+        _socket.SendMove(_player.Position.X, _player.Position.Y, _player.Position.Z, _player.Rotation.Y, 100);
         // Only the request is sent; gold and inventory change when the server replies.
         _socket.SendShopBuy(nearest.Id, "wood", 1);
         return true;
