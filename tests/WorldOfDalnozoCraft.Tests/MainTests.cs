@@ -1,0 +1,91 @@
+using Godot;
+using WorldKernel;
+using WorldOfDalnozoCraft.Systems;
+using static WorldOfDalnozoCraft.Tests.MainFixture;
+
+namespace WorldOfDalnozoCraft.Tests;
+
+/// <summary>
+/// Issue 9's jobs in the running main scene, logged in through the login screen against the
+/// server stand-in, and seen where the player sees them: the HUD's panels.
+/// </summary>
+[Collection("main scene")]
+public class MainTests(MainFixture game)
+{
+    [Fact]
+    public void CraftKeyReachesMainAndOpensTheCraftPanel()
+    {
+        game.Hud.CloseDismissablePanels();
+
+        game.PressKey(Key.K);
+
+        Assert.True(game.Hud.CraftPanelVisible);
+    }
+
+    [Fact]
+    public void CraftMenuActionOpensThePanelWithEveryRecipe()
+    {
+        var hud = game.Hud;
+        hud.CloseDismissablePanels();
+
+        game.Click(ButtonNamed(hud, "🔨 Craft (K)"));
+        game.RunFrames(1);
+
+        Assert.True(hud.CraftPanelVisible);
+        var panel = Descendants(hud).OfType<Label>().Single(l => l.Text == "Crafting (K to close)").GetParent();
+        var rows = Descendants(panel).OfType<HBoxContainer>()
+            .Select(r => (Descendants(r).OfType<Label>().Single().Text, Descendants(r).OfType<Button>().Single().Disabled));
+        var recipes = CraftingRecipes.All
+            .Select(r => ($"{r.Icon} {r.Name} ({CraftingRecipes.CostLabel(r)})", !CraftingRecipes.CanCraft(r, game.Main.DebugInventory)));
+        Assert.Equal(recipes, rows);
+    }
+
+    [Fact]
+    public void NextLoginAfterLogoutStartsWithoutTheLastCharactersQuests()
+    {
+        var hud = game.Hud;
+        var quest = QuestData.All.Single(q => q.Id == "story_restless_heart");
+        var activeLine = $"• {quest.Name}  (0/{quest.Target})";
+        Assert.True(game.Main.TestTalkToNpc(quest.Giver));
+        var offer = Descendants(hud).OfType<Label>().Single(l => l.Text == $"{QuestData.StoryTag(quest)}: {quest.Name}").GetParent();
+        game.Click(ButtonNamed(offer, "Accept"));
+        Assert.Contains(activeLine, QuestLogLines());
+
+        game.Click(ButtonNamed(hud, "🚪 Logout"));
+        game.LogIn("Bea");
+
+        Assert.DoesNotContain(QuestLogLines(), line => line.StartsWith($"• {quest.Name}"));
+    }
+
+    [Fact]
+    public void CharacterSheetShowsTheGoldAfterAPurchase()
+    {
+        var hud = game.Hud;
+        var wood = ShopCatalog.Items.Single(i => i.Id == "wood");
+        var goldBefore = game.Main.Gold;
+        Assert.True(game.Main.TestTalkToNpc(Village.Vendors[0].Id));
+        game.Click(ButtonNamed(hud, "🛒 Open Shop"));
+        // The move next to the vendor goes out before the purchase.
+        game.RunFrames(10);
+        var row = Descendants(hud).OfType<Label>().Single(l => l.Text.StartsWith($"{wood.Icon} {wood.Name} (own")).GetParent();
+        game.Click(ButtonNamed(row, $"Buy {wood.Buy}🪙"));
+        game.RunUntil(() => game.Main.Gold != goldBefore, "shopResult");
+
+        hud.CloseDismissablePanels();
+        game.Click(ButtonNamed(hud, "👤 Character (C)"));
+
+        Assert.True(hud.CharacterPanelVisible);
+        var sheet = Descendants(hud).OfType<Label>().Single(l => l.Text.Contains("\nGold: ")).Text;
+        Assert.Contains($"\nGold: {goldBefore - wood.Buy} 🪙\n", sheet);
+    }
+
+    /// <summary>The quest log's lines, opened from the pause menu.</summary>
+    private List<string> QuestLogLines()
+    {
+        game.Hud.CloseDismissablePanels();
+        game.Click(ButtonNamed(game.Hud, "📖 Quest Log (L)"));
+        game.RunFrames(1);
+        var panel = Descendants(game.Hud).OfType<Label>().Single(l => l.Text == "Quest Log & Journal (L to close)").GetParent();
+        return Descendants(panel).OfType<Label>().Select(l => l.Text).ToList();
+    }
+}
