@@ -36,16 +36,6 @@ public class ConfigFile : RefCounted
     public Variant GetValue(string section, string key, Variant @default = default) =>
         _sections.TryGetValue(section, out var keys) && keys.TryGetValue(key, out Variant v) ? v : @default;
 
-    public bool HasSection(string section) => _sections.ContainsKey(section);
-
-    public bool HasSectionKey(string section, string key) => _sections.TryGetValue(section, out var keys) && keys.ContainsKey(key);
-
-    public string[] GetSections() => _sections.Keys.ToArray();
-
-    public string[] GetSectionKeys(string section) => _sections.TryGetValue(section, out var keys) ? keys.Keys.ToArray() : Array.Empty<string>();
-
-    public void Clear() => _sections.Clear();
-
     public Error Save(string path)
     {
         var text = new StringBuilder();

@@ -51,27 +51,17 @@ public class GodotObject : IDisposable
     internal bool IsFreed;
 
     /// <summary>Signal names of this class (Godot nests one such class in every class with signals).</summary>
-    public class SignalName
-    {
-        public static readonly StringName ScriptChanged = "script_changed";
-    }
+    public class SignalName { }
 
-    /// <summary>Method names of this class.</summary>
-    public class MethodName
-    {
-        public static readonly StringName Free = "free";
-        public static readonly StringName CallDeferred = "call_deferred";
-    }
+    /// <summary>Method names of this class (here only the base of the nested classes).</summary>
+    public class MethodName { }
 
     public ulong GetInstanceId() => _instanceId;
 
     /// <summary>False for null and for objects already freed.</summary>
     public static bool IsInstanceValid(GodotObject instance) => instance != null && !instance.IsFreed;
 
-    /// <summary>Calls the named method (C# name, or Godot's snake_case name) now.</summary>
-    public Variant Call(StringName method, params Variant[] args) => Invoke(method.ToString(), args);
-
-    /// <summary>Calls the named method after the current frame's processing.</summary>
+    /// <summary>Calls the named method (C# name, or Godot's snake_case name) after the current frame's processing.</summary>
     public Variant CallDeferred(StringName method, params Variant[] args)
     {
         string name = method.ToString();
@@ -139,13 +129,9 @@ public class RefCounted : GodotObject
 /// <summary>Data object that can be shared and duplicated.</summary>
 public class Resource : RefCounted
 {
-    public new class SignalName : RefCounted.SignalName
-    {
-        public static readonly StringName Changed = "changed";
-    }
+    public new class SignalName : RefCounted.SignalName { }
 
     public string ResourceName { get; set; } = "";
-    public string ResourcePath { get; set; } = "";
 
     /// <summary>A copy of this resource: public fields and settable properties copied; with
     /// <paramref name="subresources"/> resource-valued members are duplicated too.</summary>
@@ -160,8 +146,6 @@ public class Resource : RefCounted
         }
         return copy;
     }
-
-    public void EmitChanged() => EmitSignal(SignalName.Changed);
 }
 
 /// <summary>A saved scene (only imported assets would give one; none ship, so none is ever loaded).</summary>
@@ -169,18 +153,8 @@ public class PackedScene : Resource
 {
     public enum GenEditState : long { Disabled = 0, Instance = 1, Main = 2, MainInherited = 3 }
 
-    private readonly Func<Node> _factory;
-
-    public PackedScene() { }
-
-    internal PackedScene(Func<Node> factory) { _factory = factory; }
-
-    public bool CanInstantiate() => _factory != null;
-
-    /// <summary>A new copy of the scene's node tree, or null when the scene holds no nodes.</summary>
-    public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class => _factory?.Invoke() as T;
-
-    public Node Instantiate(GenEditState editState = GenEditState.Disabled) => _factory?.Invoke();
+    /// <summary>A new copy of the scene's nodes: null, as a scene of the stand-in holds none.</summary>
+    public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class => null;
 }
 
 /// <summary>Interned string used for names (nodes, signals, actions, methods).</summary>
@@ -215,7 +189,7 @@ public sealed class NodePath : IDisposable, IEquatable<NodePath>
     public NodePath() { _path = ""; }
     public NodePath(string path) { _path = path ?? ""; }
 
-    public bool IsAbsolute() => _path.StartsWith('/');
+    internal bool IsAbsolute() => _path.StartsWith('/');
     public bool IsEmpty => _path.Length == 0;
 
     internal string[] Names => _path.Split('/', StringSplitOptions.RemoveEmptyEntries);
@@ -318,18 +292,7 @@ public readonly struct Variant : IDisposable, IEquatable<Variant>
         throw new InvalidCastException($"Cannot convert a Variant holding {_obj.GetType().Name} to {target.Name}.");
     }
 
-    public bool AsBool() => As<bool>();
-    public int AsInt32() => As<int>();
-    public long AsInt64() => As<long>();
-    public float AsSingle() => As<float>();
-    public double AsDouble() => As<double>();
-    public string AsString() => ToString();
     public StringName AsStringName() => As<StringName>();
-    public Vector2 AsVector2() => As<Vector2>();
-    public Vector3 AsVector3() => As<Vector3>();
-    public Color AsColor() => As<Color>();
-    public Rid AsRid() => As<Rid>();
-    public GodotObject AsGodotObject() => As<GodotObject>();
 
     public static implicit operator Variant(bool from) => new(from);
     public static implicit operator Variant(int from) => new((long)from);
@@ -340,16 +303,11 @@ public readonly struct Variant : IDisposable, IEquatable<Variant>
     public static implicit operator Variant(double from) => new(from);
     public static implicit operator Variant(string from) => new(from);
     public static implicit operator Variant(StringName from) => new(from);
-    public static implicit operator Variant(NodePath from) => new(from);
     public static implicit operator Variant(Vector2 from) => new(from);
-    public static implicit operator Variant(Vector2I from) => new(from);
     public static implicit operator Variant(Vector3 from) => new(from);
     public static implicit operator Variant(Color from) => new(from);
-    public static implicit operator Variant(Rect2 from) => new(from);
-    public static implicit operator Variant(Transform3D from) => new(from);
     public static implicit operator Variant(Rid from) => new(from);
     public static implicit operator Variant(GodotObject from) => new(from);
-    public static implicit operator Variant(Dictionary from) => new(from);
 
     public static explicit operator bool(Variant from) => from.As<bool>();
     public static explicit operator int(Variant from) => from.As<int>();
@@ -357,12 +315,7 @@ public readonly struct Variant : IDisposable, IEquatable<Variant>
     public static explicit operator float(Variant from) => from.As<float>();
     public static explicit operator double(Variant from) => from.As<double>();
     public static explicit operator string(Variant from) => from.ToString();
-    public static explicit operator StringName(Variant from) => from.As<StringName>();
-    public static explicit operator Vector2(Variant from) => from.As<Vector2>();
     public static explicit operator Vector3(Variant from) => from.As<Vector3>();
-    public static explicit operator Color(Variant from) => from.As<Color>();
-    public static explicit operator Rid(Variant from) => from.As<Rid>();
-    public static explicit operator GodotObject(Variant from) => from.As<GodotObject>();
 
     public bool Equals(Variant other) => Equals(_obj, other._obj);
     public override bool Equals(object obj) => obj is Variant other && Equals(other);
@@ -403,15 +356,9 @@ public class Node : GodotObject
     public new class SignalName : GodotObject.SignalName
     {
         public static readonly StringName Ready = "ready";
-        public static readonly StringName TreeEntered = "tree_entered";
-        public static readonly StringName TreeExiting = "tree_exiting";
     }
 
-    public new class MethodName : GodotObject.MethodName
-    {
-        public static readonly StringName QueueFree = "queue_free";
-        public static readonly StringName AddChild = "add_child";
-    }
+    public new class MethodName : GodotObject.MethodName { }
 
     /// <summary>The node's name, unique among its siblings.</summary>
     public StringName Name
@@ -429,9 +376,6 @@ public class Node : GodotObject
 
     internal SceneTree Tree { get; private set; }
     internal bool ProcessEnabled { get; private set; } = true;
-    internal bool PhysicsProcessEnabled { get; private set; } = true;
-    internal bool InputEnabled { get; private set; } = true;
-    internal bool UnhandledInputEnabled { get; private set; } = true;
 
     public virtual void _EnterTree() { }
     public virtual void _ExitTree() { }
@@ -469,19 +413,8 @@ public class Node : GodotObject
         if (Tree != null) node.PropagateExitTree();
     }
 
-    /// <summary>Moves a child to another index among its siblings.</summary>
-    public void MoveChild(Node childNode, int toIndex)
-    {
-        if (childNode?._parent != this) return;
-        _children.Remove(childNode);
-        if (toIndex < 0) toIndex += _children.Count + 1;
-        _children.Insert(Math.Clamp(toIndex, 0, _children.Count), childNode);
-    }
-
     public Node GetParent() => _parent;
-    public int GetChildCount(bool includeInternal = false) => _children.Count;
     public Array<Node> GetChildren(bool includeInternal = false) => new(_children);
-    public int GetIndex(bool includeInternal = false) => _parent?._children.IndexOf(this) ?? -1;
 
     public Node GetChild(int idx, bool includeInternal = false)
     {
@@ -493,15 +426,6 @@ public class Node : GodotObject
 
     public SceneTree GetTree() => Tree;
     public bool IsInsideTree() => Tree != null;
-    public bool IsNodeReady() => _readyDone;
-
-    /// <summary>Whether this node is an ancestor of <paramref name="node"/>.</summary>
-    public bool IsAncestorOf(Node node)
-    {
-        for (Node p = node?._parent; p != null; p = p._parent)
-            if (p == this) return true;
-        return false;
-    }
 
     /// <summary>The nearest viewport up the tree (this node itself when it is one).</summary>
     public Viewport GetViewport()
@@ -528,13 +452,6 @@ public class Node : GodotObject
 
     public T GetNodeOrNull<T>(NodePath path) where T : class => GetNodeOrNull(path) as T;
 
-    public Node GetNode(NodePath path) =>
-        GetNodeOrNull(path) ?? throw new InvalidOperationException($"Node not found: \"{path}\" (relative to \"{Name}\").");
-
-    public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNode(path);
-
-    public bool HasNode(NodePath path) => GetNodeOrNull(path) != null;
-
     /// <summary>The path from this node to <paramref name="node"/> ("..", names).</summary>
     public NodePath GetPathTo(Node node, bool useUniquePath = false)
     {
@@ -552,14 +469,6 @@ public class Node : GodotObject
         for (Node n = this; n != common; n = n._parent) parts.Add("..");
         for (int i = theirs.Count - 1; i >= 0; i--) parts.Add(theirs[i].Name.ToString());
         return new NodePath(parts.Count == 0 ? "." : string.Join("/", parts));
-    }
-
-    /// <summary>Absolute path of this node from the root.</summary>
-    public NodePath GetPath()
-    {
-        var parts = new List<string>();
-        for (Node n = this; n != null; n = n._parent) parts.Insert(0, n.Name.ToString());
-        return new NodePath("/" + string.Join("/", parts));
     }
 
     /// <summary>First descendant whose name matches the wildcard pattern (* and ?).</summary>
@@ -594,12 +503,8 @@ public class Node : GodotObject
 
     public bool IsQueuedForDeletion() => SceneTree.IsQueuedForDeletion(this);
 
+    /// <summary>Turns the _Process calls on or off.</summary>
     public void SetProcess(bool enable) => ProcessEnabled = enable;
-    public bool IsProcessing() => ProcessEnabled;
-    public void SetPhysicsProcess(bool enable) => PhysicsProcessEnabled = enable;
-    public bool IsPhysicsProcessing() => PhysicsProcessEnabled;
-    public void SetProcessInput(bool enable) => InputEnabled = enable;
-    public void SetProcessUnhandledInput(bool enable) => UnhandledInputEnabled = enable;
 
     internal override void FreeNow()
     {
@@ -746,12 +651,6 @@ public class SceneTree : MainLoop
     private readonly List<SceneTreeTimer> _timers = new();
     private readonly Stopwatch _clock = Stopwatch.StartNew();
 
-    public new class SignalName : MainLoop.SignalName
-    {
-        public static readonly StringName ProcessFrame = "process_frame";
-        public static readonly StringName PhysicsFrame = "physics_frame";
-    }
-
     /// <summary>Creates a tree whose root window (1280x720) is already inside it.</summary>
     public SceneTree()
     {
@@ -769,12 +668,9 @@ public class SceneTree : MainLoop
     /// <summary>Seconds of the current physics step (what MoveAndSlide moves by).</summary>
     internal static double PhysicsStep { get; private set; } = 1.0 / 60.0;
 
-    /// <summary>Frames run so far.</summary>
-    public ulong FrameCount { get; private set; }
-
-    public bool IsQuitting { get; private set; }
-    public int ExitCode { get; private set; }
-    public bool Paused { get; set; }
+    private ulong _frameCount;
+    private bool _quitting;
+    private int _exitCode;
 
     /// <summary>A one-shot timer counted down by the frame loop.</summary>
     public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
@@ -787,8 +683,8 @@ public class SceneTree : MainLoop
     /// <summary>Asks the loop to stop after this frame and the program to exit with <paramref name="exitCode"/>.</summary>
     public void Quit(int exitCode = 0)
     {
-        IsQuitting = true;
-        ExitCode = exitCode;
+        _quitting = true;
+        _exitCode = exitCode;
     }
 
     /// <summary>Runs frames in real time (<paramref name="framesPerSecond"/> a second) on the calling thread,
@@ -802,7 +698,7 @@ public class SceneTree : MainLoop
             double frameSeconds = 1.0 / framesPerSecond;
             double last = _clock.Elapsed.TotalSeconds;
             double next = last;
-            while (!IsQuitting)
+            while (!_quitting)
             {
                 double now = _clock.Elapsed.TotalSeconds;
                 RunFrame(Math.Min(now - last, 0.25), frameSeconds);
@@ -810,7 +706,7 @@ public class SceneTree : MainLoop
                 next += frameSeconds;
                 if (next < _clock.Elapsed.TotalSeconds) next = _clock.Elapsed.TotalSeconds;
                 // Between frames: run continuations as they are posted until the next frame is due.
-                while (!IsQuitting)
+                while (!_quitting)
                 {
                     Context.RunPending();
                     double wait = next - _clock.Elapsed.TotalSeconds;
@@ -819,7 +715,7 @@ public class SceneTree : MainLoop
                 }
             }
             Context.RunPending();
-            return ExitCode;
+            return _exitCode;
         }
         finally
         {
@@ -837,8 +733,8 @@ public class SceneTree : MainLoop
         try
         {
             Context.RunPending();
-            FrameCount++;
-            Input.BeginFrame(FrameCount);
+            _frameCount++;
+            Input.BeginFrame(_frameCount);
 
             foreach (InputEvent ev in Input.TakeQueuedEvents())
                 DeliverInput(ev);
@@ -846,11 +742,9 @@ public class SceneTree : MainLoop
             List<Node> order = TreeOrder();
             PhysicsStep = physicsDelta;
             foreach (Node n in order)
-                if (Alive(n) && n.PhysicsProcessEnabled) Guard(() => n._PhysicsProcess(physicsDelta));
-            EmitSignal(SignalName.PhysicsFrame);
+                if (Alive(n)) Guard(() => n._PhysicsProcess(physicsDelta));
             foreach (Node n in order)
                 if (Alive(n) && n.ProcessEnabled) Guard(() => n._Process(delta));
-            EmitSignal(SignalName.ProcessFrame);
 
             foreach (SceneTreeTimer timer in _timers.ToList())
             {
@@ -918,20 +812,13 @@ public class SceneTree : MainLoop
 
     private void DeliverInput(InputEvent ev)
     {
-        Root.SetInputHandled(false);
         // Like the engine, input goes to the deepest, last nodes first.
         List<Node> order = TreeOrder();
         order.Reverse();
         foreach (Node n in order)
-        {
-            if (Root.IsInputHandled()) return;
-            if (Alive(n) && n.InputEnabled) Guard(() => n._Input(ev));
-        }
+            if (Alive(n)) Guard(() => n._Input(ev));
         foreach (Node n in order)
-        {
-            if (Root.IsInputHandled()) return;
-            if (Alive(n) && n.UnhandledInputEnabled) Guard(() => n._UnhandledInput(ev));
-        }
+            if (Alive(n)) Guard(() => n._UnhandledInput(ev));
     }
 
     private List<Node> TreeOrder()
@@ -997,24 +884,15 @@ public static class GD
     public static void Print(params object[] what) => Console.Out.WriteLine(Join(what));
     public static void PrintErr(string what) => Console.Error.WriteLine(what);
     public static void PrintErr(params object[] what) => Console.Error.WriteLine(Join(what));
-    public static void PrintS(params object[] what) => Console.Out.WriteLine(string.Join(" ", what.Select(Text)));
     public static void PushWarning(string message) => Console.Error.WriteLine($"WARNING: {message}");
-    public static void PushWarning(params object[] what) => PushWarning(Join(what));
     public static void PushError(string message) => Console.Error.WriteLine($"ERROR: {message}");
-    public static void PushError(params object[] what) => PushError(Join(what));
 
     /// <summary>Float in [0, 1].</summary>
     public static float Randf() { lock (Rng) return Rng.Randf(); }
     public static uint Randi() { lock (Rng) return Rng.Randi(); }
-    public static double RandRange(double from, double to) { lock (Rng) return from + Rng.Randf() * (to - from); }
-    public static int RandRange(int from, int to) { lock (Rng) return Rng.RandiRange(from, to); }
-    public static void Randomize() { lock (Rng) Rng.Seed = (ulong)Random.Shared.NextInt64(); }
-    public static void Seed(ulong seed) { lock (Rng) Rng.Seed = seed; }
 
     /// <summary>Loads a resource; the stand-in has no importers and no assets ship, so this gives null.</summary>
     public static T Load<T>(string path) where T : class => ResourceLoader.Load(path) as T;
-
-    public static Resource Load(string path) => ResourceLoader.Load(path);
 
     private static string Join(object[] what) => string.Concat((what ?? System.Array.Empty<object>()).Select(Text));
 
@@ -1028,8 +906,6 @@ public static class Time
 
     /// <summary>Milliseconds since the program started.</summary>
     public static ulong GetTicksMsec() => (ulong)Clock.ElapsedMilliseconds;
-    public static ulong GetTicksUsec() => (ulong)(Clock.Elapsed.Ticks / 10);
-    public static double GetUnixTimeFromSystem() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
 }
 
 /// <summary>Operating-system queries.</summary>
@@ -1040,16 +916,7 @@ public static class OS
     /// <summary>The arguments after "--" on the command line (set by the host at start).</summary>
     public static string[] GetCmdlineUserArgs() => (string[])_userArgs.Clone();
 
-    public static string[] GetCmdlineArgs() => System.Environment.GetCommandLineArgs().Skip(1).ToArray();
-
     internal static void SetCmdlineUserArgs(string[] args) => _userArgs = args ?? System.Array.Empty<string>();
-
-    public static string GetName() =>
-        OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : OperatingSystem.IsLinux() ? "Linux" : "Unknown";
-
-    public static bool HasFeature(string tagName) => tagName == "pc" || tagName == GetName().ToLowerInvariant();
-
-    public static string GetUserDataDir() => ProjectSettings.GlobalizePath("user://");
 }
 
 /// <summary>Display queries: the stand-in has no screen, so no touchscreen either.</summary>

@@ -1,6 +1,5 @@
 // Part of the plain stand-in for the Godot engine's C# API (GodotSharp 4.4): input. InputMap holds
-// actions and their bound events; Input holds the pressed state of actions, keys, buttons and pad
-// axes, fed by Input.ParseInputEvent/ActionPress/ActionRelease; parsed events are delivered to the
+// actions and their bound events; Input holds the pressed state of actions, keys and pad axes, fed by Input.ParseInputEvent/ActionPress/ActionRelease; parsed events are delivered to the
 // nodes' _Input/_UnhandledInput by the next frame of the scene tree.
 #nullable disable
 using System;
@@ -49,14 +48,6 @@ public class InputEvent : Resource
     /// itself) and is a press (echoes only with <paramref name="allowEcho"/>).</summary>
     public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) =>
         InputMap.EventMatchesAction(this, action, out bool pressed, out _) && pressed && (allowEcho || !IsEcho());
-
-    public bool IsActionReleased(StringName action, bool exactMatch = false) =>
-        InputMap.EventMatchesAction(this, action, out bool pressed, out _) && !pressed;
-
-    public bool IsAction(StringName action, bool exactMatch = false) => InputMap.EventMatchesAction(this, action, out _, out _);
-
-    public float GetActionStrength(StringName action, bool exactMatch = false) =>
-        InputMap.EventMatchesAction(this, action, out _, out float strength) ? strength : 0f;
 
     /// <summary>Whether this event is the same input as the bound event <paramref name="bound"/>; gives
     /// the press state and strength (deadzone applied for axes).</summary>
@@ -220,34 +211,14 @@ public static class InputMap
         Actions[action.ToString()] = new ActionEntry { Deadzone = deadzone };
     }
 
-    public static void EraseAction(StringName action) => Actions.Remove(action.ToString());
-
     public static void ActionAddEvent(StringName action, InputEvent @event)
     {
         if (Actions.TryGetValue(action.ToString(), out ActionEntry entry)) entry.Events.Add(@event);
         else GD.PushError($"InputMap: unknown action '{action}'.");
     }
 
-    public static void ActionEraseEvents(StringName action)
-    {
-        if (Actions.TryGetValue(action.ToString(), out ActionEntry entry)) entry.Events.Clear();
-    }
-
-    public static Collections.Array<InputEvent> ActionGetEvents(StringName action) =>
-        Actions.TryGetValue(action.ToString(), out ActionEntry entry) ? new(entry.Events) : new();
-
     public static float ActionGetDeadzone(StringName action) =>
         Actions.TryGetValue(action.ToString(), out ActionEntry entry) ? entry.Deadzone : 0f;
-
-    public static void ActionSetDeadzone(StringName action, float deadzone)
-    {
-        if (Actions.TryGetValue(action.ToString(), out ActionEntry entry)) entry.Deadzone = deadzone;
-    }
-
-    public static Collections.Array<StringName> GetActions() => new(Actions.Keys.Select(k => new StringName(k)));
-
-    public static bool EventIsAction(InputEvent @event, StringName action, bool exactMatch = false) =>
-        EventMatchesAction(@event, action, out _, out _);
 
     internal static bool EventMatchesAction(InputEvent ev, StringName action, out bool pressed, out float strength)
     {
@@ -270,7 +241,7 @@ public static class InputMap
     internal static IEnumerable<string> ActionNames => Actions.Keys;
 }
 
-/// <summary>Current input state: actions, keys, mouse buttons, pad axes and buttons, mouse mode.</summary>
+/// <summary>Current input state: actions, keys, pad axes, mouse mode.</summary>
 public static class Input
 {
     public enum MouseModeEnum : long { Visible = 0, Hidden = 1, Captured = 2, Confined = 3, ConfinedHidden = 4 }
@@ -280,14 +251,11 @@ public static class Input
         public bool Pressed;
         public float Strength;
         public ulong PressedFrame;
-        public ulong ReleasedFrame;
     }
 
     private static readonly object Gate = new();
     private static readonly Dictionary<string, ActionState> States = new();
     private static readonly HashSet<Key> Keys = new();
-    private static readonly HashSet<MouseButton> MouseButtons = new();
-    private static readonly HashSet<JoyButton> JoyButtons = new();
     private static readonly Dictionary<JoyAxis, float> JoyAxes = new();
     private static readonly List<InputEvent> Queue = new();
     private static ulong _frame;
@@ -303,12 +271,6 @@ public static class Input
             {
                 case InputEventKey k:
                     if (k.Pressed) Keys.Add(k.EffectiveKey); else Keys.Remove(k.EffectiveKey);
-                    break;
-                case InputEventMouseButton mb:
-                    if (mb.Pressed) MouseButtons.Add(mb.ButtonIndex); else MouseButtons.Remove(mb.ButtonIndex);
-                    break;
-                case InputEventJoypadButton jb:
-                    if (jb.Pressed) JoyButtons.Add(jb.ButtonIndex); else JoyButtons.Remove(jb.ButtonIndex);
                     break;
                 case InputEventJoypadMotion jm:
                     JoyAxes[jm.Axis] = jm.AxisValue;
@@ -345,23 +307,15 @@ public static class Input
         lock (Gate) return States.TryGetValue(action.ToString(), out ActionState s) && s.Pressed && s.PressedFrame == _frame;
     }
 
-    public static bool IsActionJustReleased(StringName action, bool exactMatch = false)
-    {
-        lock (Gate) return States.TryGetValue(action.ToString(), out ActionState s) && !s.Pressed && s.ReleasedFrame == _frame;
-    }
-
-    public static float GetActionStrength(StringName action, bool exactMatch = false)
+    private static float Strength(StringName action)
     {
         lock (Gate) return States.TryGetValue(action.ToString(), out ActionState s) && s.Pressed ? s.Strength : 0f;
     }
 
-    public static float GetAxis(StringName negativeAction, StringName positiveAction) =>
-        GetActionStrength(positiveAction) - GetActionStrength(negativeAction);
-
     /// <summary>2D input from four actions, limited to length 1; deadzone -1 uses the actions' average deadzone.</summary>
     public static Vector2 GetVector(StringName negativeX, StringName positiveX, StringName negativeY, StringName positiveY, float deadzone = -1f)
     {
-        var v = new Vector2(GetAxis(negativeX, positiveX), GetAxis(negativeY, positiveY));
+        var v = new Vector2(Strength(positiveX) - Strength(negativeX), Strength(positiveY) - Strength(negativeY));
         if (deadzone < 0f)
             deadzone = 0.25f * (InputMap.ActionGetDeadzone(negativeX) + InputMap.ActionGetDeadzone(positiveX)
                 + InputMap.ActionGetDeadzone(negativeY) + InputMap.ActionGetDeadzone(positiveY));
@@ -377,25 +331,11 @@ public static class Input
         lock (Gate) return Keys.Contains(keycode);
     }
 
-    public static bool IsPhysicalKeyPressed(Key keycode) => IsKeyPressed(keycode);
-
-    public static bool IsMouseButtonPressed(MouseButton button)
-    {
-        lock (Gate) return MouseButtons.Contains(button);
-    }
-
-    public static bool IsJoyButtonPressed(int device, JoyButton button)
-    {
-        lock (Gate) return JoyButtons.Contains(button);
-    }
-
     /// <summary>Last value (-1..1) reported for the axis.</summary>
     public static float GetJoyAxis(int device, JoyAxis axis)
     {
         lock (Gate) return JoyAxes.TryGetValue(axis, out float v) ? v : 0f;
     }
-
-    public static Collections.Array<int> GetConnectedJoypads() => new();
 
     /// <summary>Called by the scene tree at the start of each frame.</summary>
     internal static void BeginFrame(ulong frame)
@@ -418,7 +358,6 @@ public static class Input
     {
         if (!States.TryGetValue(action, out ActionState s)) States[action] = s = new ActionState();
         if (pressed && !s.Pressed) s.PressedFrame = _frame + 1;
-        if (!pressed && s.Pressed) s.ReleasedFrame = _frame + 1;
         s.Pressed = pressed;
         s.Strength = pressed ? strength : 0f;
     }

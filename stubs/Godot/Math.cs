@@ -18,12 +18,10 @@ public struct Vector2 : IEquatable<Vector2>
     public Vector2(float x, float y) { X = x; Y = y; }
 
     public static Vector2 Zero => new(0f, 0f);
-    public static Vector2 One => new(1f, 1f);
 
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y);
     public readonly float LengthSquared() => X * X + Y * Y;
     public readonly float DistanceTo(Vector2 to) => (to - this).Length();
-    public readonly float Dot(Vector2 with) => X * with.X + Y * with.Y;
 
     /// <summary>Unit vector in the same direction; the zero vector stays zero.</summary>
     public readonly Vector2 Normalized()
@@ -32,17 +30,9 @@ public struct Vector2 : IEquatable<Vector2>
         return len == 0f ? this : new Vector2(X / len, Y / len);
     }
 
-    public readonly Vector2 LimitLength(float length = 1f)
-    {
-        float len = Length();
-        return len > 0f && len > length ? this * (length / len) : this;
-    }
-
     public static Vector2 operator +(Vector2 left, Vector2 right) => new(left.X + right.X, left.Y + right.Y);
     public static Vector2 operator -(Vector2 left, Vector2 right) => new(left.X - right.X, left.Y - right.Y);
-    public static Vector2 operator -(Vector2 vec) => new(-vec.X, -vec.Y);
     public static Vector2 operator *(Vector2 vec, float scale) => new(vec.X * scale, vec.Y * scale);
-    public static Vector2 operator *(float scale, Vector2 vec) => new(vec.X * scale, vec.Y * scale);
     public static Vector2 operator /(Vector2 vec, float divisor) => new(vec.X / divisor, vec.Y / divisor);
     public static bool operator ==(Vector2 left, Vector2 right) => left.Equals(right);
     public static bool operator !=(Vector2 left, Vector2 right) => !left.Equals(right);
@@ -63,7 +53,6 @@ public struct Vector2I : IEquatable<Vector2I>
 
     public static bool operator ==(Vector2I left, Vector2I right) => left.Equals(right);
     public static bool operator !=(Vector2I left, Vector2I right) => !left.Equals(right);
-    public static implicit operator Vector2(Vector2I v) => new(v.X, v.Y);
 
     public readonly bool Equals(Vector2I other) => X == other.X && Y == other.Y;
     public override readonly bool Equals(object? obj) => obj is Vector2I other && Equals(other);
@@ -83,11 +72,7 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Zero => new(0f, 0f, 0f);
     public static Vector3 One => new(1f, 1f, 1f);
     public static Vector3 Up => new(0f, 1f, 0f);
-    public static Vector3 Down => new(0f, -1f, 0f);
     public static Vector3 Right => new(1f, 0f, 0f);
-    public static Vector3 Left => new(-1f, 0f, 0f);
-    public static Vector3 Forward => new(0f, 0f, -1f);
-    public static Vector3 Back => new(0f, 0f, 1f);
 
     public float this[int index]
     {
@@ -124,8 +109,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator -(Vector3 left, Vector3 right) => new(left.X - right.X, left.Y - right.Y, left.Z - right.Z);
     public static Vector3 operator -(Vector3 vec) => new(-vec.X, -vec.Y, -vec.Z);
     public static Vector3 operator *(Vector3 vec, float scale) => new(vec.X * scale, vec.Y * scale, vec.Z * scale);
-    public static Vector3 operator *(float scale, Vector3 vec) => new(vec.X * scale, vec.Y * scale, vec.Z * scale);
-    public static Vector3 operator *(Vector3 left, Vector3 right) => new(left.X * right.X, left.Y * right.Y, left.Z * right.Z);
     public static Vector3 operator /(Vector3 vec, float divisor) => new(vec.X / divisor, vec.Y / divisor, vec.Z / divisor);
     public static bool operator ==(Vector3 left, Vector3 right) => left.Equals(right);
     public static bool operator !=(Vector3 left, Vector3 right) => !left.Equals(right);
@@ -304,9 +287,6 @@ public struct Transform3D : IEquatable<Transform3D>
         return new Transform3D(inv, inv * -Origin);
     }
 
-    public readonly Transform3D LookingAt(Vector3 target, Vector3? up = null, bool useModelFront = false) =>
-        new(Basis.LookingAt(target - Origin, up, useModelFront), Origin);
-
     public static Transform3D operator *(Transform3D left, Transform3D right) =>
         new(left.Basis * right.Basis, left * right.Origin);
 
@@ -353,12 +333,8 @@ public struct Color : IEquatable<Color>
         new(R + (to.R - R) * weight, G + (to.G - G) * weight, B + (to.B - B) * weight, A + (to.A - A) * weight);
 
     public readonly Color Darkened(float amount) => new(R * (1f - amount), G * (1f - amount), B * (1f - amount), A);
-    public readonly Color Lightened(float amount) =>
-        new(R + (1f - R) * amount, G + (1f - G) * amount, B + (1f - B) * amount, A);
 
     public static Color operator *(Color color, float scale) => new(color.R * scale, color.G * scale, color.B * scale, color.A * scale);
-    public static Color operator *(Color left, Color right) => new(left.R * right.R, left.G * right.G, left.B * right.B, left.A * right.A);
-    public static Color operator +(Color left, Color right) => new(left.R + right.R, left.G + right.G, left.B + right.B, left.A + right.A);
     public static bool operator ==(Color left, Color right) => left.Equals(right);
     public static bool operator !=(Color left, Color right) => !left.Equals(right);
 
@@ -372,8 +348,6 @@ public struct Color : IEquatable<Color>
 public static class Colors
 {
     public static Color White => new(1f, 1f, 1f);
-    public static Color Black => new(0f, 0f, 0f);
-    public static Color Transparent => new(1f, 1f, 1f, 0f);
 }
 
 /// <summary>Axis-aligned bounding box.</summary>
@@ -408,10 +382,6 @@ public struct Rect2 : IEquatable<Rect2>
     public Vector2 Size { readonly get; set; }
 
     public Rect2(Vector2 position, Vector2 size) { Position = position; Size = size; }
-    public Rect2(float x, float y, float width, float height) { Position = new Vector2(x, y); Size = new Vector2(width, height); }
-
-    public readonly bool HasPoint(Vector2 point) =>
-        point.X >= Position.X && point.Y >= Position.Y && point.X < Position.X + Size.X && point.Y < Position.Y + Size.Y;
 
     public readonly bool Equals(Rect2 other) => Position == other.Position && Size == other.Size;
     public override readonly bool Equals(object? obj) => obj is Rect2 other && Equals(other);
@@ -488,9 +458,7 @@ public static class Mathf
 
     public static int RoundToInt(float s) => (int)MathF.Round(s, MidpointRounding.AwayFromZero);
     public static int RoundToInt(double s) => (int)Math.Round(s, MidpointRounding.AwayFromZero);
-    public static int FloorToInt(float s) => (int)MathF.Floor(s);
     public static float LinearToDb(float linear) => MathF.Log(linear) * 8.6858896380650365530225783783321f;
-    public static float DbToLinear(float db) => MathF.Exp(db * 0.11512925464970228420089957273422f);
 }
 
 /// <summary>Seedable random numbers (a PCG32 generator, as Godot uses).</summary>

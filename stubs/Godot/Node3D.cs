@@ -11,15 +11,9 @@ public class Node3D : Node
     private Vector3 _rotation;
     private Vector3 _scale = Vector3.One;
 
-    public new class SignalName : Node.SignalName
-    {
-        public static readonly StringName VisibilityChanged = "visibility_changed";
-    }
+    public new class SignalName : Node.SignalName { }
 
-    public new class MethodName : Node.MethodName
-    {
-        public static readonly StringName LookAt = "look_at";
-    }
+    public new class MethodName : Node.MethodName { }
 
     /// <summary>Position relative to the parent.</summary>
     public Vector3 Position { get => _position; set => _position = value; }
@@ -68,24 +62,7 @@ public class Node3D : Node
         set => _position = GetParent() is Node3D p ? p.GlobalTransform.AffineInverse() * value : value;
     }
 
-    public Vector3 GlobalRotation
-    {
-        get => GlobalTransform.Basis.GetEuler();
-        set
-        {
-            Transform3D t = GlobalTransform;
-            t.Basis = Basis.FromEuler(value) * Basis.FromScale(t.Basis.Scale);
-            GlobalTransform = t;
-        }
-    }
-
     public bool Visible { get; set; } = true;
-
-    /// <summary>Visible and every Node3D ancestor visible.</summary>
-    public bool IsVisibleInTree() => Visible && (GetParent() is not Node3D p || p.IsVisibleInTree());
-
-    public void Show() => Visible = true;
-    public void Hide() => Visible = false;
 
     /// <summary>The 3D world of the viewport this node is in.</summary>
     public World3D GetWorld3D() => GetViewport()?.FindWorld3D();
@@ -101,15 +78,6 @@ public class Node3D : Node
         GlobalTransform = t;
     }
 
-    public void LookAtFromPosition(Vector3 position, Vector3 target, Vector3? up = null, bool useModelFront = false)
-    {
-        GlobalPosition = position;
-        LookAt(target, up, useModelFront);
-    }
-
-    /// <summary>Rotates around the parent's X axis.</summary>
-    public void RotateX(float angle) => Rotate(new Vector3(1, 0, 0), angle);
-
     /// <summary>Rotates around the parent's Y axis.</summary>
     public void RotateY(float angle) => Rotate(new Vector3(0, 1, 0), angle);
 
@@ -117,12 +85,4 @@ public class Node3D : Node
     public void RotateZ(float angle) => Rotate(new Vector3(0, 0, 1), angle);
 
     public void Rotate(Vector3 axis, float angle) => Basis = Basis.Rotated(axis, angle);
-
-    public void RotateObjectLocal(Vector3 axis, float angle) => Basis = Basis * new Basis(axis, angle);
-
-    public void Translate(Vector3 offset) => _position += Basis.Orthonormalized() * offset;
-
-    public Vector3 ToGlobal(Vector3 localPoint) => GlobalTransform * localPoint;
-
-    public Vector3 ToLocal(Vector3 globalPoint) => GlobalTransform.AffineInverse() * globalPoint;
 }

@@ -128,7 +128,6 @@ public class CollisionObject3D : Node3D
 
     public uint CollisionLayer { get; set; } = 1;
     public uint CollisionMask { get; set; } = 1;
-    public bool InputRayPickable { get; set; } = true;
 
     public Rid GetRid() => _rid;
 
@@ -156,20 +155,18 @@ public class StaticBody3D : PhysicsBody3D { }
 /// <summary>A body moved by code through <see cref="MoveAndSlide"/>.</summary>
 public class CharacterBody3D : PhysicsBody3D
 {
-    private bool _onFloor, _onWall, _onCeiling;
+    private bool _onFloor;
 
     public Vector3 Velocity { get; set; }
-    public Vector3 UpDirection { get; set; } = Vector3.Up;
     public float FloorMaxAngle { get; set; } = Mathf.DegToRad(45f);
     public float FloorSnapLength { get; set; } = 0.1f;
 
     public bool IsOnFloor() => _onFloor;
-    public bool IsOnWall() => _onWall;
-    public bool IsOnCeiling() => _onCeiling;
 
-    /// <summary>Moves by Velocity times the physics step; sideways moves stop at shapes that stand
-    /// higher than a step, and the body lands on (or snaps down to) the ground under it. Velocity
-    /// loses the blocked parts. True when anything was hit.</summary>
+    /// <summary>Moves by Velocity times the physics step; sideways moves stop at shapes (and ground)
+    /// rising higher than a FloorMaxAngle slope allows, and the body lands on (or, when it was on the
+    /// floor, snaps down FloorSnapLength to) the highest ground under it that is not above its feet.
+    /// Velocity loses the blocked parts. True when anything was hit.</summary>
     public bool MoveAndSlide()
     {
         float dt = (float)SceneTree.PhysicsStep;
@@ -177,7 +174,8 @@ public class CharacterBody3D : PhysicsBody3D
         Vector3 velocity = Velocity;
         Vector3 start = GlobalPosition;
         bool wasOnFloor = _onFloor;
-        _onFloor = _onWall = _onCeiling = false;
+        _onFloor = false;
+        bool hit = false;
         if (world == null || CollisionMask == 0)
         {
             GlobalPosition = start + velocity * dt;
@@ -198,7 +196,13 @@ public class CharacterBody3D : PhysicsBody3D
         {
             foreach (CollisionShape3D s in others)
             {
-                if (s.Shape is HeightMapShape3D) continue;
+                if (s.Shape is HeightMapShape3D)
+                {
+                    // Ground that rises more than a climb ahead of a body standing above it is a wall.
+                    float? there = s.HeightMapTop(at.X, at.Z), here = s.HeightMapTop(start.X, start.Z);
+                    if (there > feet + climb && here <= feet + climb) return true;
+                    continue;
+                }
                 Aabb b = s.WorldBounds();
                 if (b.End.Y <= feet + climb || b.Position.Y >= at.Y + hi.Y) continue;
                 if (at.X + lo.X < b.End.X && at.X + hi.X > b.Position.X && at.Z + lo.Z < b.End.Z && at.Z + hi.Z > b.Position.Z)
@@ -212,7 +216,7 @@ public class CharacterBody3D : PhysicsBody3D
         if (!Blocked(tryXZ)) pos = tryXZ;
         else
         {
-            _onWall = true;
+            hit = true;
             var tryX = new Vector3(start.X + velocity.X * dt, start.Y, start.Z);
             var tryZ = new Vector3(start.X, start.Y, start.Z + velocity.Z * dt);
             if (!Blocked(tryX)) { pos = tryX; velocity.Z = 0; }
@@ -226,7 +230,12 @@ public class CharacterBody3D : PhysicsBody3D
         foreach (CollisionShape3D s in others)
         {
             float? top;
-            if (s.Shape is HeightMapShape3D) top = s.HeightMapTop(pos.X, pos.Z);
+            if (s.Shape is HeightMapShape3D)
+            {
+                // A body under the surface (in a cave or dungeon) does not stand on it.
+                top = s.HeightMapTop(pos.X, pos.Z);
+                if (top > feet + climb) top = null;
+            }
             else
             {
                 Aabb b = s.WorldBounds();
@@ -244,7 +253,7 @@ public class CharacterBody3D : PhysicsBody3D
         {
             newFeet = ceiling.Value - (hi.Y - lo.Y);
             velocity.Y = 0;
-            _onCeiling = true;
+            hit = true;
         }
         float snap = wasOnFloor && velocity.Y <= 0 ? FloorSnapLength : 0f;
         if (ground != null && velocity.Y <= 0.0001f && newFeet <= ground.Value + snap)
@@ -253,16 +262,11 @@ public class CharacterBody3D : PhysicsBody3D
             velocity.Y = 0;
             _onFloor = true;
         }
-        else if (ground != null && newFeet < ground.Value)
-        {
-            // Moving up but still under the surface (steep ground): pushed on top of it.
-            newFeet = ground.Value;
-        }
         pos.Y = newFeet - lo.Y;
 
         GlobalPosition = pos;
         Velocity = velocity;
-        return _onFloor || _onWall || _onCeiling;
+        return hit || _onFloor;
     }
 }
 
@@ -284,8 +288,6 @@ public class PhysicsRayQueryParameters3D : RefCounted
     public uint CollisionMask { get; set; } = uint.MaxValue;
     public Array<Rid> Exclude { get; set; } = new();
     public bool CollideWithBodies { get; set; } = true;
-    public bool CollideWithAreas { get; set; }
-    public bool HitFromInside { get; set; }
 
     public static PhysicsRayQueryParameters3D Create(Vector3 from, Vector3 to, uint collisionMask = uint.MaxValue, Array<Rid> exclude = null) =>
         new() { From = from, To = to, CollisionMask = collisionMask, Exclude = exclude ?? new Array<Rid>() };
@@ -317,7 +319,7 @@ public class PhysicsDirectSpaceState3D : GodotObject
             int index = 0;
             foreach (CollisionShape3D shape in body.Shapes)
             {
-                if (HitShape(shape, from, to, parameters.HitFromInside, out float t, out Vector3 normal) && t < best)
+                if (HitShape(shape, from, to, out float t, out Vector3 normal) && t < best)
                 {
                     best = t;
                     bestNormal = normal;
@@ -337,16 +339,12 @@ public class PhysicsDirectSpaceState3D : GodotObject
         return result;
     }
 
-    private static bool HitShape(CollisionShape3D shape, Vector3 from, Vector3 to, bool fromInside, out float t, out Vector3 normal)
+    private static bool HitShape(CollisionShape3D shape, Vector3 from, Vector3 to, out float t, out Vector3 normal)
     {
         if (shape.Shape is HeightMapShape3D map) return HitHeightMap(shape, map, from, to, out t, out normal);
         Aabb box = shape.WorldBounds();
-        if (!Slab(box, from, to, out t, out _, out normal)) return false;
-        if (t >= 0f) return true;
-        // The ray starts inside the box.
-        t = 0f;
-        normal = Vector3.Zero;
-        return fromInside;
+        // A ray that starts inside a box does not hit it (as with HitFromInside off).
+        return Slab(box, from, to, out t, out _, out normal) && t >= 0f;
     }
 
     /// <summary>Segment/box test: the segment's parameters where it enters and leaves the box

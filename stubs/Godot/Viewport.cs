@@ -1,5 +1,5 @@
 // Part of the plain stand-in for the Godot engine's C# API (GodotSharp 4.4): viewports (the root
-// window and sub-viewports) with a size, a 3D world and input-handled state. Nothing is drawn; a
+// window and sub-viewports) with a size and a 3D world. Nothing is drawn; a
 // viewport's texture is a blank picture of its size.
 #nullable disable
 
@@ -9,12 +9,8 @@ namespace Godot;
 public class Viewport : Node
 {
     private World3D _ownWorld;
-    private bool _inputHandled;
 
-    public new class SignalName : Node.SignalName
-    {
-        public static readonly StringName SizeChanged = "size_changed";
-    }
+    public new class SignalName : Node.SignalName { }
 
     /// <summary>Size in pixels.</summary>
     public Vector2I Size { get; set; } = new Vector2I(512, 512);
@@ -30,9 +26,6 @@ public class Viewport : Node
     /// <summary>The blank picture of the viewport (nothing is drawn).</summary>
     public ViewportTexture GetTexture() => new ViewportTexture(this);
 
-    /// <summary>The rectangle (0, 0, size) this viewport shows.</summary>
-    public Rect2 GetVisibleRect() => new(Vector2.Zero, new Vector2(Size.X, Size.Y));
-
     /// <summary>The 3D world the nodes under this viewport live in.</summary>
     public World3D FindWorld3D()
     {
@@ -40,21 +33,12 @@ public class Viewport : Node
         if (!OwnWorld3D && GetParent()?.GetViewport() is Viewport outer) return outer.FindWorld3D();
         return _ownWorld ??= new World3D();
     }
-
-    /// <summary>Stops the current input event from reaching further nodes.</summary>
-    public void SetInputAsHandled() => _inputHandled = true;
-
-    public bool IsInputHandled() => _inputHandled;
-
-    internal void SetInputHandled(bool handled) => _inputHandled = handled;
 }
 
 /// <summary>The root window of the tree (1280x720).</summary>
 public class Window : Viewport
 {
     public Window() { Size = new Vector2I(1280, 720); }
-
-    public string Title { get; set; } = "";
 }
 
 /// <summary>An off-screen viewport.</summary>
