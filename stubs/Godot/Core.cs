@@ -210,7 +210,6 @@ public readonly struct Rid : IEquatable<Rid>
     public Rid(ulong id) { Id = id; }
 
     public ulong Id { get; }
-    public bool IsValid => Id != 0;
 
     public static bool operator ==(Rid left, Rid right) => left.Id == right.Id;
     public static bool operator !=(Rid left, Rid right) => left.Id != right.Id;
@@ -223,40 +222,12 @@ public readonly struct Rid : IEquatable<Rid>
 /// <summary>A value of any engine type: number, text, vector, colour, object …</summary>
 public readonly struct Variant : IDisposable, IEquatable<Variant>
 {
-    /// <summary>Kinds of value a Variant can hold.</summary>
-    public enum Type : long
-    {
-        Nil = 0, Bool = 1, Int = 2, Float = 3, String = 4, Vector2 = 5, Vector2I = 6, Rect2 = 7, Vector3 = 9,
-        Transform3D = 18, Color = 20, StringName = 21, NodePath = 22, Rid = 23, Object = 24, Dictionary = 27, Array = 28,
-    }
-
     private readonly object _obj;
 
     private Variant(object obj) { _obj = obj; }
 
     /// <summary>The held value (numbers as long or double).</summary>
     public object Obj => _obj;
-
-    public Type VariantType => _obj switch
-    {
-        null => Type.Nil,
-        bool => Type.Bool,
-        long => Type.Int,
-        double => Type.Float,
-        string => Type.String,
-        Vector2 => Type.Vector2,
-        Vector2I => Type.Vector2I,
-        Rect2 => Type.Rect2,
-        Vector3 => Type.Vector3,
-        Transform3D => Type.Transform3D,
-        Color => Type.Color,
-        StringName => Type.StringName,
-        NodePath => Type.NodePath,
-        Rid => Type.Rid,
-        Dictionary => Type.Dictionary,
-        GodotObject => Type.Object,
-        _ => Type.Array,
-    };
 
     /// <summary>Wraps any value; integers become long and floats double, as in the engine.</summary>
     public static Variant From<T>(T from) => CreateFrom(from);

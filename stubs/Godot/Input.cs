@@ -39,7 +39,6 @@ public enum JoyButton : long
 /// <summary>Base of input events; matches itself against the actions of the <see cref="InputMap"/>.</summary>
 public class InputEvent : Resource
 {
-    public int Device { get; set; }
 
     public virtual bool IsPressed() => false;
     public virtual bool IsEcho() => false;
@@ -61,15 +60,10 @@ public class InputEvent : Resource
 
 public class InputEventFromWindow : InputEvent
 {
-    public long WindowId { get; set; }
 }
 
 public class InputEventWithModifiers : InputEventFromWindow
 {
-    public bool AltPressed { get; set; }
-    public bool CtrlPressed { get; set; }
-    public bool ShiftPressed { get; set; }
-    public bool MetaPressed { get; set; }
 }
 
 /// <summary>A key press or release.</summary>
@@ -79,7 +73,6 @@ public class InputEventKey : InputEventWithModifiers
     public bool Echo { get; set; }
     public Key Keycode { get; set; }
     public Key PhysicalKeycode { get; set; }
-    public long Unicode { get; set; }
 
     public override bool IsPressed() => Pressed;
     public override bool IsEcho() => Echo;
@@ -105,8 +98,6 @@ public class InputEventMouseButton : InputEventMouse
 {
     public MouseButton ButtonIndex { get; set; }
     public bool Pressed { get; set; }
-    public bool DoubleClick { get; set; }
-    public float Factor { get; set; } = 1f;
 
     public override bool IsPressed() => Pressed;
 
@@ -129,7 +120,6 @@ public class InputEventScreenTouch : InputEventFromWindow
     public int Index { get; set; }
     public Vector2 Position { get; set; }
     public bool Pressed { get; set; }
-    public bool DoubleTap { get; set; }
 
     public override bool IsPressed() => Pressed;
 }
@@ -146,7 +136,6 @@ public class InputEventJoypadButton : InputEvent
 {
     public JoyButton ButtonIndex { get; set; }
     public bool Pressed { get; set; }
-    public float Pressure { get; set; }
 
     public override bool IsPressed() => Pressed;
 

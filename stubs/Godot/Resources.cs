@@ -146,14 +146,6 @@ public class ArrayMesh : Mesh
 
     public override int GetSurfaceCount() => _surfaces.Count;
 
-    /// <summary>Number of vertices of a surface.</summary>
-    public int SurfaceGetArrayLen(int surfIdx) => SurfaceAt(surfIdx)?.Vertices.Length ?? 0;
-
-    /// <summary>Number of indices of a surface (0 if it is not indexed).</summary>
-    public int SurfaceGetArrayIndexLen(int surfIdx) => SurfaceAt(surfIdx)?.Indices?.Length ?? 0;
-
-    public PrimitiveType SurfaceGetPrimitiveType(int surfIdx) => SurfaceAt(surfIdx)?.Primitive ?? PrimitiveType.Triangles;
-
     public override Material SurfaceGetMaterial(int surfIdx) => SurfaceAt(surfIdx)?.Material;
 
     public override void SurfaceSetMaterial(int surfIdx, Material material)
@@ -307,9 +299,6 @@ public class MultiMesh : Resource
         }
         _transforms[instance] = transform;
     }
-
-    public Transform3D GetInstanceTransform(int instance) =>
-        instance >= 0 && instance < _transforms.Length ? _transforms[instance] : Transform3D.Identity;
 }
 
 public class Material : Resource
@@ -479,8 +468,6 @@ public class Image : Resource
     public int GetWidth() => _width;
 
     public int GetHeight() => _height;
-
-    public Vector2I GetSize() => new Vector2I(_width, _height);
 
     /// <summary>
     /// Writes the image as an 8-bit RGB PNG; <c>user://</c> and <c>res://</c> paths are mapped to

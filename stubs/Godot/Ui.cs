@@ -80,10 +80,6 @@ public class CanvasItem : Node
     public Color Modulate { get; set; } = new Color(1f, 1f, 1f, 1f);
     public int ZIndex { get; set; }
 
-    public void Show() => Visible = true;
-
-    public void Hide() => Visible = false;
-
     /// <summary>In the tree, and neither this item nor a canvas item or canvas layer above it is hidden.</summary>
     public bool IsVisibleInTree()
     {
@@ -140,10 +136,6 @@ public class CanvasLayer : Node
 {
     public int Layer { get; set; } = 1;
     public bool Visible { get; set; } = true;
-
-    public void Show() => Visible = true;
-
-    public void Hide() => Visible = false;
 }
 
 /// <summary>A UI element: anchors, position, size, focus and theme overrides (held, not laid out).</summary>
@@ -211,12 +203,6 @@ public class Control : CanvasItem
 
     public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => _styleboxOverrides[name.ToString()] = stylebox;
 
-    public bool HasThemeColorOverride(StringName name) => _colorOverrides.ContainsKey(name.ToString());
-
-    public bool HasThemeFontSizeOverride(StringName name) => _fontSizeOverrides.ContainsKey(name.ToString());
-
-    public bool HasThemeStyleboxOverride(StringName name) => _styleboxOverrides.ContainsKey(name.ToString());
-
     /// <summary>Takes keyboard focus; only a control inside the tree can hold it.</summary>
     public void GrabFocus()
     {
@@ -249,7 +235,6 @@ public class ButtonGroup : Resource
 {
     internal readonly List<BaseButton> Buttons = new();
 
-    public BaseButton GetPressedButton() => Buttons.Find(b => b.ButtonPressed);
 }
 
 /// <summary>
@@ -334,8 +319,6 @@ public class OptionButton : Button
 
     public event ItemSelectedEventHandler ItemSelected;
 
-    public int ItemCount => _items.Count;
-
     /// <summary>Index of the selected item, or -1.</summary>
     public int Selected
     {
@@ -348,8 +331,6 @@ public class OptionButton : Button
         _items.Add((label, id < 0 ? _items.Count : id));
         if (_items.Count == 1) Select(0);
     }
-
-    public string GetItemText(int idx) => idx >= 0 && idx < _items.Count ? _items[idx].Label : "";
 
     /// <summary>Selects an item (as the user's pick does) without emitting "item_selected"; -1 clears.</summary>
     public void Select(int idx)
@@ -522,7 +503,6 @@ public class ScrollContainer : Container
 {
     public enum ScrollMode : long { Disabled = 0, Auto = 1, ShowAlways = 2, ShowNever = 3, Reserve = 4 }
 
-    public ScrollMode HorizontalScrollMode { get; set; } = ScrollMode.Auto;
     public ScrollMode VerticalScrollMode { get; set; } = ScrollMode.Auto;
 }
 

@@ -156,32 +156,8 @@ public class Skeleton3D : Node3D
 
     private readonly List<Bone> _bones = new();
 
-    public int AddBone(string name)
-    {
-        _bones.Add(new Bone { Name = name });
-        return _bones.Count - 1;
-    }
-
-    public int GetBoneCount() => _bones.Count;
-
     /// <summary>Index of the bone with that name, or -1.</summary>
     public int FindBone(string name) => _bones.FindIndex(b => b.Name == name);
-
-    public string GetBoneName(int boneIdx) => Valid(boneIdx) ? _bones[boneIdx].Name : "";
-
-    public int GetBoneParent(int boneIdx) => Valid(boneIdx) ? _bones[boneIdx].Parent : -1;
-
-    public void SetBoneParent(int boneIdx, int parentIdx)
-    {
-        if (Valid(boneIdx) && parentIdx < boneIdx) _bones[boneIdx].Parent = parentIdx;
-    }
-
-    public Transform3D GetBoneRest(int boneIdx) => Valid(boneIdx) ? _bones[boneIdx].Rest : Transform3D.Identity;
-
-    public void SetBoneRest(int boneIdx, Transform3D rest)
-    {
-        if (Valid(boneIdx)) _bones[boneIdx].Rest = rest;
-    }
 
     /// <summary>Rest transform in skeleton space: the rests of the bone and its ancestors combined.</summary>
     public Transform3D GetBoneGlobalRest(int boneIdx)
@@ -297,8 +273,6 @@ public class AnimationPlayer : AnimationMixer
 
     /// <summary>The clip being played, or "" when stopped.</summary>
     public string CurrentAnimation { get; private set; } = "";
-
-    public bool IsPlaying() => _playing != null;
 
     /// <summary>Plays <paramref name="name"/> (or resumes the current clip); blending is not modelled.</summary>
     public void Play(StringName name = null, double customBlend = -1, float customSpeed = 1, bool fromEnd = false)
