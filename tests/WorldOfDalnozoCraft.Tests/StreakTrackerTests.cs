@@ -2,7 +2,9 @@ using WorldOfDalnozoCraft.Systems;
 
 namespace WorldOfDalnozoCraft.Tests;
 
-/// <summary>The daily login streak kept under user:// (GODOT_USER_DIR points at a temp folder).</summary>
+/// <summary>The daily login streak kept under user:// (GODOT_USER_DIR points at a temp folder).
+/// In the main scene's collection, as both set that process-wide variable.</summary>
+[Collection("main scene")]
 public class StreakTrackerTests
 {
     private static readonly DateTime Day1 = new(2026, 7, 4, 9, 0, 0);
