@@ -99,6 +99,8 @@ public partial class Main : Node3D
             _socket.OnHeal += (heal) =>
             {
                 _hud.Toast($"+{heal.Amount:F0} healed", 1.5);
+                _currentHealth = Math.Min(_maxHealth, _currentHealth + heal.Amount);
+                UpdateUnitFrameHealth();
                 if (_player != null) CombatFeedback.OnHeal(_player.GlobalPosition, heal.Amount);
             };
             _socket.OnMobAttack += OnMobAttack;
@@ -168,7 +170,11 @@ public partial class Main : Node3D
                 _partyId = msg.PartyId;
                 _hud.UpdatePartyFrame(msg.PartyId, msg.Members.Select(m => (m.Name, m.Level)).ToList());
             };
-            _socket.OnPartyXp += (msg) => _hud.Toast($"+{msg.Xp:F0} party XP ({msg.MobType.Replace('_', ' ')}{(msg.Boss ? " - boss!" : "")})", 2.0);
+            _socket.OnPartyXp += (msg) =>
+            {
+                _hud.Toast($"+{msg.Xp:F0} party XP ({msg.MobType.Replace('_', ' ')}{(msg.Boss ? " - boss!" : "")})", 2.0);
+                GainQuestXp((int)msg.Xp);
+            };
             _socket.OnPartyError += (err) =>
             {
                 GD.Print($"party error: {err.Message}");
@@ -460,6 +466,7 @@ public partial class Main : Node3D
         // The server's gold total replaces the local value. A bonus with no total leaves gold
         // unchanged.
         if (msg.GoldTotal.HasValue) _gold = msg.GoldTotal.Value;
+        UpdateUnitFrameHealth();
         _hud.Toast(BossText.Defeated(msg.BonusGold), 6.0);
     }
 

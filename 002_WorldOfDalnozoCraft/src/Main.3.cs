@@ -329,8 +329,8 @@ namespace WorldOfDalnozoCraft
             if (msg.X is double lx && msg.Y is double ly && msg.Z is double lz)
             {
                 var deathPos = new Vector3((float)lx, (float)ly, (float)lz);
-                // Xp is cast to int here, so any fractional part is dropped for the feedback only;
-                // the toast shows the raw value.
+                // Xp is cast to int here and for the XP gain below, so any fractional part is
+                // dropped; the toast shows the raw value.
                 CombatFeedback.OnKill(deathPos, msg.MobType, msg.Boss, (int)msg.Xp, msg.Gold ?? 0, msg.Item?.Rarity);
                 if (msg.Gold is > 0)
                     FloatingText.Spawn(_effectsRoot,
@@ -339,6 +339,7 @@ namespace WorldOfDalnozoCraft
             }
             _hud.Toast($"{msg.MobType.Replace('_', ' ')} defeated! +{msg.Xp} XP" +
                         (msg.Gold is > 0 ? $" · +{msg.Gold} 🪙" : ""), 2.2);
+            GainQuestXp((int)msg.Xp);
             UpdateUnitFrameHealth();
 
             // Loot drop

@@ -296,7 +296,7 @@ public partial class Main : Node3D
         };
         _hud.PauseMenuAction += HandleMenuAction;
         _hud.AdminCommandSubmitted += ExecuteAdminCommand;
-        _hud.QuestAcceptRequested += (id) => { _questManager.AcceptQuest(id); RefreshNpcMarkers(); RefreshCurrentDialogue(); SaveProgress(); };
+        _hud.QuestAcceptRequested += (id) => { _questManager.AcceptQuest(id); if (_currentZoneId != null) _questManager.RecordVisit(_currentZoneId, OnQuestReady); RefreshNpcMarkers(); RefreshCurrentDialogue(); SaveProgress(); };
         _hud.QuestTurnInRequested += TurnInQuest;
         _hud.DialogueShopRequested += () =>
         {

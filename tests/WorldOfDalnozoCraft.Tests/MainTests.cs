@@ -6,7 +6,7 @@ using static WorldOfDalnozoCraft.Tests.MainFixture;
 namespace WorldOfDalnozoCraft.Tests;
 
 /// <summary>
-/// Issue 9's jobs in the running main scene, logged in through the login screen against the
+/// Issue 9's and 12's jobs in the running main scene, logged in through the login screen against the
 /// server stand-in, and seen where the player sees them: the HUD's panels.
 /// </summary>
 [Collection("main scene")]
@@ -77,6 +77,55 @@ public class MainTests(MainFixture game)
         Assert.True(hud.CharacterPanelVisible);
         var sheet = Descendants(hud).OfType<Label>().Single(l => l.Text.Contains("\nGold: ")).Text;
         Assert.Contains($"\nGold: {goldBefore - wood.Buy} 🪙\n", sheet);
+    }
+
+    [Fact]
+    public void KillRaisesTheXpOnTheCharacterSheet()
+    {
+        var xp = CharacterSheet().Split('\n').Single(l => l.StartsWith("XP: "));
+        var gold = game.Main.Gold;
+
+        // Every kill's loot award brings gold; no daily quest is done by one kill.
+        game.RunUntil(() => game.Main.TestAttackNearestMob() && game.Main.Gold != gold, "a kill's loot award");
+
+        Assert.NotEqual(xp, CharacterSheet().Split('\n').Single(l => l.StartsWith("XP: ")));
+    }
+
+    [Fact]
+    public void HealRaisesTheUnitFramesHealthAfterDamage()
+    {
+        var healthBar = Descendants(game.Hud).OfType<ProgressBar>().First();
+        game.Hud.CloseDismissablePanels();
+        game.Main.TestTakeDamage(40);
+        var hurt = healthBar.Value;
+        Assert.True(hurt < healthBar.MaxValue);
+
+        game.PressKey(Key.Key3);
+
+        game.RunUntil(() => healthBar.Value > hurt, "the heal on the unit frame");
+    }
+
+    [Fact]
+    public void VisitQuestAcceptedInsideItsZoneIsReadyAtOnce()
+    {
+        var hud = game.Hud;
+        var quest = QuestData.All.Single(q => q.Id == "reach_emberreach");
+        Assert.True(game.Main.TestTeleportToZone(quest.Place!));
+        game.RunUntil(() => game.Main.DebugCurrentZone == quest.Place && game.Main.DebugEmberreachNpcsSpawned, "Emberreach");
+        Assert.True(game.Main.TestTalkToNpc(quest.Giver));
+
+        var offer = Descendants(hud).OfType<Label>().Single(l => l.Text == quest.Name).GetParent();
+        game.Click(ButtonNamed(offer, "Accept"));
+
+        Assert.Contains(Descendants(hud).OfType<Label>(), l => l.Text == $"✅ {quest.Name} - ready to turn in!");
+    }
+
+    /// <summary>The character sheet's text, opened from the pause menu.</summary>
+    private string CharacterSheet()
+    {
+        game.Hud.CloseDismissablePanels();
+        game.Click(ButtonNamed(game.Hud, "👤 Character (C)"));
+        return Descendants(game.Hud).OfType<Label>().Single(l => l.Text.Contains("\nGold: ")).Text;
     }
 
     /// <summary>The quest log's lines, opened from the pause menu.</summary>
