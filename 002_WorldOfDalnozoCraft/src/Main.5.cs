@@ -499,9 +499,9 @@ public partial class Main : Node3D
         SaveProgress();
     }
 
-    /// <summary>Adds XP from quests and kills. Each level-up raises the XP needed by 25% and adds +12 HP, +6 mana,
-    /// +2 attack and +1 defense; afterwards the player is healed to full and the unspent skill points
-    /// are recomputed from the level and the talents already taken.</summary>
+    /// <summary>Adds XP from quests and kills. Each level-up raises the XP needed by 25% and adds
+    /// +12 HP, +6 mana, +2 attack and +1 defense; afterwards the player is healed to full and the
+    /// unspent skill points are recomputed from the level and the talents already taken.</summary>
     private void GainQuestXp(int amount)
     {
         if (_character is null) return;
