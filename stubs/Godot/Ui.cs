@@ -214,7 +214,12 @@ public class Control : CanvasItem
         _focusOwner = this;
     }
 
-    public bool HasFocus() => _focusOwner == this && IsInsideTree();
+    /// <summary>True for the focus owner while it is shown in the tree; hiding it drops the focus.</summary>
+    public bool HasFocus()
+    {
+        if (_focusOwner != null && !_focusOwner.IsVisibleInTree()) _focusOwner = null;
+        return _focusOwner == this;
+    }
 
     public void ReleaseFocus()
     {

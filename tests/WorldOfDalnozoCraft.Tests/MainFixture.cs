@@ -23,7 +23,7 @@ public sealed class MainFixture : IDisposable
     public MainFixture()
     {
         System.Environment.SetEnvironmentVariable("GODOT_USER_DIR", _userDir);
-        _server = Task.Run(() => GameServerApp.StartAsync("http://127.0.0.1:0", TextWriter.Synchronized(_serverConsole))).GetAwaiter().GetResult();
+        _server = Task.Run(() => GameServerApp.StartAsync("http://127.0.0.1:0", TextWriter.Synchronized(_serverConsole), "--admins", Email)).GetAwaiter().GetResult();
         System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Urls.First());
         Tree = new SceneTree();
         Main = new Main();

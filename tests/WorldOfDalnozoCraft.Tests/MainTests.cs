@@ -6,8 +6,8 @@ using static WorldOfDalnozoCraft.Tests.MainFixture;
 namespace WorldOfDalnozoCraft.Tests;
 
 /// <summary>
-/// Issue 9's and 12's jobs in the running main scene, logged in through the login screen against the
-/// server stand-in, and seen where the player sees them: the HUD's panels.
+/// Issues 9, 12 and 13's jobs in the running main scene, logged in as an admin through the login
+/// screen against the server stand-in, and seen where the player sees them: the HUD's panels.
 /// </summary>
 [Collection("main scene")]
 public class MainTests(MainFixture game)
@@ -118,6 +118,26 @@ public class MainTests(MainFixture game)
         game.Click(ButtonNamed(offer, "Accept"));
 
         Assert.Contains(Descendants(hud).OfType<Label>(), l => l.Text == $"✅ {quest.Name} - ready to turn in!");
+    }
+
+    [Fact]
+    public void PlayerMovesAfterTheAdminConsoleIsClosed()
+    {
+        game.Hud.CloseDismissablePanels();
+        game.PressKey(Key.Quoteleft);
+        var input = Descendants(game.Hud).OfType<LineEdit>().Single(f => f.PlaceholderText == "/help");
+        Assert.True(input.HasFocus());
+        game.OnTreeThread(() => input.EmitSignal(LineEdit.SignalName.TextSubmitted, "/heal"));
+        game.PressKey(Key.Quoteleft);
+        var start = game.Main.DebugPlayer!.GlobalPosition;
+
+        Input.ParseInputEvent(new InputEventKey { Keycode = Key.W, Pressed = true });
+        game.RunFrames(30);
+        Input.ParseInputEvent(new InputEventKey { Keycode = Key.W, Pressed = false });
+        game.RunFrames(1);
+
+        var moved = game.Main.DebugPlayer.GlobalPosition - start;
+        Assert.True(new Vector2(moved.X, moved.Z).Length() > 1, $"moved {moved}");
     }
 
     /// <summary>The character sheet's text, opened from the pause menu.</summary>
