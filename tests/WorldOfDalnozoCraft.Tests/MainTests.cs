@@ -6,7 +6,7 @@ using static WorldOfDalnozoCraft.Tests.MainFixture;
 namespace WorldOfDalnozoCraft.Tests;
 
 /// <summary>
-/// Issues 9, 12 and 13's jobs in the running main scene, logged in as an admin through the login
+/// Issues 9, 12, 13 and 14's jobs in the running main scene, logged in as an admin through the login
 /// screen against the server stand-in, and seen where the player sees them: the HUD's panels.
 /// </summary>
 [Collection("main scene")]
@@ -138,6 +138,43 @@ public class MainTests(MainFixture game)
 
         var moved = game.Main.DebugPlayer.GlobalPosition - start;
         Assert.True(new Vector2(moved.X, moved.Z).Length() > 1, $"moved {moved}");
+    }
+
+    [Fact]
+    public void PlayerWalksDownTheStairIntoTheDeepMineAndBackUp()
+    {
+        var player = game.Main.DebugPlayer!;
+        game.Hud.CloseDismissablePanels();
+        // At the cave mouth, between the entrance torches (x 57, z 22 and 26), facing east.
+        player.GlobalPosition = new Vector3(57f, 13.5f, 24f);
+        player.SetLook(-Mathf.Pi / 2, 0);
+
+        Walk(() => false, frames: 240);
+        Assert.True(game.Main.DebugInsideDungeon, $"at {player.GlobalPosition}");
+
+        player.SetLook(Mathf.Pi / 2, 0);
+        Walk(() => player.GlobalPosition.X < 57 && player.GlobalPosition.Y > 12.9f, frames: 600);
+        Assert.True(player.GlobalPosition.X < 57 && player.GlobalPosition.Y > 12.9f, $"at {player.GlobalPosition}");
+        Assert.False(game.Main.DebugInsideDungeon);
+    }
+
+    /// <summary>Holds W until <paramref name="done"/> or for <paramref name="frames"/> frames,
+    /// tapping Space where the player stands still, as at a step.</summary>
+    private void Walk(Func<bool> done, int frames)
+    {
+        var player = game.Main.DebugPlayer!;
+        Input.ParseInputEvent(new InputEventKey { Keycode = Key.W, Pressed = true });
+        for (var i = 0; i < frames && !done(); i++)
+        {
+            var before = player.GlobalPosition;
+            game.RunFrames(1);
+            if (player.GlobalPosition.DistanceTo(before) > 0.01f) continue;
+            Input.ParseInputEvent(new InputEventKey { Keycode = Key.Space, Pressed = true });
+            game.RunFrames(1);
+            Input.ParseInputEvent(new InputEventKey { Keycode = Key.Space, Pressed = false });
+        }
+        Input.ParseInputEvent(new InputEventKey { Keycode = Key.W, Pressed = false });
+        game.RunFrames(1);
     }
 
     /// <summary>The character sheet's text, opened from the pause menu.</summary>

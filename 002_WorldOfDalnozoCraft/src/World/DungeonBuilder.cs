@@ -55,8 +55,6 @@ public static class DungeonBuilder
         double cz = (info.BoundsZ0 + info.BoundsZ1) / 2.0;
 
         AddBox(root, FloorMaterial, new Vector3((float)w, 1f, (float)d), new Vector3((float)cx, info.FloorY - 0.5f, (float)cz));
-        // The ceiling slab's underside sits 4 above the floor, matching the 4-tall walls.
-        AddBox(root, WallMaterial, new Vector3((float)w, 1f, (float)d), new Vector3((float)cx, info.FloorY + 4f + 0.5f, (float)cz));
         
         // The walls are centred on the bounds lines, so each is 1 thick and straddles the boundary
         // by 0.5 on each side.
@@ -73,6 +71,19 @@ public static class DungeonBuilder
 
         BuildWestSegment(root, info, info.BoundsZ0, gapZ0);
         BuildWestSegment(root, info, gapZ1, info.BoundsZ1);
+
+        // The ceiling slab's underside sits 4 above the floor, matching the 4-tall walls. It leaves
+        // the same band open over the stair, up to its last step at the floor (x 66).
+        double stairEndX = Dungeon.StairX0 + Dungeon.StairTopFloor - info.FloorY + 0.5;
+        BuildCeiling(root, info, info.BoundsX0, info.BoundsX1, info.BoundsZ0, gapZ0);
+        BuildCeiling(root, info, info.BoundsX0, info.BoundsX1, gapZ1, info.BoundsZ1);
+        BuildCeiling(root, info, stairEndX, info.BoundsX1, gapZ0, gapZ1);
+    }
+
+    static void BuildCeiling(Node3D root, DungeonInfo info, double x0, double x1, double z0, double z1)
+    {
+        AddBox(root, WallMaterial, new Vector3((float)(x1 - x0), 1f, (float)(z1 - z0)),
+            new Vector3((float)((x0 + x1) / 2.0), info.FloorY + 4f + 0.5f, (float)((z0 + z1) / 2.0)));
     }
     
     static void BuildWestSegment(Node3D root, DungeonInfo info, double z0, double z1)

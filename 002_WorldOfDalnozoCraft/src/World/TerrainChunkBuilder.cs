@@ -139,6 +139,16 @@ public static class TerrainChunkBuilder
         return color * Mottle(x, z);
     }
 
+    /// <summary>A column's terrain height; over the Deep Mine's stair cut (z 23..25, from its top
+    /// step down to the floor) it comes down to the step.</summary>
+    private static float SurfaceAt(HeightField heightField, int x, int z)
+    {
+        float height = heightField.ColumnAt(x, z).TerrainHeight;
+        double step = Dungeon.StairTopFloor - (x - Dungeon.StairX0);
+        if (z < 23 || z > 25 || x < Dungeon.StairX0 || step < Dungeon.Info.FloorY) return height;
+        return Mathf.Min(height, (float)step);
+    }
+
     /// <summary>
     /// Mesh and collider both use chunk-local coordinates; the node that holds them must be placed
     /// at WorldCenter.
@@ -181,7 +191,7 @@ public static class TerrainChunkBuilder
         var grid = new float[gw * gd];
         for (int gz = 0; gz < gd; gz++)
             for (int gx = 0; gx < gw; gx++)
-                grid[gz * gw + gx] = heightField.ColumnAt(x0 + gx - 1, z0 + gz - 1).TerrainHeight;
+                grid[gz * gw + gx] = SurfaceAt(heightField, x0 + gx - 1, z0 + gz - 1);
 
         // The chunk's own surface heights and per-column biomes drive the sand-near-water
         // test, the snow line and the steep-rock rule.
