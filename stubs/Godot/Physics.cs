@@ -53,7 +53,8 @@ public class CylinderShape3D : Shape3D
 }
 
 /// <summary>Height field centred on its node: MapData is row-major (MapWidth columns along X,
-/// MapDepth rows along Z), one unit between samples.</summary>
+/// MapDepth rows along Z), one unit between samples. A NaN height punches a hole: the cells
+/// around it have no surface.</summary>
 public class HeightMapShape3D : Shape3D
 {
     public int MapWidth { get; set; } = 2;
@@ -64,12 +65,13 @@ public class HeightMapShape3D : Shape3D
     {
         get
         {
-            float min = MapData.Length > 0 ? MapData.Min() : 0f, max = MapData.Length > 0 ? MapData.Max() : 0f;
+            float[] heights = MapData.Where(h => !float.IsNaN(h)).DefaultIfEmpty(0f).ToArray();
+            float min = heights.Min(), max = heights.Max();
             return new(new Vector3(-(MapWidth - 1) / 2f, min, -(MapDepth - 1) / 2f), new Vector3(MapWidth - 1, max - min, MapDepth - 1));
         }
     }
 
-    /// <summary>Bilinear height at local (x, z); null outside the map.</summary>
+    /// <summary>Bilinear height at local (x, z); null outside the map and in holes.</summary>
     internal float? HeightAt(float x, float z)
     {
         float fx = x + (MapWidth - 1) / 2f, fz = z + (MapDepth - 1) / 2f;
@@ -77,7 +79,8 @@ public class HeightMapShape3D : Shape3D
         int x0 = Math.Min((int)fx, MapWidth - 2), z0 = Math.Min((int)fz, MapDepth - 2);
         float tx = fx - x0, tz = fz - z0;
         float h00 = Sample(x0, z0), h10 = Sample(x0 + 1, z0), h01 = Sample(x0, z0 + 1), h11 = Sample(x0 + 1, z0 + 1);
-        return Mathf.Lerp(Mathf.Lerp(h00, h10, tx), Mathf.Lerp(h01, h11, tx), tz);
+        float h = Mathf.Lerp(Mathf.Lerp(h00, h10, tx), Mathf.Lerp(h01, h11, tx), tz);
+        return float.IsNaN(h) ? null : h;
     }
 
     private float Sample(int x, int z)

@@ -150,7 +150,8 @@ public class MainTests(MainFixture game)
         player.SetLook(-Mathf.Pi / 2, 0);
 
         Walk(() => false, frames: 240);
-        Assert.True(game.Main.DebugInsideDungeon, $"at {player.GlobalPosition}");
+        // Past the stair's foot (x 66), on the hall's floor.
+        Assert.True(game.Main.DebugInsideDungeon && player.GlobalPosition.X > 70, $"at {player.GlobalPosition}");
 
         player.SetLook(Mathf.Pi / 2, 0);
         Walk(() => player.GlobalPosition.X < 57 && player.GlobalPosition.Y > 12.9f, frames: 600);

@@ -274,12 +274,17 @@ public static class TerrainChunkBuilder
         mesh.SurfaceSetMaterial(0, material);
 
         // P0.1: a real collider under every streamed chunk. HeightMapShape3D is 2D over
-        // X/Z: height (Y) varies with column.
+        // X/Z: height (Y) varies with column. The stair's foot, its last step on the mine's floor,
+        // is a hole in it (NaN heights), so the player walks on under the roofed hall.
+        var mapData = (float[])tops.Clone();
+        double footX = Dungeon.StairX0 + Dungeon.StairTopFloor - Dungeon.Info.FloorY;
+        for (int i = 0; i < mapData.Length; i++)
+            if (x0 + i % width == footX && z0 + i / width is >= 23 and <= 25) mapData[i] = float.NaN;
         var shape = new HeightMapShape3D
         {
             MapWidth = width,
             MapDepth = depth,
-            MapData = tops,
+            MapData = mapData,
         };
 
         // MapData is row-major with width columns, which matches the layout of tops. The shape is
