@@ -65,7 +65,7 @@ public class HeightMapShape3D : Shape3D
     {
         get
         {
-            float[] heights = MapData.Where(h => !float.IsNaN(h)).DefaultIfEmpty(0f).ToArray();
+            IEnumerable<float> heights = MapData.Where(h => !float.IsNaN(h)).DefaultIfEmpty(0f);
             float min = heights.Min(), max = heights.Max();
             return new(new Vector3(-(MapWidth - 1) / 2f, min, -(MapDepth - 1) / 2f), new Vector3(MapWidth - 1, max - min, MapDepth - 1));
         }

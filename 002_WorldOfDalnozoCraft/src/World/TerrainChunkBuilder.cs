@@ -139,14 +139,19 @@ public static class TerrainChunkBuilder
         return color * Mottle(x, z);
     }
 
-    /// <summary>A column's terrain height; over the Deep Mine's stair cut (z 23..25, from its top
-    /// step down to the floor) it comes down to the step.</summary>
+    /// <summary>The Deep Mine's stair step under column (x, z) on the stair's cut (z 23..25, from
+    /// its top step down to the floor); null off the cut.</summary>
+    private static double? StairStep(int x, int z)
+    {
+        double step = Dungeon.StairTopFloor - (x - Dungeon.StairX0);
+        return z < 23 || z > 25 || x < Dungeon.StairX0 || step < Dungeon.Info.FloorY ? null : step;
+    }
+
+    /// <summary>A column's terrain height; over the stair's cut it comes down to the step.</summary>
     private static float SurfaceAt(HeightField heightField, int x, int z)
     {
         float height = heightField.ColumnAt(x, z).TerrainHeight;
-        double step = Dungeon.StairTopFloor - (x - Dungeon.StairX0);
-        if (z < 23 || z > 25 || x < Dungeon.StairX0 || step < Dungeon.Info.FloorY) return height;
-        return Mathf.Min(height, (float)step);
+        return StairStep(x, z) is double step ? Mathf.Min(height, (float)step) : height;
     }
 
     /// <summary>
@@ -277,9 +282,8 @@ public static class TerrainChunkBuilder
         // X/Z: height (Y) varies with column. The stair's foot, its last step on the mine's floor,
         // is a hole in it (NaN heights), so the player walks on under the roofed hall.
         var mapData = (float[])tops.Clone();
-        double footX = Dungeon.StairX0 + Dungeon.StairTopFloor - Dungeon.Info.FloorY;
         for (int i = 0; i < mapData.Length; i++)
-            if (x0 + i % width == footX && z0 + i / width is >= 23 and <= 25) mapData[i] = float.NaN;
+            if (StairStep(x0 + i % width, z0 + i / width) == Dungeon.Info.FloorY) mapData[i] = float.NaN;
         var shape = new HeightMapShape3D
         {
             MapWidth = width,
