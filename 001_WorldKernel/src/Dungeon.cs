@@ -127,13 +127,16 @@ namespace WorldKernel
                 for (double x = room.X0; x <= room.X1; x++)
                     for (double z = room.Z0; z <= room.Z1; z++)
                     {
-                        for (int dy = 0; dy < RoomHeight; dy++)
+                        // A stair step standing in the room (the hall's first column, x=65) is kept,
+                        // so it stays one block above the floor and the stair can be climbed.
+                        bool step = blocks.TryGetValue(((int)x, floorY, (int)z), out var cell) && cell == Block.Stone;
+                        for (int dy = step ? 1 : 0; dy < RoomHeight; dy++)
                             place(x, floorY + dy, z, Block.Air);
                         place(x, floorY - 1, z, Block.Stone);
                         // A later room's floor air overwrites an earlier room's crystal where rooms
                         // overlap. den_door gets no crystal of its own, and its cells shared with hall
                         // and crawler_den end up free of crystal.
-                        if (room.Name != "den_door" && Hash01(x, z) > 0.9)
+                        if (!step && room.Name != "den_door" && Hash01(x, z) > 0.9)
                             place(x, floorY, z, Block.Crystal);
                     }
 

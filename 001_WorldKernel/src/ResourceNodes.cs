@@ -103,7 +103,7 @@ public static class ResourceNodes
         int a = JsMath.ToInt32(inner); // JS's `| 0` on the sum
         int b = a >> 13;
         int c = a ^ b;
-        double d = c * 1274126177;
+        double d = c * 1274126177.0;
         int e = JsMath.ToInt32(d); // JS's second `| 0`
         int f = e >> 16;
         int g = e ^ f;

@@ -231,7 +231,9 @@ public static class Village
         foreach (var h in Houses)
         {
             double ox = h.DoorX, oz = h.DoorZ;
-            oz += oz <= CenterZ ? -1 : 1;
+            // The path starts on the doorstep, one cell out through the door's wall.
+            if (ox == h.X0 || ox == h.X0 + h.W - 1) ox += ox == h.X0 ? -1 : 1;
+            else oz += oz == h.Z0 ? -1 : 1;
             // step along whichever axis is farther from the centre until the path reaches it.
             for (int guard = 0; (ox != CenterX || oz != CenterZ) && guard++ < 40; )
             {

@@ -51,6 +51,14 @@ public class KernelTests
         // The gate cell at the middle of the east wall holds no wall stone above the ground.
         var ground = Field.GetSurfaceHeight(32, 20);
         Assert.False(blocks.TryGetValue((32, ground + 1, 20), out var gate) && gate == Block.Stone);
+        // Each house's path starts on the cell just outside its door.
+        Assert.All(Village.Houses, h =>
+        {
+            var (x, z) = new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }
+                .Select(d => ((int)h.DoorX + d.Item1, (int)h.DoorZ + d.Item2))
+                .Single(c => c.Item1 < h.X0 || c.Item1 >= h.X0 + h.W || c.Item2 < h.Z0 || c.Item2 >= h.Z0 + h.D);
+            Assert.Equal(Block.Cobble, blocks[(x, Field.GetSurfaceHeight(x, z) - 1, z)]);
+        });
     }
 
     [Fact]
@@ -91,6 +99,9 @@ public class KernelTests
         Assert.Equal(Block.Crystal, blocks[((int)info.BossX - 2, info.FloorY, (int)info.BossZ - 1)]);
         Assert.All(info.MobSpots, s => Assert.NotEqual(Block.Crystal, blocks.GetValueOrDefault(((int)s.Item1, info.FloorY, (int)s.Item2))));
         Assert.Contains(blocks, kv => kv.Value == Block.Torch);
+        // The stair's last raised step, in the hall's first column, stays one block above the floor.
+        for (var z = 23; z <= 25; z++)
+            Assert.Equal(Block.Stone, blocks[((int)Dungeon.StairX0 + 7, info.FloorY, z)]);
     }
 
     [Fact]
@@ -163,5 +174,7 @@ public class KernelTests
             Assert.Equal(col.TerrainHeight, b.Y);
             Assert.True(b.Y > 5);
         });
+        // The first column in scan order that the hash (with its rounded double product) picks.
+        Assert.Equal(new Boulder(24, 13, 17), boulders[0]);
     }
 }
