@@ -556,13 +556,13 @@ public partial class Main : Node3D
     private void OnDuelEnd(DuelEndMessage msg)
     {
         GD.Print($"duel end: winner={msg.WinnerName ?? "(draw)"}");
-        // Capture this before clearing the opponent fields. A duel end for someone else's duel
-        // must leave the target frame and toasts alone, and afterwards the fields can no longer
-        // tell the two cases apart.
-        var wasOpponent = _duelOpponentId != null;
+        // A duel end for someone else's duel (its winner is neither of us) must leave our duel,
+        // the target frame and toasts alone. A draw names no winner and is taken as ours.
+        var wasOpponent = _duelOpponentId != null
+            && (msg.WinnerId == null || msg.WinnerId == _selfId || msg.WinnerId == _duelOpponentId);
+        if (!wasOpponent) return; // not my duel
         _duelOpponentId = null;
         _duelOpponentName = null;
-        if (!wasOpponent) return; // not my duel
         _hud.UpdateTargetFrame(null, 0, 0);
         if (msg.WinnerName == null)
         {

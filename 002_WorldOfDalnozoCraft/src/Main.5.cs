@@ -182,7 +182,7 @@ public partial class Main : Node3D
             if (distance <= AttackRange && _attackCooldown <= 0)
             {
                 _attackCooldown = 0.55;
-                _socket.SendAttack(mob.Id, "sword");
+                _socket?.SendAttack(mob.Id, "sword");
                 _player?.PlayAttack();
                 CombatEffects.SpawnHitSpark(_effectsRoot, mob.GlobalPosition + Vector3.Up * 0.8f, HitSparkColor);
                 if (_player is not null)
@@ -255,17 +255,17 @@ public partial class Main : Node3D
         // Casual social actions, V0 simplified to keybind-modifier click rather than a full player-action context menu.
         if (Input.IsActionPressed("sprint"))
         {
-            _socket.SendPartyInvite(rp.PlayerName);
+            _socket?.SendPartyInvite(rp.PlayerName);
             _hud.Toast($"Party invite sent to {rp.PlayerName}", 1.6);
         }
         else if (Input.IsKeyPressed(Key.Ctrl))
         {
-            _socket.SendTradeRequest(rp.PlayerName);
+            _socket?.SendTradeRequest(rp.PlayerName);
             _hud.Toast($"Trade request sent to {rp.PlayerName}", 1.6);
         }
         else if (Input.IsKeyPressed(Key.Alt))
         {
-            _socket.SendGuildInvite(rp.PlayerName);
+            _socket?.SendGuildInvite(rp.PlayerName);
             _hud.Toast($"Guild invite sent to {rp.PlayerName}", 1.6);
         }
         else if (_duelOpponentId == rp.Id)
@@ -273,7 +273,7 @@ public partial class Main : Node3D
             if (distance <= AttackRange && _attackCooldown <= 0)
             {
                 _attackCooldown = 0.55;
-                _socket.SendAttackPlayer(rp.Id, "sword");
+                _socket?.SendAttackPlayer(rp.Id, "sword");
                 CombatEffects.SpawnHitSpark(_effectsRoot, rp.GlobalPosition + Vector3.Up * 0.9f, HitSparkColor);
                 CombatFeedback.OnPlayerHit(rp.GlobalPosition, 0, false);
             }

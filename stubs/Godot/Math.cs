@@ -287,6 +287,9 @@ public struct Transform3D : IEquatable<Transform3D>
         return new Transform3D(inv, inv * -Origin);
     }
 
+    /// <summary>The transform moved by <paramref name="offset"/> along its own axes.</summary>
+    public readonly Transform3D TranslatedLocal(Vector3 offset) => new(Basis, Origin + Basis * offset);
+
     public static Transform3D operator *(Transform3D left, Transform3D right) =>
         new(left.Basis * right.Basis, left * right.Origin);
 

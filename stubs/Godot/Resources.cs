@@ -317,6 +317,7 @@ public class BaseMaterial3D : Material
 
     public Color AlbedoColor { get; set; } = new Color(1f, 1f, 1f, 1f);
     public Texture2D AlbedoTexture { get; set; }
+    public bool BillboardKeepScale { get; set; }
     public BillboardModeEnum BillboardMode { get; set; } = BillboardModeEnum.Disabled;
     public BlendModeEnum BlendMode { get; set; } = BlendModeEnum.Mix;
     public CullModeEnum CullMode { get; set; } = CullModeEnum.Back;

@@ -1,12 +1,15 @@
+using System.Reflection;
 using Godot;
 using WorldKernel;
+using WorldOfDalnozoCraft.Net;
 using WorldOfDalnozoCraft.Systems;
+using WorldOfDalnozoCraft.Ui;
 using static WorldOfDalnozoCraft.Tests.MainFixture;
 
 namespace WorldOfDalnozoCraft.Tests;
 
 /// <summary>
-/// Issues 9, 12, 13 and 14's jobs in the running main scene, logged in as an admin through the login
+/// Issues 9, 12, 13, 14 and 19's jobs in the running main scene, logged in as an admin through the login
 /// screen against the server stand-in, and seen where the player sees them: the HUD's panels.
 /// </summary>
 [Collection("main scene")]
@@ -158,6 +161,57 @@ public class MainTests(MainFixture game)
         Assert.True(player.GlobalPosition.X < 57 && player.GlobalPosition.Y > 12.9f, $"at {player.GlobalPosition}");
         Assert.False(game.Main.DebugInsideDungeon);
     }
+
+    [Fact]
+    public void AnotherPairsDuelEndLeavesOurDuelGoing()
+    {
+        var socket = MainField<GameSocket>("_socket");
+        var self = MainField<string>("_selfId");
+        game.OnTreeThread(() =>
+        {
+            socket.Dispatch($$"""{"type":"duelStart","aId":"{{self}}","aName":"Ada","bId":"p-zed","bName":"Zed"}""");
+            socket.Dispatch("""{"type":"duelEnd","winnerId":"p-yan","winnerName":"Yan"}""");
+            socket.Dispatch("""{"type":"duelHit","targetId":"p-zed","damage":30}""");
+        });
+
+        var frame = (Control)Descendants(game.Hud).OfType<Label>().Single(l => l.Text == "Zed").GetParent();
+        Assert.True(frame.Visible);
+        Assert.Equal(70.0, Descendants(frame).OfType<ProgressBar>().Single().Value);
+        // Our own duel ends in a draw.
+        game.OnTreeThread(() => socket.Dispatch("""{"type":"duelEnd"}"""));
+        Assert.False(frame.Visible);
+    }
+
+    [Fact]
+    public void CharacterPreviewPickedBeforeItEntersTheTreeBuildsItsModelThere()
+    {
+        var preview = new CharacterPreview();
+        preview.SetClass("mage");
+        preview.SetAvatarColor("#c03030");
+
+        game.OnTreeThread(() => game.Tree.Root.AddChild(preview));
+
+        Assert.Contains(Descendants(preview), n => n is MeshInstance3D);
+        preview.QueueFree();
+    }
+
+    [Fact]
+    public void DamageFlashCoversTheCamerasView()
+    {
+        game.Hud.CloseDismissablePanels();
+        game.Main.TestTakeDamage(5);
+        game.RunFrames(1);
+
+        var player = game.Main.DebugPlayer!;
+        var camera = Descendants(player).OfType<Camera3D>().Single();
+        var flash = Descendants(player).OfType<MeshInstance3D>().Single(m => m.Mesh is QuadMesh { Size.X: 100f });
+        Assert.True(flash.Visible);
+        var ahead = camera.GlobalTransform * new Vector3(0f, 0f, -0.5f);
+        Assert.True(flash.GlobalPosition.DistanceTo(ahead) < 0.01f, $"flash at {flash.GlobalPosition}, view at {ahead}");
+    }
+
+    private T MainField<T>(string name) =>
+        (T)typeof(Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(game.Main)!;
 
     /// <summary>Holds W until <paramref name="done"/> or for <paramref name="frames"/> frames,
     /// tapping Space where the player stands still, as at a step.</summary>

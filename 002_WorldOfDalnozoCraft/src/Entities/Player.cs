@@ -116,7 +116,7 @@ public partial class Player : CharacterBody3D
                 _cameraDistance = Mathf.Clamp(_cameraDistance + ZoomStep, 0f, MaxCamDistance);
         }
 
-        if (@event.IsActionPressed("jump"))
+        if (!MovementLocked && @event.IsActionPressed("jump"))
             _jumpBufferTimer = JumpBufferTime;
     }
 

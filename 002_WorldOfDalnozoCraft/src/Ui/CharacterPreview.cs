@@ -97,10 +97,12 @@ public partial class CharacterPreview : Control
     }
 
     /// <summary>
-    /// Needs _Ready to have run first, because _turntable is created there.
+    /// Before _Ready there is no turntable yet; _Ready then builds the model with the class and
+    /// colour set so far.
     /// </summary>
     private void RebuildModel()
     {
+        if (_turntable == null) return;
         // QueueFree only deletes at the end of the frame, so the old and new models briefly share
         // the turntable.
         _model?.QueueFree();

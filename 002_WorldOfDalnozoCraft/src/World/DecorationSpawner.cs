@@ -286,9 +286,9 @@ public static class DecorationSpawner
                 {
                     continue; // shoreline drowning — no dry boulders at or under the water line
                 }
-                // A cell is skipped only when its hash is above 0.985. That is 14 of the 1000
-                // possible values, so most eligible cells get a boulder.
-                if (Hash01(x, z, BoulderHashSalt) > BoulderDensity) continue;
+                // A cell gets a boulder only when its hash is above 0.985. That is 14 of the 1000
+                // possible values, so boulders stay sparse clutter.
+                if (Hash01(x, z, BoulderHashSalt) <= BoulderDensity) continue;
 
                 // The scale ranges from 0.5 to about 1.199.
                 float scale = 0.5f + (float)Hash01(x, z, BoulderHashSalt + 1) * 0.7f;

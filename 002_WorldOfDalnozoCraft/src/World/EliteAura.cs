@@ -23,7 +23,7 @@ public partial class EliteAura : Node3D
             AlbedoColor = new Color(color.R, color.G, color.B, boss ? 0.9f : 0.7f),
             EmissionEnabled = true,
             Emission = color,
-            EmissionEnergyMultiplier = boss ? 2.4f : 1.6f,
+            EmissionEnergyMultiplier = aura._energy = boss ? 2.4f : 1.6f,
             ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
             // Unshaded with additive blending, so the ring stays bright against the
             // dark palette.
@@ -45,6 +45,7 @@ public partial class EliteAura : Node3D
 
     private MeshInstance3D _ring;
     private StandardMaterial3D _mat;
+    private float _energy;
     private double _t;
 
     public override void _Process(double delta)
@@ -54,8 +55,8 @@ public partial class EliteAura : Node3D
 
         // A gentle breath in the glow.
         float pulse = 0.7f + 0.3f * Mathf.Sin((float)_t * 3.0f);
-        // The pulse runs 0.4 to 1.0, so emission swings 0.8 to 2.0 and replaces the boss or elite
-        // value set in Create after the first frame.
-        _mat.EmissionEnergyMultiplier = pulse * 2.0f;
+        // The pulse runs 0.4 to 1.0 of the boss or elite value set in Create, so a boss ring still
+        // glows stronger than an elite's.
+        _mat.EmissionEnergyMultiplier = pulse * _energy;
     }
 }

@@ -193,10 +193,11 @@ public static class LandmarkBuilder
             float h = 2.6f + (i % 3) * 0.7f;
             // A spur at angle 0 gets rotation (0, 0, -16) degrees.
             float tiltDeg = 16f;
-            // Rotate around the horizontal axis perpendicular to the radial direction.
+            // Rotate around the horizontal axis perpendicular to the radial direction. The tilt is
+            // already in the world frame, so there is no yaw.
             var rot = new Vector3(
                 (float)(System.Math.Sin(ang) * tiltDeg),
-                (float)Mathf.RadToDeg(ang),
+                0f,
                 (float)(-System.Math.Cos(ang) * tiltDeg));
             // Spurs are non-colliding, so only the central spire blocks movement.
             AddCrystal(root, new Vector3((float)sx, (float)(sy + 1.0), (float)sz),

@@ -41,6 +41,8 @@ public partial class MobHealthBar : Node3D
         Transparency = c.A < 1f ? BaseMaterial3D.TransparencyEnum.Alpha : BaseMaterial3D.TransparencyEnum.Disabled,
         ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
         BillboardMode = BaseMaterial3D.BillboardModeEnum.Enabled,
+        // Keeps the node's scale under billboarding, so the fill's width shows the health left.
+        BillboardKeepScale = true,
         RenderPriority = priority,
     };
 

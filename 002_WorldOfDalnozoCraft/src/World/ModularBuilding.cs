@@ -288,8 +288,11 @@ public static class ModularBuilding
         // This is the distance from the centre to the door wall: d/2 for ±Z doors and w/2 for ±X
         // doors.
         float along = doorSide % 2 == 0 ? (float)(d / 2.0) : (float)(w / 2.0);
-        // Poles at ±1.7 stand just outside the 2-wide door piece and 0.7 out from the wall.
-        foreach (float t in new[] { -1.7f, 1.7f })  // straddle the doorway
+        // The door piece sits one unit off centre when its wall has an even piece count (see
+        // WallSide). Poles 1.7 either side of it stand just outside the 2-wide piece and 0.7 out
+        // from the wall.
+        float door = (int)((doorSide % 2 == 0 ? w : d) / 2.0) % 2 == 0 ? 1f : 0f;
+        foreach (float t in new[] { door - 1.7f, door + 1.7f })  // straddle the doorway
         {
             Vector3 p = doorSide switch
             {

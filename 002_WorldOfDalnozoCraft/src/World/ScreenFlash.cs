@@ -24,10 +24,11 @@ public static class ScreenFlash
         _flashDuration = duration;
         _flashTimer = 0f;
 
-        if (_flashQuad == null)
+        if (!GodotObject.IsInstanceValid(_flashMesh))
         {
-            // A 100x100 unshaded, double-sided alpha quad; it is added under the first camera's
-            // parent and that parent is kept for all later flashes.
+            // A 100x100 unshaded, double-sided alpha quad; it is added under the camera's parent
+            // and kept for later flashes until it is freed with that parent (a logout frees the
+            // player), when the next flash makes a new one.
             _flashQuad = new QuadMesh { Size = new Vector2(100f, 100f) };
             _flashMaterial = new StandardMaterial3D
             {
@@ -47,7 +48,7 @@ public static class ScreenFlash
 
     public static void Update(double delta)
     {
-        if (_flashMesh == null || !_flashMesh.Visible)
+        if (!GodotObject.IsInstanceValid(_flashMesh) || !_flashMesh!.Visible)
             return;
 
         _flashTimer += (float)delta;
@@ -59,6 +60,8 @@ public static class ScreenFlash
             return;
         }
 
+        // The quad follows the camera, just in front of it and facing it, so it covers the view.
+        _flashMesh.GlobalTransform = _camera!.GlobalTransform.TranslatedLocal(new Vector3(0f, 0f, -0.5f));
         // A linear fade: with duration 0.5 and timer 0.2, alpha is 0.6 times the original alpha.
         float alpha = 1f - (_flashTimer / _flashDuration);
         _flashMaterial!.AlbedoColor = new Color(_targetColor.R, _targetColor.G, _targetColor.B, _targetColor.A * alpha);

@@ -225,9 +225,9 @@ public static class TerrainChunkBuilder
                 float vx = (float)(x0 + dx - cx);
                 float vz = (float)(z0 + dz - cz);
 
-                // Slope uses tops without the apron, so border columns get a one-sided slope even
-                // though their normals use the apron.
-                float slope = SlopeAt(tops, dx, dz, width, depth);
+                // Slope uses the padded grid, so border columns get a central difference from the
+                // apron, as their normals do.
+                float slope = SlopeAt(grid, dx + 1, dz + 1, gw, gd);
                 // Truncating to int means the colour bands step at whole heights, while vertex
                 // positions keep the fractional height.
                 st.SetColor(GroundColor((int)top, tomeBiomes[dz * width + dx], x0 + dx, z0 + dz, slope));

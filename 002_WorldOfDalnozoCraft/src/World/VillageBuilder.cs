@@ -223,7 +223,7 @@ public static class VillageBuilder
             AddBox(root, StoneMaterial, new Vector3(0.5f, 3f, 0.5f), new Vector3((float)x0, (float)(footprint + wallHeight + 2), (float)z0), false);
             // Passing an explicit height skips the ground lookup, so the light sits at the top of
             // the spire.
-            PlaceLamp(root, heightField, x0, z0, footprint + wallHeight + 4);
+            PlaceLamp(root, heightField, x0, z0, footprint + wallHeight + 3.5);
         }
 
         // Chimney near the corner for a little silhouette.
