@@ -48,10 +48,9 @@ namespace WorldKernel
         {
             // Bounds are inclusive and there is no lower y limit, so any point at or below y=8.5
             // inside the x/z rectangle counts as inside.
-            var info = Info;
-            return x >= info.BoundsX0 && x <= info.BoundsX1
-                && z >= info.BoundsZ0 && z <= info.BoundsZ1
-                && y <= info.CeilingY + 0.5;
+            return x >= Info.BoundsX0 && x <= Info.BoundsX1
+                && z >= Info.BoundsZ0 && z <= Info.BoundsZ1
+                && y <= Info.CeilingY + 0.5;
         }
 
         // Deterministic 0..1 hash per column.

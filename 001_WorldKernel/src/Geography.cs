@@ -16,10 +16,10 @@ public static class Zones
         // The nearest centre wins regardless of Radius, so any point however far out gets a name.
         // Ties keep the earlier island, and with all centres at Z = 20 the A/B boundary is x = 44.
         var best = Islands[0]; var bestD = double.PositiveInfinity;
-        foreach (var z0 in Islands)
+        foreach (var island in Islands)
         {
-            var d = Math.Sqrt((x - z0.X) * (x - z0.X) + (z - z0.Z) * (z - z0.Z));
-            if (d < bestD) { bestD = d; best = z0; }
+            var d = Math.Sqrt((x - island.X) * (x - island.X) + (z - island.Z) * (z - island.Z));
+            if (d < bestD) { bestD = d; best = island; }
         }
         return best.Name;
     }

@@ -61,48 +61,48 @@ public sealed class HeightField
         var heightNoise = _heightNoise.Fbm(nx * 3.2, nz * 3.2, 5, 2.0, 0.5);
         var biomeNoise = _biomeNoise.Fbm((nx * 1.4) + 50.0, (nz * 1.4) + 50.0, 3, 2.0, 0.5);
         var falloff = IslandFalloff(x, z);
-        var isSpoke = Math.Sqrt(((x - Zones.IslandD.X) * (x - Zones.IslandD.X))
+        var isSunmeadow = Math.Sqrt(((x - Zones.IslandD.X) * (x - Zones.IslandD.X))
             + ((z - Zones.IslandD.Z) * (z - Zones.IslandD.Z))) < Zones.IslandD.Radius * 0.92;
-        var gradualH = isSpoke
+        var height = isSunmeadow
             ? (int)Math.Floor(8.0 + (heightNoise * 4.0 * falloff))
-            : (int)Math.Floor(3.0 + (((9.0 + (heightNoise * 10.0))) * falloff));
+            : (int)Math.Floor(3.0 + ((9.0 + (heightNoise * 10.0)) * falloff));
         var bridgeH = BridgeHeightAt(x, z);
         // A bridge can only raise a column. It never lowers the island ground beneath it.
-        if (bridgeH > gradualH)
+        if (bridgeH > height)
         {
-            gradualH = (int)bridgeH;
+            height = (int)bridgeH;
         }
 
         // Clamping comes after the bridge step, so deck heights are bounded too. When _height is
         // below 6, the Max wins and the result is 1.
-        gradualH = Math.Max(1, Math.Min(_height - 5, gradualH));
-        var isIsleA = Math.Sqrt(((x - Zones.IslandB.X) * (x - Zones.IslandB.X))
+        height = Math.Max(1, Math.Min(_height - 5, height));
+        var isFrosthold = Math.Sqrt(((x - Zones.IslandB.X) * (x - Zones.IslandB.X))
             + ((z - Zones.IslandB.Z) * (z - Zones.IslandB.Z))) < Zones.IslandB.Radius * 0.85;
-        var isIsleB = Math.Sqrt(((x - Zones.IslandC.X) * (x - Zones.IslandC.X))
+        var isEmberreach = Math.Sqrt(((x - Zones.IslandC.X) * (x - Zones.IslandC.X))
             + ((z - Zones.IslandC.Z) * (z - Zones.IslandC.Z))) < Zones.IslandC.Radius * 0.85;
-        var isSentinel = Math.Sqrt(((x - Zones.IslandE.X) * (x - Zones.IslandE.X))
+        var isDuskmere = Math.Sqrt(((x - Zones.IslandE.X) * (x - Zones.IslandE.X))
             + ((z - Zones.IslandE.Z) * (z - Zones.IslandE.Z))) < Zones.IslandE.Radius * 0.85;
-        var terrain = 0;
-        // Order matters: the spoke island overrides everything, then high ground, then the biome
-        // thresholds. Terrain stays 0 when none of them match.
-        if (isSpoke)
+        var biome = 0;
+        // Order matters: Sunmeadow overrides everything, then high ground, then the biome
+        // thresholds. The biome stays 0 when none of them match.
+        if (isSunmeadow)
         {
-            terrain = 0;
+            biome = 0;
         }
-        else if (gradualH > 13 || (((isIsleA || isSentinel) && gradualH > 9)))
+        else if (height > 13 || ((isFrosthold || isDuskmere) && height > 9))
         {
-            terrain = 3;
+            biome = 3;
         }
-        else if (biomeNoise < 0.24 || isIsleB)
+        else if (biomeNoise < 0.24 || isEmberreach)
         {
-            terrain = 2;
+            biome = 2;
         }
         else if (biomeNoise > 0.48)
         {
-            terrain = 1;
+            biome = 1;
         }
 
-        return new Column(gradualH, terrain);
+        return new Column(height, biome);
     }
 
     public int GetSurfaceHeight(double x, double z)

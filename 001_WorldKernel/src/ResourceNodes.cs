@@ -52,12 +52,12 @@ public static class ResourceNodes
         return 3 + (int)((x * 7 + z * 13) % 2);
     }
 
-    /// <summary>TreeBases(size): scan columns for biome 1, terrainHeight > 5,
+    /// <summary>Scans columns for biome 1, terrainHeight > 5,
     /// and noise > 0.82.</summary>
     public static List<TreeBase> TreeBases(HeightField heightField, int size, double seed)
     {
         var noise = new ValueNoise2D(seed + 777);
-        var out_ = new List<TreeBase>();
+        var bases = new List<TreeBase>();
         for (int x = 0; x < size; x++)
         {
             for (int z = 0; z < size; z++)
@@ -65,13 +65,13 @@ public static class ResourceNodes
                 var col = heightField.ColumnAt(x, z);
                 if (col.Biome != 1 || col.TerrainHeight <= 5) continue;
                 if (noise.Noise2D(x * TreeNoiseScale, z * TreeNoiseScale) <= TreeNoiseThreshold) continue;
-                out_.Add(new TreeBase(x, z, col.TerrainHeight));
+                bases.Add(new TreeBase(x, z, col.TerrainHeight));
             }
         }
-        return out_;
+        return bases;
     }
 
-    /// <summary>TreeFootprint(baseTree): wood trunk from BaseY..BaseY+h-1, then canopy cells
+    /// <summary>Wood trunk from BaseY..BaseY+h-1, then canopy cells
     /// not below terrain.</summary>
     public static List<TreeCell> TreeFootprint(TreeBase b, HeightField heightField)
     {
@@ -79,7 +79,7 @@ public static class ResourceNodes
         var cells = new List<TreeCell>();
         for (int t = 0; t < trunkH; t++)
         {
-            cells.Add(new TreeCell(b.X, b.BaseY + t, b.Z, 6));
+            cells.Add(new TreeCell(b.X, b.BaseY + t, b.Z, Block.Wood));
         }
         double canopyY = b.BaseY + trunkH;
         foreach (var (dx, dy, dz) in CanopyOffsets)
@@ -91,7 +91,7 @@ public static class ResourceNodes
             double cy = canopyY - 1 + dy;
             // Canopy cells below the terrain at their own column are dropped.
             if (cy < heightField.ColumnAt(cx, cz).TerrainHeight) continue;
-            cells.Add(new TreeCell(cx, cy, cz, 7));
+            cells.Add(new TreeCell(cx, cy, cz, Block.Leaves));
         }
         return cells;
     }
@@ -100,15 +100,11 @@ public static class ResourceNodes
     private static double Hash01(double x, double z, double salt)
     {
         double inner = x * 374761393 + z * 668265263 + salt * 97;
-        int a = JsMath.ToInt32(inner); // JS's `| 0` on the sum
-        int b = a >> 13;
-        int c = a ^ b;
-        double d = c * 1274126177.0;
-        int e = JsMath.ToInt32(d); // JS's second `| 0`
-        int f = e >> 16;
-        int g = e ^ f;
+        int seedi = JsMath.ToInt32(inner); // JS's `| 0` on the sum
+        int s = seedi ^ (seedi >> 13);
+        int muli = JsMath.ToInt32(s * 1274126177.0); // JS's second `| 0`
         // Treat bits as unsigned, then `% 1000 / 1000`.
-        uint bits = (uint)g;
+        uint bits = (uint)(muli ^ (muli >> 16));
         // The result is in 0..0.999 in steps of 0.001.
         return (bits % 1000u) / 1000.0;
     }
@@ -119,11 +115,11 @@ public static class ResourceNodes
     private const int OreRegrowMs = 60000;
     private const int CropRegrowMs = 90000;
 
-    /// <summary>OreBoulders(): scan columns for biome 3, terrainHeight > 5, hash above density
+    /// <summary>Scans columns for biome 3, terrainHeight > 5, hash above density
     /// -> mark (x, terrainHeight, z).</summary>
     public static List<Boulder> OreBoulders(HeightField heightField, int size)
     {
-        var out_ = new List<Boulder>();
+        var boulders = new List<Boulder>();
         for (int x = 0; x < size; x++)
         {
             for (int z = 0; z < size; z++)
@@ -133,13 +129,13 @@ public static class ResourceNodes
                 // Only hash values 0.966..0.999 pass, which is 34 of 1000, about 3.4% of eligible
                 // columns.
                 if (Hash01(x, z, OreHashSalt) <= OreDensity) continue;
-                out_.Add(new Boulder(x, col.TerrainHeight, z));
+                boulders.Add(new Boulder(x, col.TerrainHeight, z));
             }
         }
-        return out_;
+        return boulders;
     }
 
-    /// <summary>ComputeResourceNodes(): walk trees, boulders, farmland, dungeon crystals,
+    /// <summary>Walks trees, boulders, farmland, dungeon crystals,
     /// then remove cells that belong to village structures.</summary>
     public static Dictionary<(int X, int Y, int Z), ResourceNode> ComputeResourceNodes(
         HeightField heightField, int size, double seed)
@@ -152,7 +148,7 @@ public static class ResourceNodes
             foreach (var cell in TreeFootprint(b, heightField))
             {
                 var key = ((int)cell.X, (int)cell.Y, (int)cell.Z);
-                // The first writer wins here. The trunk cell keeps type 6 over its own canopy
+                // The first writer wins here. The trunk cell keeps its wood over its own canopy
                 // leaf, and where canopies of neighbouring trees overlap, the tree scanned earlier
                 // keeps the cell.
                 if (!nodes.ContainsKey(key))
@@ -167,7 +163,7 @@ public static class ResourceNodes
         {
             // Unlike trees, later steps overwrite any key already present, so ore, crops and
             // crystals replace tree cells at the same position.
-            nodes[((int)o.X, (int)o.Y, (int)o.Z)] = new ResourceNode(14, OreRegrowMs);
+            nodes[((int)o.X, (int)o.Y, (int)o.Z)] = new ResourceNode(Block.Ore, OreRegrowMs);
         }
 
         // 3. Farmland crops
@@ -184,9 +180,9 @@ public static class ResourceNodes
         foreach (var kv in Dungeon.ComputeDungeonBlocks(heightField))
         {
             var (key, type) = kv;
-            if (type != 11) continue;
+            if (type != Block.Crystal) continue;
             // A null timer means crystals never regrow.
-            nodes[key] = new ResourceNode(11, null);
+            nodes[key] = new ResourceNode(Block.Crystal, null);
         }
 
         // 5. Village structure removal

@@ -103,10 +103,6 @@ public static class Village
 
     // A stone watchtower and a stone chapel east of the market.
     public static readonly House Watchtower = new(25, 12, 3, 3, 26, 14, Block.Stone, 8);
-    /// <summary>
-    /// These records mirror literals used in ComputeVillageBlocks, which does not read them. The
-    /// same holds for MarketStalls, OrchardTrees, Well and LampPosts, so edit both places together.
-    /// </summary>
     public static readonly House Chapel = new(28, 13, 4, 4, 28, 15, Block.Stone, 4);
     // Open-air market stalls (posts + plank counter roof).
     public static readonly (double X, double Z)[] MarketStalls = { (17, 15), (20, 14), (23, 15) };
@@ -131,12 +127,12 @@ public static class Village
     /// Coordinates truncate toward zero, so 21.5 lands in cell 21. A later call on the same cell
     /// replaces the earlier block, which makes the order of steps below significant.
     /// </summary>
-    private static void Set(double x, double y, double z, int t, ref Build a) =>
-        a.blocks[((int)x, (int)y, (int)z)] = t;
+    private static void Set(double x, double y, double z, int t, ref Build build) =>
+        build.blocks[((int)x, (int)y, (int)z)] = t;
     /// <summary>
     /// Structures stand at this y, while paving and foundations replace the block at y - 1.
     /// </summary>
-    private static int Ground(double x, double z, ref Build a) => a.heightField.GetSurfaceHeight(x, z);
+    private static int Ground(double x, double z, ref Build build) => build.heightField.GetSurfaceHeight(x, z);
 
     public static Dictionary<(int, int, int), int> ComputeVillageBlocks(HeightField heightField)
     {
@@ -149,7 +145,7 @@ public static class Village
                 Set(CenterX + dx, Ground(CenterX + dx, CenterZ + dz, ref village) - 1,
                    CenterZ + dz, Block.Cobble, ref village);
         // The well: a cobble ring around a sunken water block.
-        double mx = CenterX - 4, mz = CenterZ;
+        var (mx, mz) = Well;
         // The ring stands at ground level, one above the water, which replaces the surface cell at
         // (16, 20).
         int my = Ground(mx, mz, ref village);
@@ -161,10 +157,9 @@ public static class Village
             }
 
         // The two lamp posts beside the square.
-        foreach (var (bx, bz) in new[] { (17.0, 17.0), (23.0, 23.0) })
+        foreach (var (bx, bz) in LampPosts[..2])
         {
-            // These are the same cells as the first two LampPosts entries; the other three are
-            // placed near the end.
+            // The other three lamp posts are placed near the end.
             int by = Ground(bx, bz, ref village);
             Set(bx, by, bz, Block.Wood, ref village);
             Set(bx, by + 1, bz, Block.Wood, ref village);
@@ -199,13 +194,13 @@ public static class Village
                     Set(hx, corner + wallH, hz, Block.Wood, ref village); // flat timber roof
                     bool wall = hx == h.X0 || hx == h.X0 + h.W - 1 || hz == h.Z0 || hz == h.Z0 + h.D - 1;
                     // Corner posts are always Wood, whatever WallMaterial says.
-                    bool corner0 = (hx == h.X0 || hx == h.X0 + h.W - 1) && (hz == h.Z0 || hz == h.Z0 + h.D - 1);
+                    bool cornerPost = (hx == h.X0 || hx == h.X0 + h.W - 1) && (hz == h.Z0 || hz == h.Z0 + h.D - 1);
                     // The door column gets no wall blocks, leaving a gap wallH high. A door off
                     // the perimeter leaves the walls whole.
                     bool isDoor = hx == h.DoorX && hz == h.DoorZ;
                     if (wall && !isDoor)
                     {
-                        int mat = corner0 ? Block.Wood : (h.WallMaterial ?? Block.Plank);
+                        int mat = cornerPost ? Block.Wood : (h.WallMaterial ?? Block.Plank);
                         for (int fy = corner; fy < corner + wallH; fy++)
                             Set(hx, fy, hz, mat, ref village);
                     }
@@ -264,11 +259,11 @@ public static class Village
                     Set(x, wy + WallHeight, z, Block.Stone, ref village);
             }
         // two lantern posts flanking the east gate
-        foreach (var sx in new[] { 18.0, 22.0 })
+        foreach (var z in new[] { 18.0, 22.0 })
         {
             // z = 18 and 22 are wall cells just outside the gap. Set later, the posts replace the
             // three lowest wall stones there.
-            double x = CenterX + WallRadius, z = sx;
+            double x = CenterX + WallRadius;
             var wy = Ground(x, z, ref village);
             Set(x, wy, z, Block.Wood, ref village);
             Set(x, wy + 1, z, Block.Wood, ref village);
@@ -286,9 +281,10 @@ public static class Village
         }
 
         // Watchtower: stone walls eight high, crenellated, with a beacon on top.
-        double tx0 = 25, tz0 = 12, tw = 3, td = 3, tdoorX = 26, tdoorZ = 14;
-        // Values repeat the Watchtower record. ty is the highest surface in the 3x3 footprint, and
-        // the door (26, 14) is mid-wall on the z = 14 side.
+        double tx0 = Watchtower.X0, tz0 = Watchtower.Z0, tw = Watchtower.W, td = Watchtower.D;
+        double tdoorX = Watchtower.DoorX, tdoorZ = Watchtower.DoorZ;
+        // ty is the highest surface in the 3x3 footprint, and the door (26, 14) is mid-wall on the
+        // z = 14 side.
         int ty = 0;
         for (double x = tx0; x < tx0 + tw; x++)
             for (double z = tz0; z < tz0 + td; z++)
@@ -313,7 +309,7 @@ public static class Village
         Set(tx0 + 1, ty + 8 + 1, tz0 + 1, Block.Torch, ref village);    // beacon
 
         // Market stalls: cobble footing, two wooden posts and a plank counter roof.
-        foreach (var (sx, sz) in new[] { (17.0, 15.0), (20.0, 14.0), (23.0, 15.0) })
+        foreach (var (sx, sz) in MarketStalls)
         {
             // The whole 2x2 stall uses the origin cell's height, so on a slope its other cells are
             // not re-levelled.
@@ -332,8 +328,9 @@ public static class Village
         }
 
         // Chapel: stone walls under a flat stone roof, a bell post and a candle inside.
-        double cx0 = 28, cz0 = 13, cw = 4, cd = 4, cdoorX = 28, cdoorZ = 15;
-        // Values repeat the Chapel record. The door (28, 15) is on the x = 28 wall.
+        double cx0 = Chapel.X0, cz0 = Chapel.Z0, cw = Chapel.W, cd = Chapel.D;
+        double cdoorX = Chapel.DoorX, cdoorZ = Chapel.DoorZ;
+        // The door (28, 15) is on the x = 28 wall.
         int cy = 0;
         for (double x = cx0; x < cx0 + cw; x++)
             for (double z = cz0; z < cz0 + cd; z++)
@@ -359,7 +356,7 @@ public static class Village
         Set(cx0 + 2, cy, cz0 + 2, Block.Torch, ref village);         // candle
 
         // Orchard trees: a short trunk under a small leaf crown.
-        foreach (var (tx, tz) in new[] { (11.0, 26.0), (14.0, 29.0), (10.0, 30.0) })
+        foreach (var (tx, tz) in OrchardTrees)
         {
             int gy = Ground(tx, tz, ref village);
             for (int fy = gy; fy < gy + 3; fy++)
@@ -372,7 +369,7 @@ public static class Village
         }
 
         // The remaining lamp posts along the roads and green.
-        foreach (var (lx, lz) in new[] { (25.0, 19.0), (29.0, 21.0), (13.0, 22.0) })
+        foreach (var (lx, lz) in LampPosts[2..])
         {
             int ly = Ground(lx, lz, ref village);
             Set(lx, ly, lz, Block.Wood, ref village);

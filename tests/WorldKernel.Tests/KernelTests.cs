@@ -6,8 +6,8 @@ namespace WorldKernel.Tests;
 public class KernelTests
 {
     // The game builds its world with these (Main.cs).
-    private const int Size = 280, Height = 18;
-    private const double Seed = 20260704.0;
+    private const int Size = WorldConfig.WorldSize, Height = WorldConfig.WorldHeight;
+    private const double Seed = WorldConfig.WorldSeed;
     private static readonly HeightField Field = new(Size, Height, Seed);
 
     [Fact]
