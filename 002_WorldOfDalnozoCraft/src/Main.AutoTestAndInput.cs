@@ -502,7 +502,7 @@ public partial class Main
         GetTree().Quit(pass ? 0 : 1);
     }
 
-    // ---- Removal/placement queue ------------------------------------
+    // ---- Harvest send queue ------------------------------------
     // Throttled to a few `blockChange`s per frame.
     private void DrainHarvestQueue()
     {
@@ -517,12 +517,11 @@ public partial class Main
 
         // At 6 per frame, 30 queued cells need 5 frames to drain; cells stay in order because the
         // queue is first in, first out.
-        const int perFrame = 6;
-        for (var i = 0; i < perFrame && _pendingHarvestCells.Count > 0; i++)
+        for (var i = 0; i < HarvestSendsPerTick && _pendingHarvestCells.Count > 0; i++)
         {
             var (wx, wy, wz) = _pendingHarvestCells.Dequeue();
-            // Each harvested cell is sent as a blockChange with value 0.
-            _socket.SendBlockChange(wx, wy, wz, 0);
+            // Each harvested cell is sent as a blockChange to air.
+            _socket.SendBlockChange(wx, wy, wz, Block.Air);
         }
     }
 

@@ -252,7 +252,7 @@ public partial class Main : Node3D
 
     private void OnClickRemotePlayer(RemotePlayerInstance rp, double distance)
     {
-        // Casual social actions, V0 simplified to keybind-modifier click rather than a full player-action context menu.
+        // Casual social actions, simplified to a keybind-modifier click rather than a full player-action context menu.
         if (Input.IsActionPressed("sprint"))
         {
             _socket?.SendPartyInvite(rp.PlayerName);

@@ -2,6 +2,7 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using WorldKernel;
 using WorldOfDalnozoCraft.Entities;
 using WorldOfDalnozoCraft.Net;
 using WorldOfDalnozoCraft.Net.Protocol;
@@ -315,7 +316,7 @@ public partial class Main : Node3D
             return;
         }
         // blockType 0 = harvested (now air); anything set (reseed) brings it back.
-        var harvested = blockType == 0;
+        var harvested = blockType == Block.Air;
         node.Harvested = harvested;
         if (node.Visual != null) node.Visual.Visible = !harvested;
     }

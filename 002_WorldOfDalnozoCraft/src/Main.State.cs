@@ -16,7 +16,7 @@ namespace WorldOfDalnozoCraft;
 public partial class Main : Node3D
 {
     // Replace with the Mi11's LAN / Tailscale IP so a phone on the same Wi-Fi
-    // can reach the server too (Phase 3 cross-platform test). For local PC-only
+    // can reach the server too. For local PC-only
     // testing "127.0.0.1" works just as well.
     [Export] public string HttpBaseUrl = "http://10.7.13.81:8420";
     /// <summary>

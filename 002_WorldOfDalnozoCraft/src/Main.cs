@@ -308,21 +308,21 @@ public partial class Main : Node3D
         };
 
         // The fixed seed makes the terrain identical on every run and every client.
-        _heightField = new HeightField(280, 18, 20260704.0);
+        _heightField = new HeightField(WorldConfig.WorldSize, WorldConfig.WorldHeight, WorldConfig.WorldSeed);
         // Day/night and weather are created here so they are visible from the moment the menu shows.
         _dayNight = DayNightCycle.Create(this);
         _weatherFx = WeatherEffects.Create(this);
         _world = new Node3D { Name = "World" };
         AddChild(_world);
-        const int townLengthX = 280;
-        WorldBuilder.BuildRegion(_world, _heightField, -10, -36, townLengthX, 76, 30);
-        WorldBuilder.BuildBoundaryWalls(_world, -10, -36, townLengthX, 76);
+        const int regionMaxX = 280;
+        WorldBuilder.BuildRegion(_world, _heightField, -10, -36, regionMaxX, 76, 30);
+        WorldBuilder.BuildBoundaryWalls(_world, -10, -36, regionMaxX, 76);
         var resourcePositions = new List<Vector2>();
         // The seed and size here must match the HeightField above so the trees and ore sit on the
         // same terrain.
-        var resourceNodes = ResourceNodeSpawner.SpawnTreesAndOre(_world, _heightField, 280, 20260704.0, -10, -36, townLengthX, 76);
+        var resourceNodes = ResourceNodeSpawner.SpawnTreesAndOre(_world, _heightField, WorldConfig.WorldSize, WorldConfig.WorldSeed, -10, -36, regionMaxX, 76);
         resourceNodes.ForEach(RegisterNode);
-        var cropNodes = ResourceNodeSpawner.SpawnCrops(_world, _heightField, -10, -36, townLengthX, 76);
+        var cropNodes = ResourceNodeSpawner.SpawnCrops(_world, _heightField, -10, -36, regionMaxX, 76);
         cropNodes.ForEach(RegisterNode);
         // Positions are taken after both spawns so the settlement builder can see every tree, ore
         // and crop spot.
@@ -336,9 +336,9 @@ public partial class Main : Node3D
         LandmarkBuilder.Build(_world, _heightField);
         ResourceNodeSpawner.SpawnCrystals(_world, _heightField).ForEach(RegisterNode);
         // Cosmetic set dressing only.
-        DecorationSpawner.SpawnGrassClutter(_world, _heightField, -10, -36, townLengthX, 76);
-        DecorationSpawner.SpawnBoulders(_world, _heightField, -10, -36, townLengthX, 76);
-        DecorationSpawner.SpawnWildflowers(_world, _heightField, -10, -36, townLengthX, 76);
+        DecorationSpawner.SpawnGrassClutter(_world, _heightField, -10, -36, regionMaxX, 76);
+        DecorationSpawner.SpawnBoulders(_world, _heightField, -10, -36, regionMaxX, 76);
+        DecorationSpawner.SpawnWildflowers(_world, _heightField, -10, -36, regionMaxX, 76);
         DecorationSpawner.SpawnDuskmereFlora(_world, _heightField);
 
         _mobsRoot = new Node3D { Name = "Mobs" };

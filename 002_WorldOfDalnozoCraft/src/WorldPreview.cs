@@ -21,21 +21,21 @@ public partial class WorldPreview : Node3D
     {
         // Size and seed must match the values given to SpawnTreesAndOre, otherwise resources would
         // not line up with the terrain.
-        var field = new HeightField(280, 18, 20260704);
+        var field = new HeightField(WorldConfig.WorldSize, WorldConfig.WorldHeight, WorldConfig.WorldSeed);
         DayNightCycle.Create(this).SetLocalTimePreview(0.27);
 
         var world = new Node3D { Name = "World" };
         AddChild(world);
 
         // Ausschnitt statt der vollen Welt.
-        int W = 280, H = 76;
-        // Origin -10/-36 with a 280 by 76 extent; the spawners below use the same rectangle.
-        WorldBuilder.BuildRegion(world, field, -10, -36, W, H, 30);
+        int maxX = 280, maxZ = 76;
+        // X from -10 to 280 and Z from -36 to 76; the spawners below use the same rectangle.
+        WorldBuilder.BuildRegion(world, field, -10, -36, maxX, maxZ, 30);
 
         // Resource positions in X/Z are collected so SettlementBuilder can receive them.
         var placed = new List<Vector2>();
-        var trees = ResourceNodeSpawner.SpawnTreesAndOre(world, field, 280, 20260704, -10, -36, W, H);
-        var crops = ResourceNodeSpawner.SpawnCrops(world, field, -10, -36, W, H);
+        var trees = ResourceNodeSpawner.SpawnTreesAndOre(world, field, WorldConfig.WorldSize, WorldConfig.WorldSeed, -10, -36, maxX, maxZ);
+        var crops = ResourceNodeSpawner.SpawnCrops(world, field, -10, -36, maxX, maxZ);
         foreach (var n in trees.Concat(crops))
             placed.Add(new Vector2(n.Position.X, n.Position.Z));
 
@@ -46,7 +46,7 @@ public partial class WorldPreview : Node3D
             if (mesh.Mesh is not ArrayMesh am) continue;
             Vector3 p = mesh.Position;
             if (p.DistanceTo(new Vector3(20, 0, 20)) < 40)
-                GD.Print($"CHUNK pos={mesh.Position} aabb={am.GetAabb()} surf={am.GetSurfaceCount()} h(20,20)={field.GetSurfaceHeight(20, 20)} water={4}");
+                GD.Print($"CHUNK pos={mesh.Position} aabb={am.GetAabb()} surf={am.GetSurfaceCount()} h(20,20)={field.GetSurfaceHeight(20, 20)} water={WorldConfig.WaterLevel}");
         }
 
         VillageBuilder.Build(world, field);

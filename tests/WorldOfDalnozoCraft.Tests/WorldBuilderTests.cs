@@ -9,7 +9,7 @@ namespace WorldOfDalnozoCraft.Tests;
 public class WorldBuilderTests
 {
     // Main.cs builds its world with these.
-    private static readonly HeightField Field = new(280, 18, 20260704.0);
+    private static readonly HeightField Field = new(WorldConfig.WorldSize, WorldConfig.WorldHeight, WorldConfig.WorldSeed);
 
     [Fact]
     public void BouldersAreSparseClutterOnTheRockyBiomesAboveTheWater()
@@ -22,7 +22,7 @@ public class WorldBuilderTests
             for (var z = 0; z < 280; z++)
             {
                 var c = Field.ColumnAt(x, z);
-                if (c.Biome is Biomes.ForestSpiritGrove or Biomes.RockyHighland && c.TerrainHeight > 5) eligible++;
+                if (c.Biome is Biomes.Forest or Biomes.Mountain && c.TerrainHeight > 5) eligible++;
             }
         // 14 of every 1000 hash values place a boulder.
         Assert.InRange(parent.GetChildren().Count, 1, eligible / 20);

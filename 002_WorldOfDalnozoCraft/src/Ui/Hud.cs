@@ -421,7 +421,7 @@ public partial class Hud : CanvasLayer
             _abilityButtons.Add(button);
 
             // Cooldown sweep: a dark overlay anchored to the bottom whose height
-            // shows how much of the cooldown remains (QoL: see when it is ready).
+            // shows how much of the cooldown remains, so the player sees when it is ready.
             var overlay = new ColorRect
             {
                 Color = new Color(0, 0, 0, 0.65f),

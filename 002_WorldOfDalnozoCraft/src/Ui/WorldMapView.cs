@@ -39,13 +39,13 @@ public partial class WorldMapView : Control
         // = 300.
         Vector2 ToMap(double wx, double wz)
         {
-            float nx = (float)(wx / 280d);
-            float nz = (float)(wz / 280d);
+            float nx = (float)(wx / WorldKernel.WorldConfig.WorldSize);
+            float nz = (float)(wz / WorldKernel.WorldConfig.WorldSize);
             return new Vector2(margin + nx * span, margin + nz * (s.Y - margin * 2f));
         }
         // Radii scale by the horizontal span only, so islands stay circular even when height
         // differs from width.
-        float ScaleR(double r) => (float)(r / 280d * span);
+        float ScaleR(double r) => (float)(r / WorldKernel.WorldConfig.WorldSize * span);
 
         Font font = ThemeDB.FallbackFont;
 

@@ -8,11 +8,11 @@ namespace WorldOfDalnozoCraft.World;
 public static class Biomes
 {
     /// <summary>0: open plains, the green meadow that gets tufts and wildflowers.</summary>
-    public const int PlainMeadow = 0;
+    public const int Plains = 0;
     /// <summary>1: forest, where trees grow and forest rain falls.</summary>
-    public const int ForestSpiritGrove = 1;
+    public const int Forest = 1;
     /// <summary>2: the dry, straw-coloured land (desert dust); its tufts take the dry material.</summary>
-    public const int GriefWheatField = 2;
+    public const int Desert = 2;
     /// <summary>3: mountains, where ore and pines stand and snow falls.</summary>
-    public const int RockyHighland = 3;
+    public const int Mountain = 3;
 }

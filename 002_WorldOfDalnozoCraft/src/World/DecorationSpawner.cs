@@ -109,8 +109,8 @@ public static class DecorationSpawner
                 Column c = heightField.ColumnAt(x, z);
                 // Only these two biomes get tufts. Wheat cells take the dry material and meadow
                 // cells take the green one.
-                bool wheat = c.Biome is Biomes.GriefWheatField;
-                bool plain = c.Biome is Biomes.PlainMeadow;
+                bool wheat = c.Biome is Biomes.Desert;
+                bool plain = c.Biome is Biomes.Plains;
                 if (!wheat && !plain)
                 {
                     continue;
@@ -221,7 +221,7 @@ public static class DecorationSpawner
                 Column c = heightField.ColumnAt(x, z);
                 // Wildflowers grow only on Plain Meadow above the water line. Wheat fields get
                 // none.
-                if (c.Biome is not Biomes.PlainMeadow || c.TerrainHeight <= 5)
+                if (c.Biome is not Biomes.Plains || c.TerrainHeight <= 5)
                 {
                     continue;
                 }
@@ -278,7 +278,7 @@ public static class DecorationSpawner
             {
                 Column c = heightField.ColumnAt(x, z);
                 // The "is not (A or B)" pattern skips every biome except these two.
-                if (c.Biome is not (Biomes.ForestSpiritGrove or Biomes.RockyHighland))
+                if (c.Biome is not (Biomes.Forest or Biomes.Mountain))
                 {
                     continue; // boulder clutter is for the rocky biomes only; meadow flora is the tufts above
                 }

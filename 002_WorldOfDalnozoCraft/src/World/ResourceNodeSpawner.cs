@@ -50,11 +50,11 @@ public static partial class ResourceNodeSpawner
             // maxZ is still placed.
             if (tree.X < minX || tree.X > maxX || tree.Z < minZ || tree.Z > maxZ) continue;
             var footprint = ResourceNodes.TreeFootprint(tree, heightField);
-            // Trunk height is the count of footprint cells with block type 6, so a footprint with
+            // Trunk height is the count of wood cells in the footprint, so a footprint with
             // none gives a height of zero, which BuildTree scales and sizes from.
-            int trunkHeight = footprint.Count(c => c.Type == 6);
-            // Biome 3 picks the pine model; every other biome gets the default tree.
-            bool mountain = heightField.ColumnAt(tree.X, tree.Z).Biome == 3;
+            int trunkHeight = footprint.Count(c => c.Type == Block.Wood);
+            // Mountains pick the pine model; every other biome gets the default tree.
+            bool mountain = heightField.ColumnAt(tree.X, tree.Z).Biome == Biomes.Mountain;
             var node = BuildTree(trunkHeight, mountain);
             // Adding 0.5 centres the node in its block column, so block X = 10 sits at 10.5.
             node.Position = new Vector3((float)tree.X + 0.5f, (float)tree.BaseY, (float)tree.Z + 0.5f);
@@ -88,8 +88,8 @@ public static partial class ResourceNodeSpawner
             int surface = heightField.GetSurfaceHeight(crop.X, crop.Z);
             // Columns whose surface is at or below 6 get no crop, so only raised ground is farmed.
             if (surface <= 6) continue;
-            // Only block type 12 is wheat; every other farm column type becomes a berry bush.
-            bool wheat = crop.Type == 12;
+            // Only wheat columns are wheat; every other farm column type becomes a berry bush.
+            bool wheat = crop.Type == Block.Wheat;
             var node = wheat ? BuildWheat() : BuildBerryBush();
             node.Position = new Vector3((float)crop.X + 0.5f, surface, (float)crop.Z + 0.5f);
             // The crop stands on top of the surface, but its cell is the block one below, e.g.
@@ -102,15 +102,15 @@ public static partial class ResourceNodeSpawner
         return nodes;
     }
 
-    /// <summary>Spawns the dungeon's loot crystals as mineable LootCrystal nodes.</summary>
+    /// <summary>Spawns the dungeon's loot crystals as mineable crystal nodes.</summary>
     public static List<ResourceNodeInstance> SpawnCrystals(Node3D parent, HeightField heightField)
     {
         var nodes = new List<ResourceNodeInstance>();
-        // Only dungeon blocks of type 11 become crystals; every other dungeon block is skipped.
+        // Only the dungeon's crystal blocks become crystals; every other dungeon block is skipped.
         // This list takes no bounds, so every crystal is spawned on each call.
         foreach (var ((x, y, z), type) in Dungeon.ComputeDungeonBlocks(heightField))
         {
-            if (type != 11) continue;
+            if (type != Block.Crystal) continue;
             var node = BuildCrystal();
             node.Position = new Vector3(x + 0.5f, y, z + 0.5f);
             node.Cells = new List<(int, int, int)> { (x, y, z) };

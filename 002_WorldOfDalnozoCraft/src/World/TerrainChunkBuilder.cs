@@ -4,7 +4,7 @@ using WorldKernel;
 namespace WorldOfDalnozoCraft.World;
 
 /// <summary>
-/// Builds one streamed chunk of the world (P0.2): a mesh over the chunk's cells plus a
+/// Builds one streamed chunk of the world: a mesh over the chunk's cells plus a
 /// HeightMapShape3D collider centred on the chunk, sampled from the shared HeightField.
 /// Steep faces get rock, low land gets sand near the waterline, mountain peaks get snow.
 /// </summary>
@@ -14,7 +14,7 @@ public static class TerrainChunkBuilder
     /// Heights at or below WaterLevel + 1 are coloured as sand by GroundColor; raising this widens
     /// the beach band.
     /// </summary>
-    private const int WaterLevel = 4;
+    private const int WaterLevel = WorldConfig.WaterLevel;
 
     // Base ground colour per biome index (plains, forest, desert, mountain) plus the
     // height- and slope-dependent overlay colours.
@@ -96,7 +96,7 @@ public static class TerrainChunkBuilder
         return Mathf.Sqrt((dx * dx + dz * dz) / 4f);
     }
 
-    /// <summary>Ground colour from the terrain height + biome rule (P0.3):
+    /// <summary>Ground colour from the terrain height + biome rule:
     /// sand near the waterline, snow on the mountain peaks, rock on steeps,
     /// and the block's biome colours the rest.</summary>
     private static Color GroundColor(int terrainHeight, int biome, int x, int z, float slope)
@@ -107,7 +107,7 @@ public static class TerrainChunkBuilder
             return SandColor * Mottle(x, z);
 
         Color color = BiomeColor[biome];
-        if (biome == 3) // mountain
+        if (biome == Biomes.Mountain)
         {
             // Snow line climbs with the summits.
             float snow = Mathf.Clamp((terrainHeight - 12) / 5f, 0f, 1f);
@@ -115,7 +115,7 @@ public static class TerrainChunkBuilder
             // weight is 0.16; from height 17 it is full snow.
             color = color.Lerp(SnowColor, snow * snow);
         }
-        else if (biome != 2) // desert keeps its base colour
+        else if (biome != Biomes.Desert) // desert keeps its base colour
         {
             // Open biomes read their own height: drier straw-coloured land higher up,
             // a sandy shore at the bottom, the valley floor the deepest green.
@@ -127,7 +127,7 @@ public static class TerrainChunkBuilder
             // shore blend is 0.44 and at 7 it is 0.22. Above 7 the valley term is always zero,
             // since 8 - height is at most 0.
             if (terrainHeight <= DryStart)
-                color = color.Lerp(SandColor, (float)(DryStart - terrainHeight + 1) * 0.22f);   // dry shore
+                color = color.Lerp(SandColor, (DryStart - terrainHeight + 1) * 0.22f);   // dry shore
             else
                 color = color.Lerp(ValleyGrassColor, Mathf.Max(0, 8 - terrainHeight) * 0.06f); // deep valley floor stays deepest green
         }
@@ -201,7 +201,7 @@ public static class TerrainChunkBuilder
         // The chunk's own surface heights and per-column biomes drive the sand-near-water
         // test, the snow line and the steep-rock rule.
         var tops = new float[width * depth];
-        var tomeBiomes = new int[width * depth];
+        var biomes = new int[width * depth];
         for (int dz = 0; dz < depth; dz++)
         {
             for (int dx = 0; dx < width; dx++)
@@ -210,7 +210,7 @@ public static class TerrainChunkBuilder
                     grid[(dz + 1) * gw + (dx + 1)];
                 // Biomes are read only for the chunk's own columns; the apron is needed for
                 // heights alone.
-                tomeBiomes[dz * width + dx] = heightField.ColumnAt(x0 + dx, z0 + dz).Biome;
+                biomes[dz * width + dx] = heightField.ColumnAt(x0 + dx, z0 + dz).Biome;
             }
         }
 
@@ -230,7 +230,7 @@ public static class TerrainChunkBuilder
                 float slope = SlopeAt(grid, dx + 1, dz + 1, gw, gd);
                 // Truncating to int means the colour bands step at whole heights, while vertex
                 // positions keep the fractional height.
-                st.SetColor(GroundColor((int)top, tomeBiomes[dz * width + dx], x0 + dx, z0 + dz, slope));
+                st.SetColor(GroundColor((int)top, biomes[dz * width + dx], x0 + dx, z0 + dz, slope));
                 // UV spans 0..1 across the chunk. A chunk one column wide or deep divides by zero
                 // here.
                 st.SetUV(new Vector2((float)dx / (width - 1), (float)dz / (depth - 1)));
@@ -278,7 +278,7 @@ public static class TerrainChunkBuilder
         // The material has to be set after Commit, because surface 0 only exists then.
         mesh.SurfaceSetMaterial(0, material);
 
-        // P0.1: a real collider under every streamed chunk. HeightMapShape3D is 2D over
+        // A real collider under every streamed chunk. HeightMapShape3D is 2D over
         // X/Z: height (Y) varies with column. The stair's foot, its last step on the mine's floor,
         // is a hole in it (NaN heights), so the player walks on under the roofed hall.
         var mapData = (float[])tops.Clone();

@@ -6,7 +6,7 @@ using WorldKernel;
 namespace WorldOfDalnozoCraft.World;
 
 /// <summary>
-/// The village (Ch. 4) as engine scene: a stone-walled hamlet with houses, a watchtower,
+/// The village as engine scene: a stone-walled hamlet with houses, a watchtower,
 /// a chapel, market stalls, an orchard, a well and torch posts. Measurements come from the
 /// kernel's Village layout; this class only turns boxes and torch spots into meshes and
 /// collision bodies.
@@ -42,7 +42,7 @@ public static class VillageBuilder
 
         BuildWall(group, heightField);
 
-        // P0.9: with the modular kit loaded the houses and the landmark towers are
+        // With the modular kit loaded the houses and the landmark towers are
         // assembled from the kit's walls and roofs; the slab builder below stays as the
         // fallback when the kit is missing.
         if (ModularBuilding.Exists("village", "Wall_Plaster_Straight"))
@@ -60,7 +60,7 @@ public static class VillageBuilder
                 bool twoStorey = h.WallHeight == 4;
 
                 BuildModular(group, ground, h,
-                    h.WallMaterial == 3 ? ModularBuilding.Brick : ModularBuilding.Plaster,
+                    h.WallMaterial == Block.Stone ? ModularBuilding.Brick : ModularBuilding.Plaster,
                     seed: houseSeed++,
                     storeys: twoStorey ? 2 : 1,
                     forceNx: twoStorey ? 3 : 0, forceNz: twoStorey ? 3 : 0);
@@ -98,9 +98,9 @@ public static class VillageBuilder
 
     /// <summary>One village building as an assembled modular kit structure: the door sits
     /// on the footprint edge that holds the house's door cell.</summary>
-    /// <param name="storeys">P0.9-polish P1: wall stacks per ring edge
+    /// <param name="storeys">Wall stacks per ring edge
     /// (1 = single-storey house).</param>
-    /// <param name="forceNx">P0.9-polish building-typology: when > 0, fixed footprint
+    /// <param name="forceNx">When > 0, fixed footprint
     /// proportions instead of the rounded 2-unit cells.</param>
     private static void BuildModular(Node3D root, Func<double, double, double> ground,
         WorldKernel.House h, ModularBuilding.Style style, int seed,
@@ -188,7 +188,7 @@ public static class VillageBuilder
         AddBox(root, CobbleMaterial, new Vector3((float)h.W, 1f, (float)h.D), new Vector3((float)midX, (float)(footprint - 0.5), (float)midZ), true);
 
         // Four walls, each with a doorway gap when this building's door is on it.
-        StandardMaterial3D wallMat = h.WallMaterial == 3 ? StoneMaterial : PlankWallMaterial;
+        StandardMaterial3D wallMat = h.WallMaterial == Block.Stone ? StoneMaterial : PlankWallMaterial;
         // A door is matched against each edge separately, so a corner door cuts a gap in two
         // walls.
         double? leftGap = h.DoorX == x0 ? h.DoorZ : null;
@@ -276,7 +276,7 @@ public static class VillageBuilder
         // The kit path returns early; otherwise the plain box stalls below would be built as well.
         if (ModularBuilding.Exists("props", "Stall_Empty"))
         {
-            // P0.9: the stall spots get the kit's wooden market stalls + produce.
+            // The stall spots get the kit's wooden market stalls + produce.
             int i = 0;
             foreach ((double sx, double sz) in WorldKernel.Village.MarketStalls)
             {

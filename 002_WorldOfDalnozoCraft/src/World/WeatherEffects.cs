@@ -152,15 +152,15 @@ public partial class WeatherEffects : Node3D
             _active[key] = weather.TryGetValue(key, out var v) && v;
     }
 
-    /// <summary>biome: 0 = Openworld (no weather), 1 = Forest, 2 = Desert, 3 = Mountains.</summary>
+    /// <summary>biome: 0 = plains (no weather), 1 = forest, 2 = desert, 3 = mountains.</summary>
     public void Update(Vector3 followPosition, int biome)
     {
-        var rainOn = !Suppressed && biome == 1 && _active["forest"];
-        var snowOn = !Suppressed && biome == 3 && _active["mountain"];
-        var dustOn = !Suppressed && biome == 2 && _active["desert"];
+        var rainOn = !Suppressed && biome == Biomes.Forest && _active["forest"];
+        var snowOn = !Suppressed && biome == Biomes.Mountain && _active["mountain"];
+        var dustOn = !Suppressed && biome == Biomes.Desert && _active["desert"];
         var mistOn = !Suppressed && _mistActive;
-        // Fireflies show only in open world and forest at night.
-        var nightOn = !Suppressed && _nightAmbience && (biome == 0 || biome == 1);
+        // Fireflies show only on plains and in forest at night.
+        var nightOn = !Suppressed && _nightAmbience && (biome == Biomes.Plains || biome == Biomes.Forest);
         // Motes fill the daytime when no rain or snow falls; they can overlap dust and mist.
         var moteOn = !Suppressed && !_nightAmbience && !rainOn && !snowOn;
 

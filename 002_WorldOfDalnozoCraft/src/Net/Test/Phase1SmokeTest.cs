@@ -6,7 +6,7 @@ namespace WorldOfDalnozoCraft.Net.Test;
 
 /// <summary>
 /// Headless smoke test: logs an account in, creates a character, then drives a socket through
-/// the whole Phase-1 handshake and prints what it sees. It exits the process on success or
+/// the whole connect handshake and prints what it sees. It exits the process on success or
 /// failure so it can run unattended.
 /// </summary>
 public partial class Phase1SmokeTest : Node

@@ -5,7 +5,7 @@ using WorldOfDalnozoCraft.Entities;
 namespace WorldOfDalnozoCraft.World.Test;
 
 /// <summary>
-/// Visual + physics test for Phase 1 (a single terrain chunk). Builds one chunk plus a player
+/// Visual + physics test of a single terrain chunk. Builds one chunk plus a player
 /// dropped above a known point, waits for the player to settle, and verifies that the player's
 /// feet rest (within a small tolerance) at the HeightField's surface height at that point --
 /// the collision surface and the pure math agreeing. Then moves the player back and up, saves
@@ -30,7 +30,7 @@ public partial class Phase1TerrainTest : Node3D
     {
         GD.Print("=== Phase 1 terrain test starting ===");
 
-        _heightField = new HeightField(280, 18, 20260704.0);
+        _heightField = new HeightField(WorldConfig.WorldSize, WorldConfig.WorldHeight, WorldConfig.WorldSeed);
 
         // The collider below uses the same chunk and the same WorldCenter position as the mesh, so
         // what is seen and what is walked on line up.

@@ -5,8 +5,8 @@ using WorldOfDalnozoCraft.Entities;
 namespace WorldOfDalnozoCraft.World.Test;
 
 /// <summary>
-/// Visual + physics test for Phase 2 (a whole WorldBuilder region spanning many chunks, not just
-/// one). Builds the region plus a player dropped above a known point, waits for the player to
+/// Visual + physics test of a whole WorldBuilder region, spanning many chunks, not just
+/// one. Builds the region plus a player dropped above a known point, waits for the player to
 /// settle, and verifies that the player's feet rest (within a small tolerance) at the
 /// HeightField's surface height at that point. Then moves the player and turns the view across
 /// the region to save a screenshot for spotting gaps, cracks or seams between chunks, and quits
@@ -31,7 +31,7 @@ public partial class Phase2WorldTest : Node3D
     {
         GD.Print("=== Phase 2 world test starting ===");
 
-        _heightField = new HeightField(280, 18, 20260704.0);
+        _heightField = new HeightField(WorldConfig.WorldSize, WorldConfig.WorldHeight, WorldConfig.WorldSeed);
 
         // TestX and TestZ must lie inside this -10..65 region, or there is no collider under the
         // player and the drop never settles.
