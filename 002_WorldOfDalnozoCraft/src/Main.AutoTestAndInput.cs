@@ -42,9 +42,9 @@ public partial class Main
             }
             case 2:
             {
-                var talkedToSmith = TestTalkToNpc("grimbold");
-                var acceptedSecondQuest = talkedToSmith && TestAcceptQuest("first_craft");
-                GD.Print($"AUTOTEST: talk to Grimbold -> {(talkedToSmith ? "dialogue opened" : "NPC NOT FOUND")}, accept 'first craft' -> {(acceptedSecondQuest ? "accepted" : "FAILED")}");
+                var talkedToGrimbold = TestTalkToNpc("grimbold");
+                var acceptedFirstCraft = talkedToGrimbold && TestAcceptQuest("first_craft");
+                GD.Print($"AUTOTEST: talk to Grimbold -> {(talkedToGrimbold ? "dialogue opened" : "NPC NOT FOUND")}, accept 'first craft' -> {(acceptedFirstCraft ? "accepted" : "FAILED")}");
                 _autoTestTimer = 0.5;
                 _autoTestStep = 3;
                 break;
@@ -113,10 +113,10 @@ public partial class Main
             {
                 // Each zone teleport is followed by a separate 0.3 s step that logs currentZone,
                 // because zone entry is only read on a later frame.
-                var onRoad = TestTeleportToZone("frosthold");
+                var reachedFrosthold = TestTeleportToZone("frosthold");
                 _autoTestTimer = 0.3;
                 _autoTestStep = 11;
-                GD.Print($"AUTOTEST: teleport to Frosthold -> {(onRoad ? "ok" : "FAILED")}, NPCs spawned={DebugFrostholdNpcsSpawned}");
+                GD.Print($"AUTOTEST: teleport to Frosthold -> {(reachedFrosthold ? "ok" : "FAILED")}, NPCs spawned={DebugFrostholdNpcsSpawned}");
                 break;
             }
             case 11:
@@ -126,10 +126,10 @@ public partial class Main
                 break;
             case 12:
             {
-                var onIslandC = TestTeleportToZone("emberreach");
+                var reachedEmberreach = TestTeleportToZone("emberreach");
                 _autoTestTimer = 0.3;
                 _autoTestStep = 13;
-                GD.Print($"AUTOTEST: teleport to Emberreach -> {(onIslandC ? "ok" : "FAILED")}, NPCs spawned={DebugEmberreachNpcsSpawned}");
+                GD.Print($"AUTOTEST: teleport to Emberreach -> {(reachedEmberreach ? "ok" : "FAILED")}, NPCs spawned={DebugEmberreachNpcsSpawned}");
                 break;
             }
             case 13:
@@ -139,10 +139,10 @@ public partial class Main
                 break;
             case 14:
             {
-                var onIslandE = TestTeleportToZone("sunmeadow");
+                var reachedSunmeadow = TestTeleportToZone("sunmeadow");
                 _autoTestTimer = 0.3;
                 _autoTestStep = 15;
-                GD.Print($"AUTOTEST: teleport to Sunmeadow -> {(onIslandE ? "ok" : "FAILED")}, NPCs spawned={DebugSunmeadowNpcsSpawned}");
+                GD.Print($"AUTOTEST: teleport to Sunmeadow -> {(reachedSunmeadow ? "ok" : "FAILED")}, NPCs spawned={DebugSunmeadowNpcsSpawned}");
                 break;
             }
             case 15:
@@ -215,10 +215,10 @@ public partial class Main
             }
             case 23:
             {
-                var attunedAndEntered = TestTeleportToDungeon();
+                var reachedDungeon = TestTeleportToDungeon();
                 _autoTestTimer = 0.3;
                 _autoTestStep = 24;
-                GD.Print($"AUTOTEST: teleport to Deep Mine -> {(attunedAndEntered ? "ok" : "FAILED")}");
+                GD.Print($"AUTOTEST: teleport to Deep Mine -> {(reachedDungeon ? "ok" : "FAILED")}");
                 break;
             }
             case 24:
@@ -241,9 +241,9 @@ public partial class Main
                 }
                 else
                 {
-                    var santaPos = _player?.GlobalPosition;
+                    var clientPos = _player?.GlobalPosition;
                     // -1 stands in for a server position that has not been received yet.
-                    GD.Print($"AUTOTEST: duel walkout done -> client={santaPos} server=({Math.Round(_serverSelfX ?? -1, 1)}|{Math.Round(_serverSelfZ ?? -1, 1)}) in {_duelWalkSteps} hops (server pos should read outside every safe zone)");
+                    GD.Print($"AUTOTEST: duel walkout done -> client={clientPos} server=({Math.Round(_serverSelfX ?? -1, 1)}|{Math.Round(_serverSelfZ ?? -1, 1)}) in {_duelWalkSteps} hops (server pos should read outside every safe zone)");
                     if (RemotePlayerCount > 0)
                     {
                         var sent = TestChallengeNearestPlayerToDuel();
@@ -296,10 +296,10 @@ public partial class Main
                 break;
             case 29:
             {
-                var onIslandD = TestTeleportToZone("duskmere");
+                var reachedDuskmere = TestTeleportToZone("duskmere");
                 _autoTestTimer = 0.3;
                 _autoTestStep = 30;
-                GD.Print($"AUTOTEST: teleport to Duskmere -> {(onIslandD ? "ok" : "FAILED")}, NPCs spawned={DebugDuskmereNpcsSpawned}");
+                GD.Print($"AUTOTEST: teleport to Duskmere -> {(reachedDuskmere ? "ok" : "FAILED")}, NPCs spawned={DebugDuskmereNpcsSpawned}");
                 break;
             }
             case 30:
@@ -383,18 +383,18 @@ public partial class Main
                 // afterwards.
                 if (_player != null)
                 {
-                    var vigilX = 214f;
-                    var vigilZ = 23f;
+                    var camX = 214f;
+                    var camZ = 23f;
                     var lookX = (float)Zones.IslandE.X;
                     var lookZ = (float)(Zones.IslandE.Z - 5);
                     // The player is placed 1.7 above the surface height so it stands on the ground
                     // rather than inside it.
-                    var vigilY = _heightField.GetSurfaceHeight(vigilX, vigilZ);
-                    _player.GlobalPosition = new Vector3(vigilX, vigilY + 1.7f, vigilZ);
+                    var camGroundY = _heightField.GetSurfaceHeight(camX, camZ);
+                    _player.GlobalPosition = new Vector3(camX, camGroundY + 1.7f, camZ);
                     // Yaw is atan2 of the negated offset toward the look point, so the view faces
                     // that point along Godot's -Z forward; the small negative pitch tilts slightly
                     // down.
-                    _player.SetLook(Mathf.Atan2(-(lookX - vigilX), -(lookZ - vigilZ)), -0.12f);
+                    _player.SetLook(Mathf.Atan2(-(lookX - camX), -(lookZ - camZ)), -0.12f);
                 }
                 // Panels are closed so they do not cover the screenshot; the 0.6 s wait lets a
                 // frame render before capture.
@@ -423,13 +423,13 @@ public partial class Main
                 // afterwards.
                 if (_player != null)
                 {
-                    var windmillX = (float)Zones.IslandD.X;
-                    var windmillZ = (float)(Zones.IslandD.Z - 1);
                     var camX = (float)Zones.IslandD.X;
-                    var camZ = (float)(Zones.IslandD.Z - 10);
-                    var windmillY = _heightField.GetSurfaceHeight(windmillX, windmillZ);
-                    _player.GlobalPosition = new Vector3(windmillX, (float)windmillY + 1.7f, windmillZ);
-                    _player.SetLook(Mathf.Atan2(-(camX - windmillX), -(camZ - windmillZ)), -0.05f);
+                    var camZ = (float)(Zones.IslandD.Z - 1);
+                    var lookX = (float)Zones.IslandD.X;
+                    var lookZ = (float)(Zones.IslandD.Z - 10);
+                    var camGroundY = _heightField.GetSurfaceHeight(camX, camZ);
+                    _player.GlobalPosition = new Vector3(camX, camGroundY + 1.7f, camZ);
+                    _player.SetLook(Mathf.Atan2(-(lookX - camX), -(lookZ - camZ)), -0.05f);
                 }
                 _hud.CloseDismissablePanels();
                 _autoTestTimer = 0.6;
@@ -768,7 +768,7 @@ public partial class Main
         z = Math.Max(1, Math.Min(279, z));
         var groundY = _heightField.GetSurfaceHeight(x, z);
         // The player is placed 1.7 above the surface at the clamped point.
-        _player.GlobalPosition = new Vector3((float)x, (float)groundY + 1.7f, (float)z);
+        _player.GlobalPosition = new Vector3((float)x, groundY + 1.7f, (float)z);
         return $"Teleported to {x:F0}, {z:F0}.";
     }
 

@@ -22,8 +22,8 @@ namespace WorldOfDalnozoCraft
             // Respawn near the village spawn point
             if (_player != null)
             {
-                var gy = _heightField.GetSurfaceHeight(21.5, 21.5);
-                _player.GlobalPosition = new Godot.Vector3(21.5f, (float)gy + 1.7f, 21.5f);
+                var gy = _heightField.GetSurfaceHeight(Village.SpawnX, Village.SpawnZ);
+                _player.GlobalPosition = new Godot.Vector3((float)Village.SpawnX, gy + 1.7f, (float)Village.SpawnZ);
             }
             // Tell the server so it can broadcast
             _socket?.SendDeath("defeated");
@@ -53,8 +53,8 @@ namespace WorldOfDalnozoCraft
 
             // The height is sampled at the spawn column each time, so the returned player lands
             // 1.7 above the current surface.
-            var spawnGy = _heightField.GetSurfaceHeight(21.5, 21.5);
-            _player.GlobalPosition = new Vector3(21.5f, (float)spawnGy + 1.7f, 21.5f);
+            var spawnGy = _heightField.GetSurfaceHeight(Village.SpawnX, Village.SpawnZ);
+            _player.GlobalPosition = new Vector3((float)Village.SpawnX, spawnGy + 1.7f, (float)Village.SpawnZ);
             _player.Velocity = Vector3.Zero;
             _hud.Toast("You fell out of the world - returned to Joschiheim.", 3.0);
         }
@@ -170,8 +170,8 @@ namespace WorldOfDalnozoCraft
 
         private void SpawnPlayer()
         {
-            const double groundX = 21.5;
-            const double groundZ = 21.5;
+            const double groundX = Village.SpawnX;
+            const double groundZ = Village.SpawnZ;
             var groundY = _heightField.GetSurfaceHeight(groundX, groundZ);
 
             _player = new Player();
@@ -191,7 +191,7 @@ namespace WorldOfDalnozoCraft
             _player.AddChild(col);
 
             // Placed 1.7 above the surface, the same spawn height Respawn and CatchVoidFall use.
-            _player.Position = new Vector3((float)groundX, (float)groundY + 1.7f, (float)groundZ);
+            _player.Position = new Vector3((float)groundX, groundY + 1.7f, (float)groundZ);
             AddChild(_player);
             _player.BindCamera(_camera);
             _player.SetBodyModel(PlayerModel.Create(_classData.Id, _character?.AvatarColor ?? "#4287f5"));
@@ -224,7 +224,7 @@ namespace WorldOfDalnozoCraft
                 bool crit = snap.MaxHealth > 0 && hpDrop >= snap.MaxHealth * 0.16;
                 FloatingText.Spawn(
                     _effectsRoot,
-                    inst.GlobalPosition + Vector3.Up * (1.6f + (float)GD.Randf() * 0.4f),
+                    inst.GlobalPosition + Vector3.Up * (1.6f + GD.Randf() * 0.4f),
                     crit ? $"-{hpDrop:F0}!" : $"-{hpDrop:F0}",
                     crit ? Color.Color8(255, 106, 26) : Color.Color8(255, 210, 80),
                     crit ? 64 : 44);
@@ -360,8 +360,8 @@ namespace WorldOfDalnozoCraft
             _questManager.RecordKill(msg.MobType, OnQuestReady);
             // Only a positive award counts toward gold quests; a zero or missing amount records
             // nothing.
-            if (msg.Gold is int goldTotal && goldTotal > 0)
-                _questManager.RecordGoldEarned(goldTotal, OnQuestReady);
+            if (msg.Gold is int goldAwarded && goldAwarded > 0)
+                _questManager.RecordGoldEarned(goldAwarded, OnQuestReady);
             RefreshNpcMarkers();
         }
 
@@ -379,14 +379,14 @@ namespace WorldOfDalnozoCraft
                 CatchVoidFall();
 
                 // Local-only: zone atmosphere + day/night
-                var (zoneTint, zoneParamA, zoneParamB, zoneMist) =
+                var (zoneTint, zoneFogAmount, zoneDensityAdd, zoneMist) =
                     WorldOfDalnozoCraft.World.ZoneAtmosphere.At(_player.Position.X, _player.Position.Z);
-                _dayNight.SetZoneAtmosphere(zoneTint, zoneParamA, zoneParamB);
+                _dayNight.SetZoneAtmosphere(zoneTint, zoneFogAmount, zoneDensityAdd);
                 _weatherFx.SetMist(zoneMist);
                 _dayNight.Update(delta, _player.Position);
-                var biomeRow = _heightField.ColumnAt(_player.Position.X, _player.Position.Z);
+                var column = _heightField.ColumnAt(_player.Position.X, _player.Position.Z);
                 _weatherFx.SetNightAmbience(_dayNight.IsNight);
-                _weatherFx.Update(_player.Position, biomeRow.Biome);
+                _weatherFx.Update(_player.Position, column.Biome);
                 if (_hud.MapPanelVisible)
                     _hud.UpdateMapPlayer(_player.Position, _player.Rotation.Y);
                 _hud.UpdateMinimapPlayer(_player.Position, _player.Rotation.Y);
@@ -402,9 +402,9 @@ namespace WorldOfDalnozoCraft
                 if (_musicPollTimer >= 1.0)
                 {
                     _musicPollTimer = 0;
-                    var mk = _insideDungeonNow ? "dungeon" : _bloodMoonActive ? "bloodmoon"
+                    var musicKey = _insideDungeonNow ? "dungeon" : _bloodMoonActive ? "bloodmoon"
                               : _dayNight.IsNight ? "night" : "day";
-                    _audio?.SetMusic(mk);
+                    _audio?.SetMusic(musicKey);
                 }
             }
 
@@ -443,8 +443,8 @@ namespace WorldOfDalnozoCraft
             // reports not arrived. Walking starts on the next call.
             if (!_duelWalkoutSynced)
             {
-                var sx = _serverSelfX ?? 21.5;
-                var sz = _serverSelfZ ?? 21.5;
+                var sx = _serverSelfX ?? Village.SpawnX;
+                var sz = _serverSelfZ ?? Village.SpawnZ;
                 var snap = new Vector3((float)sx, _player.GlobalPosition.Y, (float)sz);
                 snap.Y = _heightField.GetSurfaceHeight(snap.X, snap.Z) + 1.7f;
                 _player.GlobalPosition = snap;

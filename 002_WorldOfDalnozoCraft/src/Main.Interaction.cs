@@ -105,10 +105,10 @@ public partial class Main : Node3D
     {
         if (_player is null) return null;
         var pos = _player.GlobalPosition;
-        // Picks the nearest vendor within 6 units on the X/Z plane; height is ignored.
+        // Picks the nearest vendor within trade range on the X/Z plane; height is ignored.
         return Village.Vendors
             .Select(v => (v, d: Math.Sqrt(Math.Pow(v.X - pos.X, 2) + Math.Pow(v.Z - pos.Z, 2))))
-            .Where(t => t.d <= 6.0)
+            .Where(t => t.d <= Village.TradeRange)
             .OrderBy(t => t.d)
             .Select(t => t.v)
             .FirstOrDefault();
@@ -324,7 +324,7 @@ public partial class Main : Node3D
         {
             var npc = NpcInstance.Create(g.Id, g.Name, isVendor: false, new Color(0.45f, 0.38f, 0.6f), NpcRigs.LookFor(g.Id));
             var groundY = _heightField.GetSurfaceHeight(g.X, g.Z);
-            npc.Position = new Vector3((float)g.X, (float)groundY, (float)g.Z);
+            npc.Position = new Vector3((float)g.X, groundY, (float)g.Z);
             _npcsRoot.AddChild(npc);
             _npcs[g.Id] = npc;
         }
@@ -332,7 +332,7 @@ public partial class Main : Node3D
         {
             var npc = NpcInstance.Create(v.Id, v.Name, isVendor: true, new Color(0.25f, 0.35f, 0.55f), NpcRigs.LookFor(v.Id));
             var groundY = _heightField.GetSurfaceHeight(v.X, v.Z);
-            npc.Position = new Vector3((float)v.X, (float)groundY, (float)v.Z);
+            npc.Position = new Vector3((float)v.X, groundY, (float)v.Z);
             _npcsRoot.AddChild(npc);
             _npcs[v.Id] = npc;
         }
@@ -409,7 +409,7 @@ public partial class Main : Node3D
         if (island is null) return false;
         // Place the player at the island's center, just above the ground.
         var groundY = _heightField.GetSurfaceHeight(island.X, island.Z);
-        _player.GlobalPosition = new Vector3((float)island.X, (float)groundY + 1.7f, (float)island.Z);
+        _player.GlobalPosition = new Vector3((float)island.X, groundY + 1.7f, (float)island.Z);
         return true;
     }
 
@@ -417,10 +417,10 @@ public partial class Main : Node3D
     {
         foreach (var (id, npc) in _npcs)
         {
-            var (available, turnIns, progress) = _questManager.QuestsFor(id);
-            // An NPC with quests in progress shows "?" even if it also has quests available.
-            // Turn-ins do not affect the marker.
-            npc.SetMarker(progress.Count > 0 ? "?" : available.Count > 0 ? "!" : "");
+            var (available, active, ready) = _questManager.QuestsFor(id);
+            // An NPC with quests ready to turn in shows "?" even if it also has quests available.
+            // Quests still in progress do not affect the marker.
+            npc.SetMarker(ready.Count > 0 ? "?" : available.Count > 0 ? "!" : "");
         }
     }
 
@@ -433,8 +433,8 @@ public partial class Main : Node3D
             // Talking to any vendor counts as a visit to the "vendor" location for quests.
             _questManager.RecordVisit("vendor", OnQuestReady);
         }
-        var (available, turnIns, progress) = _questManager.QuestsFor(npc.Id);
-        _hud.ShowDialogue(npc.DisplayName, npc.IsVendor, available, turnIns, progress);
+        var (available, active, ready) = _questManager.QuestsFor(npc.Id);
+        _hud.ShowDialogue(npc.DisplayName, npc.IsVendor, available, active, ready);
         RefreshNpcMarkers();
     }
 
@@ -452,7 +452,7 @@ public partial class Main : Node3D
     private void OnQuestReady(QuestState q)
     {
         // Daily quests turn in at once, with no NPC involved.
-        if (q.Def.Giver == "daily")
+        if (q.Def.Giver == DailyQuests.GiverId)
         {
             TurnInQuest(q.Def.Id);
             if (_player is not null)

@@ -440,9 +440,9 @@ public partial class Main : Node3D
         _lastBossLabel = msg.Label;
         _lastBossOutcome = msg.Outcome;
         _lastBossHitMs = Time.GetTicksMsec();
-        var (text, isPlayer) = BossText.Hit(msg.Outcome, msg.Label, msg.Damage);
+        var (text, positive) = BossText.Hit(msg.Outcome, msg.Label, msg.Damage);
         _hud.Toast(text, 2.0);
-        if (isPlayer && _player != null)
+        if (positive && _player != null)
         {
             // Only attacks the player avoided get floating text. The outcome is either "dodged" or
             // the guarded case.
@@ -500,7 +500,7 @@ public partial class Main : Node3D
     private void OnPlayerDamage(PlayerDamageMessage msg)
     {
         // Damage from other players floors at 1 rather than 0, so it can never bring health to
-        // zero or trigger Respawn. Mob attacks below floor at 0 and do respawn.
+        // zero or trigger Respawn. Mob attacks (OnMobAttack) floor at 0 and do respawn.
         _currentHealth = Math.Max(1, _currentHealth - msg.Damage);
         UpdateUnitFrameHealth();
         _hud.Toast($"{msg.FromName ?? "Someone"} hits you for {msg.Damage:F0}", 1.4);
@@ -559,9 +559,9 @@ public partial class Main : Node3D
         GD.Print($"duel end: winner={msg.WinnerName ?? "(draw)"}");
         // A duel end for someone else's duel (its winner is neither of us) must leave our duel,
         // the target frame and toasts alone. A draw names no winner and is taken as ours.
-        var wasOpponent = _duelOpponentId != null
+        var isOurDuel = _duelOpponentId != null
             && (msg.WinnerId == null || msg.WinnerId == _selfId || msg.WinnerId == _duelOpponentId);
-        if (!wasOpponent) return; // not my duel
+        if (!isOurDuel) return; // not my duel
         _duelOpponentId = null;
         _duelOpponentName = null;
         _hud.UpdateTargetFrame(null, 0, 0);

@@ -43,8 +43,7 @@ public partial class Main : Node3D
     /// </summary>
     private readonly Dictionary<(int, int, int), ResourceNodeInstance> _nodesByCell = new();
     /// <summary>
-    /// Cells are queued in the order harvest requests go out, so replies are matched to them first
-    /// in, first out.
+    /// Harvested cells wait here until DrainHarvestQueue sends them, first in, first out.
     /// </summary>
     private readonly Queue<(int, int, int)> _pendingHarvestCells = new();
     /// <summary>
@@ -70,7 +69,7 @@ public partial class Main : Node3D
     /// <summary>Per-ability cooldown timer (key -> seconds remaining).</summary>
     private readonly Dictionary<string, double> _abilityCooldowns = new();
 
-    /// <summary>Talent points spent per ability.</summary>
+    /// <summary>Talent ranks spent per talent id.</summary>
     private Dictionary<string, int> _talents = new();
 
     private static readonly GColor HitSparkColor = GColor.Color8(255, 230, 168);

@@ -35,7 +35,7 @@ public sealed class QuestManager
         foreach (var def in defs)
             if (Find(def.Id) == null) Quests.Add(new QuestState { Def = def, Accepted = true });
     }
-    public List<QuestState> Dailies => Quests.Where(q => q.Def.Giver == "daily").ToList();
+    public List<QuestState> Dailies => Quests.Where(q => q.Def.Giver == DailyQuests.GiverId).ToList();
 
     // A quest with Def.Requires is unlocked only once that quest is turned in.
     public bool IsUnlocked(QuestState q) => q.Def.Requires == null || Find(q.Def.Requires)?.TurnedIn == true;
@@ -47,7 +47,7 @@ public sealed class QuestManager
     public bool StoryComplete => StoryChapters is { Count: > 0 } s && s.All(q => q.TurnedIn);
 
     // Return (available, active, ready to turn in) quest tiers for a given NPC.
-    public (List<QuestState> avail, List<QuestState> act, List<QuestState> done) QuestsFor(string giverId)
+    public (List<QuestState> available, List<QuestState> active, List<QuestState> ready) QuestsFor(string giverId)
     {
         // Available excludes locked quests; accepted quests split into active or ready by
         // comparing Progress with Target.
