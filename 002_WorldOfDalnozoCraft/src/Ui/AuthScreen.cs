@@ -103,12 +103,11 @@ public partial class AuthScreen : CanvasLayer
 
     private void UpdateOrbitCamera()
     {
-        var x = 20.0 + OrbitRadius * Math.Cos(_orbitAngle);
-        var z = 20.0 + OrbitRadius * Math.Sin(_orbitAngle);
+        var x = WorldKernel.Village.CenterX + OrbitRadius * Math.Cos(_orbitAngle);
+        var z = WorldKernel.Village.CenterZ + OrbitRadius * Math.Sin(_orbitAngle);
         _backdropCamera!.Position = new Vector3((float)x, OrbitHeight, (float)z);
-        // OrbitHeight doubles as the x and z of the look target, so the camera looks at (20, 4,
-        // 20), the same centre the orbit circles; changing the height moves the target too.
-        _backdropCamera.LookAt(new Vector3(OrbitHeight, 4f, OrbitHeight), Vector3.Up);
+        // The camera looks at (20, 4, 20), the same centre the orbit circles.
+        _backdropCamera.LookAt(new Vector3((float)WorldKernel.Village.CenterX, 4f, (float)WorldKernel.Village.CenterZ), Vector3.Up);
     }
 
     private void BuildTitleBar()
@@ -197,7 +196,7 @@ public partial class AuthScreen : CanvasLayer
         // an old code.
         _codeField.Text = "";
         _loginStatus!.Text = awaiting ? $"We sent a 6-digit code to {_codeEmail}. It can take a minute - look in the spam folder too." : "";
-        (awaiting ? (Control)_codeField : _emailField).GrabFocus();
+        (awaiting ? _codeField : _emailField).GrabFocus();
     }
 
     private async Task DoLoginAsync()

@@ -224,8 +224,8 @@ namespace WorldOfDalnozoCraft.Ui
         {
             foreach (var child in _questLogList.GetChildren(false)) child.QueueFree();
 
-            var header1 = new Label { Text = "— Active Quests —", Modulate = new Color(1f, 0.85f, 0.3f) };
-            _questLogList.AddChild(header1);
+            var activeHeader = new Label { Text = "— Active Quests —", Modulate = new Color(1f, 0.85f, 0.3f) };
+            _questLogList.AddChild(activeHeader);
             if (active.Count == 0)
                 _questLogList.AddChild(new Label { Text = "(none - talk to an NPC in the village)" });
             else
@@ -262,13 +262,13 @@ namespace WorldOfDalnozoCraft.Ui
             // each press runs whatever ShowDuelRequestPrompt or ShowDuelChallengeConfirm stored
             // most recently. Each button hides its own panel before invoking, so a handler that
             // reopens a prompt is not hidden again afterwards.
-            _duelRequestPanel = BuildDuelPopup(root, 90f, out _duelRequestLabel,
+            _duelRequestPanel = BuildPromptPopup(root, 90f, out _duelRequestLabel,
                 ("Accept", () => { _duelRequestPanel.Visible = false; _duelRequestAccept?.Invoke(); }),
                 ("Decline", () => { _duelRequestPanel.Visible = false; _duelRequestDecline?.Invoke(); }));
 
             // Cancel only hides the panel and sends nothing back to the caller; placed at y 200,
             // below the request popup at 90, so both can be visible at once.
-            _duelChallengePanel = BuildDuelPopup(root, 200f, out _duelChallengeLabel,
+            _duelChallengePanel = BuildPromptPopup(root, 200f, out _duelChallengeLabel,
                 ("Challenge", () => { _duelChallengePanel.Visible = false; _duelChallengeConfirm?.Invoke(); }),
                 ("Cancel", () => { _duelChallengePanel.Visible = false; }));
         }
@@ -278,7 +278,7 @@ namespace WorldOfDalnozoCraft.Ui
         /// becomes one button in a single row, in the order given. The label is handed back through
         /// out so the caller can set the prompt text later.
         /// </summary>
-        private static Panel BuildDuelPopup(Control root, float y, out Label label, params (string text, Action onPressed)[] buttons)
+        private static Panel BuildPromptPopup(Control root, float y, out Label label, params (string text, Action onPressed)[] buttons)
         {
             // Same centring as the dialogue panel: -160 is half of the 320 width.
             var panel = new Panel { AnchorLeft = 0.5f, AnchorRight = 0.5f, Position = new Vector2(-160, y), CustomMinimumSize = new Vector2(320, 90) };

@@ -6,8 +6,6 @@ using WorldOfDalnozoCraft.Net;
 using WorldOfDalnozoCraft.Net.Protocol;
 using WorldOfDalnozoCraft.Systems;
 
-using Char = WorldOfDalnozoCraft.Net.Protocol.Character;
-
 namespace WorldOfDalnozoCraft.Ui;
 
 public partial class Hud : CanvasLayer
@@ -89,7 +87,7 @@ public partial class Hud : CanvasLayer
     {
         // Each button hides the popup before running its callback, so a callback that raises a
         // fresh invite prompt leaves that new prompt visible.
-        _partyInvitePanel = BuildDuelPopup(
+        _partyInvitePanel = BuildPromptPopup(
             root,
             y: 300f,
             out _partyInviteLabel,
@@ -140,8 +138,7 @@ public partial class Hud : CanvasLayer
     {
         _guildPanel = new Panel { Position = new Vector2(20, 140), CustomMinimumSize = new Vector2(460, 340) };
         _guildPanel.Visible = false;
-        // Nested child of _guildPanel, so it shows and hides with the panel; the panel starts
-        // hidden and is only opened through ToggleGuildPanel.
+        // The panel starts hidden and is only opened through ToggleGuildPanel.
         root.AddChild(_guildPanel);
         var box = new VBoxContainer { Position = new Vector2(12, 12), CustomMinimumSize = new Vector2(436, 316) };
         _guildPanel.AddChild(box);
@@ -247,7 +244,7 @@ public partial class Hud : CanvasLayer
 
     private void BuildGuildInvitePanel(Control root)
     {
-        _guildInvitePanel = BuildDuelPopup(
+        _guildInvitePanel = BuildPromptPopup(
             root,
             y: 400f,
             out _guildInviteLabel,
@@ -398,12 +395,12 @@ public partial class Hud : CanvasLayer
         else ShowOnly(_characterPanel);
     }
 
-    public void UpdateCharacterPanel(Char c, ClassData classData, GearBonuses bonuses, Dictionary<string, int> talents, int skillPoints, int streak = 0, int bestStreak = 0)
+    public void UpdateCharacterPanel(Character c, ClassData classData, GearBonuses bonuses, Dictionary<string, int> talents, int skillPoints, int streak = 0, int bestStreak = 0)
     {
         // Gear bonuses are nullable; a missing bonus counts as 0. The base stat is truncated to an
         // int first, so 12.9 base with +3 gear shows 15.
-        var baseAttack = (int)c.Attack + (bonuses.Attack ?? 0);
-        var baseDefense = (int)c.Defense + (bonuses.Defense ?? 0);
+        var totalAttack = (int)c.Attack + (bonuses.Attack ?? 0);
+        var totalDefense = (int)c.Defense + (bonuses.Defense ?? 0);
         var critBonus = bonuses.Crit ?? 0;
         var talentData = Talents.For(c.ClassId);
         // Sums every stored rank, including talents that are not in this class's list.
@@ -415,8 +412,8 @@ public partial class Hud : CanvasLayer
             $"{classData.Icon} {c.Name}{(c.Title != null ? "  «" + c.Title + "»" : "")}\n{classData.Name} · Level {c.Level}\n\n"
             + $"XP: {c.Xp:F0} / {c.XpToLevel:F0}\n"
             + $"Health: {c.MaxHealth:F0}   Mana: {c.MaxMana:F0}\n"
-            + $"Attack: {baseAttack} ({(int)c.Attack} base + {bonuses.Attack ?? 0} gear)\n"
-            + $"Defense: {baseDefense} ({(int)c.Defense} base + {bonuses.Defense ?? 0} gear)\n"
+            + $"Attack: {totalAttack} ({(int)c.Attack} base + {bonuses.Attack ?? 0} gear)\n"
+            + $"Defense: {totalDefense} ({(int)c.Defense} base + {bonuses.Defense ?? 0} gear)\n"
             + $"Crit: {critBonus}%\n"
             + $"Gold: {c.Gold} 🪙\n"
             + $"🔥 Login streak: {streak} day{(streak == 1 ? "" : "s")} (best {bestStreak})\n\n"

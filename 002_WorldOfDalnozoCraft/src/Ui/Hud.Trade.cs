@@ -144,7 +144,7 @@ public partial class Hud
     {
         // Each button hides the popup before invoking the callback stored by the latest
         // ShowTradeInvitePrompt.
-        _tradeInvitePanel = BuildDuelPopup(root, 490, out _tradeInviteLabel,
+        _tradeInvitePanel = BuildPromptPopup(root, 490, out _tradeInviteLabel,
             ("Accept", () => { _tradeInvitePanel.Visible = false; _tradeInviteAccept?.Invoke(); }),
             ("Decline", () => { _tradeInvitePanel.Visible = false; _tradeInviteDecline?.Invoke(); }));
     }

@@ -49,14 +49,14 @@ public partial class TouchControls : Control
 
         // LayoutButtons reaches these by index, so this add order (attack, jump, target, abilities
         // 1 to 3, menu) must not change.
-        Color look = new(0.55f, 0.75f, 1.0f, 1f), warm = new(1f, 0.7f, 0.35f, 1f);
+        Color cool = new(0.55f, 0.75f, 1.0f, 1f), warm = new(1f, 0.7f, 0.35f, 1f);
         _buttons.Add(new TouchButton { Action = "attack_or_interact", Label = "⚔", Tint = warm });
-        _buttons.Add(new TouchButton { Action = "jump", Label = "⤴", Tint = look });
-        _buttons.Add(new TouchButton { Action = "target_nearest", Label = "⊙", Tint = look });
-        _buttons.Add(new TouchButton { Action = "ability_1", Label = "1", Tint = look });
-        _buttons.Add(new TouchButton { Action = "ability_2", Label = "2", Tint = look });
-        _buttons.Add(new TouchButton { Action = "ability_3", Label = "3", Tint = look });
-        _buttons.Add(new TouchButton { Action = "pause_menu", Label = "☰", Tint = look });
+        _buttons.Add(new TouchButton { Action = "jump", Label = "⤴", Tint = cool });
+        _buttons.Add(new TouchButton { Action = "target_nearest", Label = "⊙", Tint = cool });
+        _buttons.Add(new TouchButton { Action = "ability_1", Label = "1", Tint = cool });
+        _buttons.Add(new TouchButton { Action = "ability_2", Label = "2", Tint = cool });
+        _buttons.Add(new TouchButton { Action = "ability_3", Label = "3", Tint = cool });
+        _buttons.Add(new TouchButton { Action = "pause_menu", Label = "☰", Tint = cool });
 
         Visible = DisplayServer.IsTouchscreenAvailable();
         LayoutButtons();

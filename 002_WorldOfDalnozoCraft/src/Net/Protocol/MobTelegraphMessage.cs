@@ -1,14 +1,11 @@
 namespace WorldOfDalnozoCraft.Net.Protocol;
 
 /// <summary>
-/// Server warning before a mob attack; string members default to empty so a missing field never
-/// yields null.
+/// Server warning before a mob attack; MobId and MobType default to empty, while Elite, Attack
+/// and Label are null when the server omits them.
 /// </summary>
 public sealed class MobTelegraphMessage
 {
-    /// <summary>
-    /// Empty defaults keep string members non-null when the server omits them.
-    /// </summary>
     public string MobId { get; set; } = "";
     public string MobType { get; set; } = "";
     public string? Elite { get; set; }
