@@ -109,7 +109,7 @@ public partial class DayNightCycle : Node
                 ReflectedLightSource = Godot.Environment.ReflectionSource.Sky,
                 FogEnabled = true,
                 FogLightColor = DayFog,
-                FogDensity = 0.0045f,
+                FogDensity = DayFogDensity,
                 FogSunScatter = 0.4f,
                 FogAerialPerspective = 0.6f,
                 FogSkyAffect = 0.5f,

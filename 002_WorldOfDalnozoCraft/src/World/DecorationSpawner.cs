@@ -56,7 +56,7 @@ public static class DecorationSpawner
         h = (h ^ (h >> 16)) & 0xFFFFFFFFL;
         // Keeps the low three decimal digits, so the result is one of 0.000 to 0.999 in steps of
         // 0.001. For example, h = 123456 gives 456, which returns 0.456.
-        return (double)(h % 1000L) / 1000.0;
+        return (h % 1000L) / 1000.0;
     }
 
     /// <summary>
@@ -96,7 +96,7 @@ public static class DecorationSpawner
         return st.Commit()!;
     }
 
-    /// <summary>Green tufts (plain meadow) or dry tufts (grief golden wheat) per GrassDensity.</summary>
+    /// <summary>Green tufts (plains) or dry tufts (desert) per GrassDensity.</summary>
     public static void SpawnGrassClutter(Node3D parent, HeightField heightField, int minX, int minZ, int maxX, int maxZ)
     {
         var greenTransforms = new List<Transform3D>();
@@ -107,11 +107,11 @@ public static class DecorationSpawner
             for (int z = minZ; z < maxZ; z++)
             {
                 Column c = heightField.ColumnAt(x, z);
-                // Only these two biomes get tufts. Wheat cells take the dry material and meadow
+                // Only these two biomes get tufts. Desert cells take the dry material and plains
                 // cells take the green one.
-                bool wheat = c.Biome is Biomes.Desert;
+                bool dry = c.Biome is Biomes.Desert;
                 bool plain = c.Biome is Biomes.Plains;
-                if (!wheat && !plain)
+                if (!dry && !plain)
                 {
                     continue;
                 }
@@ -139,10 +139,10 @@ public static class DecorationSpawner
                     .Scaled(Vector3.One * (float)scale);
                 // A jitter in [-0.5, 0.5) times 0.6 keeps the offset within 0.3 of the cell
                 // centre, so a tuft never leaves its cell.
-                Vector3 origin = new(x + 0.5f + (float)jx * 0.6f, (float)c.TerrainHeight, z + 0.5f + (float)jz * 0.6f);
+                Vector3 origin = new(x + 0.5f + (float)jx * 0.6f, c.TerrainHeight, z + 0.5f + (float)jz * 0.6f);
                 var transform = new Transform3D(basis, origin);
 
-                (wheat ? dryTransforms : greenTransforms).Add(transform);
+                (dry ? dryTransforms : greenTransforms).Add(transform);
             }
         }
 
@@ -191,7 +191,7 @@ public static class DecorationSpawner
         for (int b = 0; b < 2; b++)
         {
             // Angles 0 and 90 degrees give the two perpendicular blades.
-            float a = b * Mathf.Pi / 2f * 1.0f; // perpendicular blades
+            float a = b * Mathf.Pi / 2f;
             Vector3 e = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * radius;
             Vector3 apx = Vector3.Up * height;
             Vector3 w = -e, x = e;
@@ -219,8 +219,7 @@ public static class DecorationSpawner
             for (int z = minZ; z < maxZ; z++)
             {
                 Column c = heightField.ColumnAt(x, z);
-                // Wildflowers grow only on Plain Meadow above the water line. Wheat fields get
-                // none.
+                // Wildflowers grow only on plains above the water line. Desert gets none.
                 if (c.Biome is not Biomes.Plains || c.TerrainHeight <= 5)
                 {
                     continue;
@@ -239,7 +238,7 @@ public static class DecorationSpawner
                 Basis basis = Basis.Identity.Rotated(Vector3.Up, (float)yaw);
                 // A factor of 0.7 keeps flowers within 0.35 of the cell centre. Flowers are not
                 // scaled.
-                Vector3 origin = new(x + 0.5f + (float)jx * 0.7f, (float)c.TerrainHeight, z + 0.5f + (float)jz * 0.7f);
+                Vector3 origin = new(x + 0.5f + (float)jx * 0.7f, c.TerrainHeight, z + 0.5f + (float)jz * 0.7f);
                 var transform = new Transform3D(basis, origin);
                 (colour < 0.34 ? pinkTransforms : colour < 0.67 ? goldTransforms : blueTransforms).Add(transform);
             }
@@ -318,7 +317,7 @@ public static class DecorationSpawner
                     boulder = sphere;
                 }
                 // Boulders sit at the cell centre with no jitter. Only yaw and scale vary.
-                boulder.Position = new Vector3(x + 0.5f, (float)c.TerrainHeight, z + 0.5f);
+                boulder.Position = new Vector3(x + 0.5f, c.TerrainHeight, z + 0.5f);
                 boulder.Scale = Vector3.One * scale;
                 boulder.RotationDegrees = new Vector3(0f, Mathf.RadToDeg(yaw), 0f);
                 parent.AddChild(boulder);
@@ -353,10 +352,10 @@ public static class DecorationSpawner
     /// </summary>
     public static void SpawnDuskmereFlora(Node3D parent, HeightField heightField)
     {
-        double dx = Zones.IslandE.X, dz = Zones.IslandE.Z, r = Zones.IslandE.Radius;
+        double centerX = Zones.IslandE.X, centerZ = Zones.IslandE.Z, r = Zones.IslandE.Radius;
         // The loop bounds are the island disc's bounding square padded by 2 cells. The disc test
         // below discards the corners.
-        int minX = (int)(dx - r - 2), maxX = (int)(dx + r + 2), minZ = (int)(dz - r - 2), maxZ = (int)(dz + r + 2);
+        int minX = (int)(centerX - r - 2), maxX = (int)(centerX + r + 2), minZ = (int)(centerZ - r - 2), maxZ = (int)(centerZ + r + 2);
         double hx = Zones.IslandE.X, hz = Zones.IslandE.Z - 5.0; // centre of the clear disc
 
         var dusk = new Node3D { Name = "DuskmereFlora" };
@@ -366,7 +365,7 @@ public static class DecorationSpawner
         {
             for (int z = minZ; z < maxZ; z++)
             {
-                double ex = x - dx, ez = z - dz;
+                double ex = x - centerX, ez = z - centerZ;
                 // Cells outside the island radius are skipped. The comparison uses squared
                 // distances to avoid a square root.
                 if (ex * ex + ez * ez > r * r)

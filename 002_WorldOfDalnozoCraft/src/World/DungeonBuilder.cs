@@ -64,7 +64,7 @@ public static class DungeonBuilder
         
         // The gap spans z 22.5 to 25.5, the same 3-wide band as the stair, which is centred at z
         // 24 with depth 3.
-        double gapCenterZ = 24.0;
+        double gapCenterZ = Dungeon.StairZMid;
         double gapWidth = 3.0;
         double gapZ0 = gapCenterZ - gapWidth / 2.0;
         double gapZ1 = gapCenterZ + gapWidth / 2.0;
@@ -104,9 +104,9 @@ public static class DungeonBuilder
         {
             // Steps drop one unit per step from y 10 and are clamped at the floor. For example,
             // FloorY 4 gives steps at x 58 to 64 with heights 10 down to 4.
-            int y = Math.Max(bottomY, 10 - i);
-            double x = 58 + i;
-            AddBox(root, FloorMaterial, new Vector3(1f, 1f, 3f), new Vector3((float)x, y - 0.5f, 24f));
+            int y = Math.Max(bottomY, (int)Dungeon.StairTopFloor - i);
+            double x = Dungeon.StairX0 + i;
+            AddBox(root, FloorMaterial, new Vector3(1f, 1f, 3f), new Vector3((float)x, y - 0.5f, (float)Dungeon.StairZMid));
             
             // A torch is placed every third step, starting at i = 1, on the z 23 side.
             if (i % 3 == 1)

@@ -83,35 +83,35 @@ public static class DuskmereBuilder
             double gy = heightField.GetSurfaceHeight(x, z);
             // Indices 2 and 5 are the fallen stones; changing StoneCount below 6 leaves fewer than
             // two fallen.
-            bool cracked = i == 2 || i == 5;
+            bool fallen = i == 2 || i == 5;
             // Face every stone inward toward the core, with a small alternating lean so
             // the ring reads as weathered rather than machined.
             double facing = Mathf.RadToDeg(-a) + 90;
 
             // A fallen stone lies almost flat (88 degrees about X), sits only 0.15 above ground,
             // and has no collision.
-            if (cracked)
+            if (fallen)
             {
-                var leaning = new Node3D
+                var fallenStone = new Node3D
                 {
                     Position = new Vector3((float)x, (float)(gy + 0.15), (float)z),
                     RotationDegrees = new Vector3(88, (float)facing + 12, 6),
                 };
-                root.AddChild(leaning);
-                AddSlab(leaning, MudStone, new Vector3(1.0f, 2.6f, 0.45f), Vector3.Zero, false);
+                root.AddChild(fallenStone);
+                AddSlab(fallenStone, MudStone, new Vector3(1.0f, 2.6f, 0.45f), Vector3.Zero, false);
             }
             else
             {
                 // Heights cycle every three stones: 2.6, 2.95, 3.3.
                 double h = 2.6 + (i % 3) * 0.35;
-                int sign = i % 2 == 0 ? 5 : -4;
-                int tilt = i % 3 == 0 ? 4 : -3;
+                int leanX = i % 2 == 0 ? 5 : -4;
+                int leanZ = i % 3 == 0 ? 4 : -3;
                 // The pillar centre is half its height up, minus 0.3, so the foot is sunk 0.3 into
                 // the ground to hide slope gaps.
                 var pillar = new Node3D
                 {
                     Position = new Vector3((float)x, (float)(gy + h / 2 - 0.3), (float)z),
-                    RotationDegrees = new Vector3(sign, (float)facing, tilt),
+                    RotationDegrees = new Vector3(leanX, (float)facing, leanZ),
                 };
                 root.AddChild(pillar);
                 AddSlab(pillar, PaleStone, new Vector3(0.9f, (float)h, 0.4f), Vector3.Zero, true);

@@ -116,7 +116,7 @@ public static class ModularBuilding
         var foundation = new MeshInstance3D
         {
             Mesh = new BoxMesh { Size = new Vector3((float)w + 0.5f, baseH, (float)d + 0.5f) },
-            Position = new Vector3(0f, -baseH / 2f - 0.0f, 0f)
+            Position = new Vector3(0f, -baseH / 2f, 0f)
         };
         foundation.Mesh.SurfaceSetMaterial(0, new StandardMaterial3D
         { AlbedoColor = Color.Color8(106, 102, 96), Roughness = 1f });
@@ -207,7 +207,7 @@ public static class ModularBuilding
     {
         // side: 0 = +Z wall (pieces along X at z=+d/2), 1 = +X, 2 = -Z, 3 = -X
         float yaw = side * 90f;
-        double along_len = (side % 2 == 0) ? d / 2.0 : w / 2.0;
+        double wallOffset = (side % 2 == 0) ? d / 2.0 : w / 2.0;
         double along = (side % 2 == 0) ? w : d;
         // With an even count the door lands right of centre. For count 4, mid is 2 and the door
         // sits at t = +1.
@@ -219,10 +219,10 @@ public static class ModularBuilding
             // Sides 2 and 3 negate t so the pieces keep the same order relative to their own yaw.
             Vector3 p = side switch
             {
-                0 => new Vector3((float)t, y0, (float)along_len),
-                1 => new Vector3((float)along_len, y0, (float)t),
-                2 => new Vector3((float)-t, y0, (float)-along_len),
-                _ => new Vector3((float)-along_len, y0, (float)-t)
+                0 => new Vector3((float)t, y0, (float)wallOffset),
+                1 => new Vector3((float)wallOffset, y0, (float)t),
+                2 => new Vector3((float)-t, y0, (float)-wallOffset),
+                _ => new Vector3((float)-wallOffset, y0, (float)-t)
             };
             bool isDoor = hasDoor && i == mid;
             string name = isDoor ? style.WallDoor
@@ -275,7 +275,7 @@ public static class ModularBuilding
         if (nx * nz >= 6)
         {
             Add(root, "props", "Bookcase_2",
-                new Vector3((float)(-w / 2 + 0.5), 0.04f, (float)(d / 2 - 1.2)) * 1f, 90f);
+                new Vector3((float)(-w / 2 + 0.5), 0.04f, (float)(d / 2 - 1.2)), 90f);
             // cauldron in the opposite corner of larger houses
             Add(root, "props", "Cauldron", new Vector3((float)(w / 2 - 0.8), 0.04f, (float)(d / 2 - 0.9)), 0f);
         }
@@ -287,7 +287,7 @@ public static class ModularBuilding
     {
         // This is the distance from the centre to the door wall: d/2 for ±Z doors and w/2 for ±X
         // doors.
-        float along = doorSide % 2 == 0 ? (float)(d / 2.0) : (float)(w / 2.0);
+        float wallOffset = doorSide % 2 == 0 ? (float)(d / 2.0) : (float)(w / 2.0);
         // The door piece sits one unit off centre when its wall has an even piece count (see
         // WallSide). Poles 1.7 either side of it stand just outside the 2-wide piece and 0.7 out
         // from the wall.
@@ -296,10 +296,10 @@ public static class ModularBuilding
         {
             Vector3 p = doorSide switch
             {
-                0 => new Vector3(t, 0.04f, along + 0.7f),
-                1 => new Vector3(along + 0.7f, 0.04f, t),
-                2 => new Vector3(-t, 0.04f, -along - 0.7f),
-                _ => new Vector3(-along - 0.7f, 0.04f, -t)
+                0 => new Vector3(t, 0.04f, wallOffset + 0.7f),
+                1 => new Vector3(wallOffset + 0.7f, 0.04f, t),
+                2 => new Vector3(-t, 0.04f, -wallOffset - 0.7f),
+                _ => new Vector3(-wallOffset - 0.7f, 0.04f, -t)
             };
             var pole = new MeshInstance3D
             {

@@ -80,18 +80,18 @@ public partial class NpcInstance : StaticBody3D
                 var top = new MeshInstance3D { Mesh = new CylinderMesh { TopRadius = 0.14f, BottomRadius = 0.17f, Height = 0.16f }, Position = new Vector3(0, 1.75f, 0) };
                 top.Mesh.SurfaceSetMaterial(0, wood);
                 body.AddChild(top);
-                var arm2 = new MeshInstance3D { Mesh = new BoxMesh { Size = new Vector3(0.16f, 0.18f, 0.10f) }, Position = new Vector3(0.28f, 0.6f, 0.05f), RotationDegrees = new Vector3(0, 0, -20) };
-                arm2.Mesh.SurfaceSetMaterial(0, wood);
-                body.AddChild(arm2);
+                var pouch = new MeshInstance3D { Mesh = new BoxMesh { Size = new Vector3(0.16f, 0.18f, 0.10f) }, Position = new Vector3(0.28f, 0.6f, 0.05f), RotationDegrees = new Vector3(0, 0, -20) };
+                pouch.Mesh.SurfaceSetMaterial(0, wood);
+                body.AddChild(pouch);
             }
             else
             {
-                var torch = new MeshInstance3D { Mesh = new CylinderMesh { TopRadius = 0.02f, BottomRadius = 0.24f, Height = 0.4f }, Position = new Vector3(0, 1.68f, 0) };
-                torch.Mesh.SurfaceSetMaterial(0, robe);
-                body.AddChild(torch);
-                var handle = new MeshInstance3D { Mesh = new CylinderMesh { TopRadius = 0.03f, BottomRadius = 0.035f, Height = 1.5f }, Position = new Vector3(0.32f, 0.9f, 0.1f) };
-                handle.Mesh.SurfaceSetMaterial(0, wood);
-                body.AddChild(handle);
+                var hood = new MeshInstance3D { Mesh = new CylinderMesh { TopRadius = 0.02f, BottomRadius = 0.24f, Height = 0.4f }, Position = new Vector3(0, 1.68f, 0) };
+                hood.Mesh.SurfaceSetMaterial(0, robe);
+                body.AddChild(hood);
+                var staff = new MeshInstance3D { Mesh = new CylinderMesh { TopRadius = 0.03f, BottomRadius = 0.035f, Height = 1.5f }, Position = new Vector3(0.32f, 0.9f, 0.1f) };
+                staff.Mesh.SurfaceSetMaterial(0, wood);
+                body.AddChild(staff);
                 // The glow orb gets its own material because _Process changes its emission energy
                 // every frame.
                 var orbMat = new StandardMaterial3D { AlbedoColor = TintFor(id, robeColor), EmissionEnabled = true, Emission = TintFor(id, robeColor), EmissionEnergyMultiplier = 1.4f };

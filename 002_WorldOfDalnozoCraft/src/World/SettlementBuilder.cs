@@ -10,7 +10,7 @@ namespace WorldOfDalnozoCraft.World;
 /// idling around the square. The home anchor gets its own villagers.</summary>
 public static class SettlementBuilder
 {
-    /// <param name="parent">The Isles node.</param>
+    /// <param name="parent">The World node.</param>
     /// <param name="hf">The height field that gives the ground height.</param>
     /// <param name="avoid">Ground positions (x,z) of pieces already placed that
     /// houses must keep clear of.</param>
@@ -194,7 +194,7 @@ public static class SettlementBuilder
     {
         // Fixed seed so the home villagers look the same every run.
         var rng = new RandomNumberGenerator { Seed = 777 };
-        const double cx = 20, cz = 20;
+        const double cx = Village.CenterX, cz = Village.CenterZ;
         (double X, double Z, string Job)[] spots =
         {
             (cx - 5.5, cz + 1.5, "Idle_Talking"), (cx - 6.7, cz + 0.5, "Idle_Talking"),
@@ -261,7 +261,7 @@ public static class SettlementBuilder
             double x = cx + Math.Cos(a) * 6.2, z = cz + Math.Sin(a) * 6.2;
             // Yaw toward the center, in the same Atan2(dx, dz) form as villager facing.
             float yaw = Mathf.RadToDeg((float)Math.Atan2(cx - x, cz - z));
-            ModularBuilding.Add(island, "props", piece, new Vector3((float)x, (float)ground(x, z) + 0.02f, (float)z), yaw, scale: piece == "Stall_Empty" ? 1f : 1f);
+            ModularBuilding.Add(island, "props", piece, new Vector3((float)x, (float)ground(x, z) + 0.02f, (float)z), yaw, scale: 1f);
         }
         // Six standing torches around each plaza.
         for (int i = 0; i < 6; i++)

@@ -51,7 +51,7 @@ public static class VillageBuilder
             // surface the terrain samples.
             Func<double, double, double> ground = (double x, double z) => heightField.GetSurfaceHeight(x, z);
             // These values must match the centre used in BuildWall.
-            double cx = 20.0, cz = 20.0;
+            double cx = WorldKernel.Village.CenterX, cz = WorldKernel.Village.CenterZ;
 
             int houseSeed = 1;
             foreach (House h in WorldKernel.Village.Houses)
@@ -120,9 +120,9 @@ public static class VillageBuilder
 
     private static void BuildWall(Node3D root, HeightField heightField)
     {
-        double cx = 20.0, cz = 20.0;
-        const int wallRadius = 12;
-        const int wallHeight = 4;
+        double cx = WorldKernel.Village.CenterX, cz = WorldKernel.Village.CenterZ;
+        const int wallRadius = (int)WorldKernel.Village.WallRadius;
+        const int wallHeight = WorldKernel.Village.WallHeight;
 
         // Foundation is the mean surface height at the four wall midpoints; the wall
         // runs the full perimeter at that level.
@@ -143,7 +143,7 @@ public static class VillageBuilder
         AddBox(root, StoneMaterial, new Vector3(wallRadius * 2 + 1, (float)(wallTop - wallBottom), 1), new Vector3((float)cx, (float)((wallBottom + wallTop) / 2), (float)(cz + wallRadius)), true);
 
         // East wall gets a gate gap: two segments with a 4-wide opening, flanked by lanterns.
-        double gateHalf = 1;
+        double gateHalf = WorldKernel.Village.GateHalf;
         // The east side is built from segments; the other three sides are single boxes.
         float centerY = (float)((wallBottom + wallTop) / 2);
         float height = (float)(wallTop - wallBottom);
@@ -172,20 +172,20 @@ public static class VillageBuilder
     {
         double x0 = h.X0, x1 = h.X0 + h.W, z0 = h.Z0, z1 = h.Z0 + h.D;
 
-        double footprint = 0;
+        double floorY = 0;
         // Sampling at whole cells and taking the highest point keeps the floor from sinking into
         // the slope anywhere in the footprint.
         for (double x = x0; x < x1; x++)
             for (double z = z0; z < z1; z++)
-                footprint = Math.Max(footprint, heightField.GetSurfaceHeight(x, z));
+                floorY = Math.Max(floorY, heightField.GetSurfaceHeight(x, z));
 
         // A wall height of null falls back to 3.
         int wallHeight = h.WallHeight.GetValueOrDefault(3);
         double midX = x0 + h.W / 2.0, midZ = z0 + h.D / 2.0;
-        var wallCenterY = (float)(footprint + wallHeight / 2.0);
+        var wallCenterY = (float)(floorY + wallHeight / 2.0);
 
         // Cobbled floor.
-        AddBox(root, CobbleMaterial, new Vector3((float)h.W, 1f, (float)h.D), new Vector3((float)midX, (float)(footprint - 0.5), (float)midZ), true);
+        AddBox(root, CobbleMaterial, new Vector3((float)h.W, 1f, (float)h.D), new Vector3((float)midX, (float)(floorY - 0.5), (float)midZ), true);
 
         // Four walls, each with a doorway gap when this building's door is on it.
         StandardMaterial3D wallMat = h.WallMaterial == Block.Stone ? StoneMaterial : PlankWallMaterial;
@@ -204,37 +204,37 @@ public static class VillageBuilder
         if (crenellated)
         {
             // The cap is inset by 0.5 so the merlons, placed at wall cells, stand proud of it.
-            AddBox(root, StoneMaterial, new Vector3((float)(h.W - 0.5), 0.6f, (float)(h.D - 0.5)), new Vector3((float)midX, (float)(footprint + wallHeight + 0.3), (float)midZ), true);
+            AddBox(root, StoneMaterial, new Vector3((float)(h.W - 0.5), 0.6f, (float)(h.D - 0.5)), new Vector3((float)midX, (float)(floorY + wallHeight + 0.3), (float)midZ), true);
             for (int i = 0; i < 4; i++)
             {
                 double mx = i < 2 ? (i == 0 ? x0 : x1 - 1) : midX;
                 double mz = i < 2 ? midZ : (i == 2 ? z0 : z1 - 1);
-                AddBox(root, StoneMaterial, new Vector3(0.6f, 0.8f, 0.6f), new Vector3((float)mx, (float)(footprint + wallHeight + 1), (float)mz), false);
+                AddBox(root, StoneMaterial, new Vector3(0.6f, 0.8f, 0.6f), new Vector3((float)mx, (float)(floorY + wallHeight + 1), (float)mz), false);
             }
         }
         else
         {
             // The roof overhangs the footprint by 0.25 on each side.
-            AddBox(root, roofMaterial, new Vector3((float)(h.W + 0.5), 0.5f, (float)(h.D + 0.5)), new Vector3((float)midX, (float)(footprint + wallHeight + 0.25), (float)midZ), true);
+            AddBox(root, roofMaterial, new Vector3((float)(h.W + 0.5), 0.5f, (float)(h.D + 0.5)), new Vector3((float)midX, (float)(floorY + wallHeight + 0.25), (float)midZ), true);
         }
 
         if (spire)
         {
-            AddBox(root, StoneMaterial, new Vector3(0.5f, 3f, 0.5f), new Vector3((float)x0, (float)(footprint + wallHeight + 2), (float)z0), false);
+            AddBox(root, StoneMaterial, new Vector3(0.5f, 3f, 0.5f), new Vector3((float)x0, (float)(floorY + wallHeight + 2), (float)z0), false);
             // Passing an explicit height skips the ground lookup, so the light sits at the top of
             // the spire.
-            PlaceLamp(root, heightField, x0, z0, footprint + wallHeight + 3.5);
+            PlaceLamp(root, heightField, x0, z0, floorY + wallHeight + 3.5);
         }
 
         // Chimney near the corner for a little silhouette.
         if (h.Chimney)
         {
             double cx = x0 + 1, cz = z0 + 1;
-            AddBox(root, CobbleMaterial, new Vector3(0.6f, wallHeight + 2, 0.6f), new Vector3((float)cx, (float)(footprint + (wallHeight + 2) / 2.0), (float)cz), true);
+            AddBox(root, CobbleMaterial, new Vector3(0.6f, wallHeight + 2, 0.6f), new Vector3((float)cx, (float)(floorY + (wallHeight + 2) / 2.0), (float)cz), true);
         }
 
         // Small light under the ceiling in the middle of the room.
-        PlaceLamp(root, heightField, x0 + h.W / 2.0, z0 + h.D / 2.0, footprint + wallHeight - 0.5, small: true);
+        PlaceLamp(root, heightField, x0 + h.W / 2.0, z0 + h.D / 2.0, floorY + wallHeight - 0.5, small: true);
     }
 
     private static void BuildEdgeAlongZ(Node3D root, StandardMaterial3D mat, double x, double z0, double z1, float centerY, int height, double? doorZ)
