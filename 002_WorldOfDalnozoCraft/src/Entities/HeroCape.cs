@@ -3,7 +3,7 @@ using Godot;
 namespace WorldOfDalnozoCraft.Entities;
 
 /// <summary>
-/// Small red cape rigged at the shoulders. The cape node itself tilts back
+/// Small cape rigged at the shoulders. The cape node itself tilts back
 /// from vertical based on RUN SPEED (a small rest lean when still, more while
 /// running); inside it a lower pivot sways the lower edge in the wind and
 /// carries its own smoothed sway.

@@ -131,8 +131,8 @@ public partial class MobAnimator : Node3D
         // Whole-body model only (no limb joints): vertical step bob + idle
         // sway, a forward lurch-and-recover with the attack, a side roll with
         // the step, a slow idle yaw drift, and the hit squash + stretch.
-        float progress = _baseY + Mathf.Abs(step) * 0.12f * _gait + idleSway * 0.03f * (1f - _gait) - lunge * 0.10f;
-        Position = new Vector3(Position.X, progress, Position.Z);
+        float bobY = _baseY + Mathf.Abs(step) * 0.12f * _gait + idleSway * 0.03f * (1f - _gait) - lunge * 0.10f;
+        Position = new Vector3(Position.X, bobY, Position.Z);
 
         float pitch = -lunge * 26f - _gait * 6f;
         RotationDegrees = new Vector3(pitch, FacingYawDeg + breathe * 1.5f, swing * 4f * _gait);

@@ -55,7 +55,7 @@ public partial class MobInstance : StaticBody3D
                 model.Scale = Vector3.One * scale;
                 anim.AddChild(model);
                 anim.Rig = rig;
-                MobModel.AddDread(model, v, mobType);
+                MobModel.AddEyeGlow(model, v, mobType);
             }
             else
             {

@@ -78,13 +78,12 @@ public static class MobModel
     }
 
     // A small glowing light in the mob's eye colour.
-    public static void AddDread(Node3D model, MobVisual visual, string mobType)
+    public static void AddEyeGlow(Node3D model, MobVisual visual, string mobType)
     {
         // The mobType parameter plays no part in the light.
-        var eyes = visual.Eyes;
         var eyeGlow = new OmniLight3D
         {
-            LightColor = eyes,
+            LightColor = visual.Eyes,
             LightEnergy = 0.7f,
             OmniRange = 2.4f,
             ShadowEnabled = false,

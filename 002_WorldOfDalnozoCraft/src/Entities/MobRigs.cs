@@ -105,9 +105,9 @@ public static class MobRigs
         // Without a skeleton the mob still gets its tint and atmosphere but no eyes or held props.
         if (rig.Skeleton != null)
         {
-            // Head height multiplier is fixed at 1 here; other callers of Dread may pass their
-            // own.
-            Dread(rig.Skeleton, profile.Eye, profile.EyeEnergy, profile.Height, 1f);
+            // Head height multiplier is fixed at 1 here; other callers of AddDreadEyes may pass
+            // their own.
+            AddDreadEyes(rig.Skeleton, profile.Eye, profile.EyeEnergy, profile.Height, 1f);
             if (profile.Weapon != null)
             {
                 // Weapons ride the right hand bone and shields the left forearm; a missing bone or
@@ -142,7 +142,7 @@ public static class MobRigs
                         mat.AlbedoColor = p.Eye;
                         mat.EmissionEnabled = true;
                         mat.Emission = p.Eye;
-                        // Mesh eyes are scaled to 60% of the energy, so the added Dread spheres
+                        // Mesh eyes are scaled to 60% of the energy, so the added dread eye spheres
                         // stay the brighter tell.
                         mat.EmissionEnergyMultiplier = p.EyeEnergy * 0.6f;
                     }
@@ -159,7 +159,7 @@ public static class MobRigs
     }
 
     /// <summary>Small glowing eyes parented to the head bone's global rest position.</summary>
-    public static void Dread(Skeleton3D skeleton, Color eye, float energy, float height, float headHeightMul = 1f, bool light = true)
+    public static void AddDreadEyes(Skeleton3D skeleton, Color eye, float energy, float height, float headHeightMul = 1f, bool light = true)
     {
         int headBone = skeleton.FindBone("Head");
         if (headBone < 0)
@@ -183,7 +183,7 @@ public static class MobRigs
         {
             // Offsets are in skeleton space around the rest origin: eyes sit 0.042 either side of
             // centre, 0.085 × headHeightMul above the bone and 0.088 forward.
-            Vector3 worldSpot = bonePose.Origin
+            Vector3 skeletonSpot = bonePose.Origin
                 + new Vector3(side * 0.042f, 0.085f * headHeightMul, 0.088f);
             MeshInstance3D eyeMesh = new()
             {
@@ -191,7 +191,7 @@ public static class MobRigs
                 CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
                 MaterialOverride = gem,
                 // Parent sits at the bone rest, so the desired spot is converted into parent-local space.
-                Position = bonePose.AffineInverse() * worldSpot,
+                Position = bonePose.AffineInverse() * skeletonSpot,
             };
             attach.AddChild(eyeMesh);
         }
@@ -269,8 +269,7 @@ public static class MobRigs
         }
         // Embers always use a fixed orange; mist takes the aura colour, or a pale grey-blue if the
         // profile has none.
-        Color color = p.Embers ? new Color(1.00f, 0.56f, 0.19f) : (p.Glow ?? C(176, 176, 208));
-        Color c = color;
+        Color c = p.Embers ? new Color(1.00f, 0.56f, 0.19f) : (p.Glow ?? C(176, 176, 208));
         StandardMaterial3D material = new()
         {
             ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,

@@ -28,7 +28,7 @@ public static class PlayerModel
         if (rig != null)
         {
             Node3D model = rig.Instantiate<Node3D>();
-            model.RotationDegrees = new Vector3(0f, 180f, 0f); // models face -Z; the game looks along +Z
+            model.RotationDegrees = new Vector3(0f, 180f, 0f); // models face +Z; the game looks along -Z
             // The rig is tinted before the cape and gear are attached, so those children keep
             // their own colors.
             MaterialTint.Apply(model, tintColor, false, 0.45f);

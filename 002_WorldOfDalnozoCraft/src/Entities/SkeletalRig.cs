@@ -68,7 +68,7 @@ public partial class SkeletalRig : Node
     }
 
     public bool Has(string clip) => Player.HasAnimation(clip);
-    public float LengthOf(string clip) => Player.HasAnimation(clip) ? (float)Player.GetAnimation(clip).Length : 0f;
+    public float LengthOf(string clip) => Player.HasAnimation(clip) ? Player.GetAnimation(clip).Length : 0f;
 
     // Plays the clips of the model's own AnimationPlayer, no shared library needed.
     public static SkeletalRig AttachExisting(Node3D model, string idleClip, string moveClip)

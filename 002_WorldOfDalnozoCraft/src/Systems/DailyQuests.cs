@@ -59,8 +59,8 @@ public static class DailyQuests
             var t = Pool[(start + i * step) % Pool.Length];
             if (!picked.Contains(t)) picked.Add(t);
         }
-        // Linear fallback fills what the stride missed, adding slot 6 in the example above. A pool
-        // smaller than PerDay returns fewer quests.
+        // Linear fallback fills what the stride missed. A pool smaller than PerDay returns fewer
+        // quests.
         for (int i = 0; picked.Count < PerDay && i < Pool.Length; i++)
         {
             var t = Pool[(start + i) % Pool.Length];

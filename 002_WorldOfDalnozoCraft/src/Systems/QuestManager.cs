@@ -26,7 +26,7 @@ public sealed class QuestManager
     public List<QuestState> Active => Quests.Where(q => q.Accepted && !q.TurnedIn).ToList();
     public List<QuestState> Completed => Quests.Where(q => q.TurnedIn).ToList();
 
-    // Daily-hunt quests are granted by the server: install them so the player can
+    // Daily quests come from the date (DailyQuests.ForToday): install them so the player can
     // progress/turn them in like any story quest. They start out accepted.
     public void InstallDailies(IEnumerable<QuestDef> defs)
     {

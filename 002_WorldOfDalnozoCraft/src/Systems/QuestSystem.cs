@@ -84,7 +84,7 @@ public static class QuestData
     };
 
     /// <summary>
-    /// Side quests pass no story, after or book argument, so BookOf files them under the main book.
+    /// Side quests pass no Story, Requires or Book argument, so BookOf files them under the main book.
     /// Several of them share targets with story chapters, such as goblin, deep_shade, salamander,
     /// troll_boss, emberreach and sunmeadow.
     /// </summary>
@@ -127,10 +127,10 @@ public static class QuestData
     };
 
     /// <summary>
-    /// Stories 11 to 15 display as chapters 1 to 5 of the Duskmere book. The first quest's after
+    /// Stories 11 to 15 display as chapters 1 to 5 of the Duskmere book. The first quest's Requires
     /// points at the last main chapter, which joins the two arcs into one chain. Each later quest
-    /// names the id of the one before it, so renaming an id means updating the next quest's after
-    /// as well.
+    /// names the id of the one before it, so renaming an id means updating the next quest's
+    /// Requires as well.
     /// </summary>
     public static readonly QuestDef[] VigilDefs = new[] {
         new QuestDef("vigil_shrouded_shore", "The Shrouded Shore", "visit", 1, "seer_yorath", null, null,

@@ -18,7 +18,7 @@ public partial class Phase1SmokeTest : Node
     private GameSocket _socket = null!;
     private bool _welcomeReceived;
     private bool _tickReceived;
-    private double _timeoutSeconds = 20.0;
+    private double _secondsLeft = 20.0;
     private bool _finished;
 
     public override async void _Ready()
@@ -50,7 +50,7 @@ public partial class Phase1SmokeTest : Node
                          $"worldTime={msg.WorldTime:F3} gear={msg.Gear.Count} skillPoints={msg.SkillPoints}");
                 // The move is sent only after WELCOME arrives, never before the server has greeted
                 // this connection. Health is the selected character's maximum.
-                _socket.SendMove(21.5, 15.0, 21.5, 0.0, selected.MaxHealth);
+                _socket.SendMove(WorldKernel.Village.SpawnX, 15.0, WorldKernel.Village.SpawnZ, 0.0, selected.MaxHealth);
                 GD.Print("sent move{21.5,15,21.5}");
             };
             _socket.OnTick += msg =>
@@ -84,11 +84,11 @@ public partial class Phase1SmokeTest : Node
         // The countdown starts with the first physics frame, so login and character setup share
         // the 20 seconds. _socket stays null until that setup finishes.
         _socket?.Poll();
-        _timeoutSeconds -= delta;
+        _secondsLeft -= delta;
         // Success is checked before the timeout, so a frame that sees both flags passes even if
         // time has just run out.
         if (_welcomeReceived && _tickReceived) { FinishAndQuit(true); return; }
-        if (_timeoutSeconds <= 0) { GD.PrintErr($"TIMEOUT - welcomeReceived={_welcomeReceived} tickReceived={_tickReceived}"); FinishAndQuit(false); }
+        if (_secondsLeft <= 0) { GD.PrintErr($"TIMEOUT - welcomeReceived={_welcomeReceived} tickReceived={_tickReceived}"); FinishAndQuit(false); }
     }
 
     private void FinishAndQuit(bool success)
