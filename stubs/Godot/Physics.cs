@@ -104,6 +104,8 @@ public class CollisionShape3D : Node3D
         Vector3 center = t * (local.Position + local.Size * 0.5f);
         Vector3 half = local.Size * 0.5f;
         Basis b = t.Basis;
+        // A sphere, capsule or cylinder turned only about its Y axis fills the space it filled unturned.
+        if (Shape is SphereShape3D or CapsuleShape3D or CylinderShape3D && b.Y.X == 0 && b.Y.Z == 0) b = Basis.FromScale(b.Scale);
         var extent = new Vector3(
             Math.Abs(b.Row0.X) * half.X + Math.Abs(b.Row0.Y) * half.Y + Math.Abs(b.Row0.Z) * half.Z,
             Math.Abs(b.Row1.X) * half.X + Math.Abs(b.Row1.Y) * half.Y + Math.Abs(b.Row1.Z) * half.Z,

@@ -9,7 +9,7 @@ using static WorldOfDalnozoCraft.Tests.MainFixture;
 namespace WorldOfDalnozoCraft.Tests;
 
 /// <summary>
-/// Issues 9, 12, 13, 14 and 19's jobs in the running main scene, logged in as an admin through the login
+/// Issues 9, 12, 13, 14, 19 and 26's jobs in the running main scene, logged in as an admin through the login
 /// screen against the server stand-in, and seen where the player sees them: the HUD's panels.
 /// </summary>
 [Collection("main scene")]
@@ -163,6 +163,26 @@ public class MainTests(MainFixture game)
     }
 
     [Fact]
+    public void PlayerBacksAwayFromAWallAfterTheViewTurnsBesideIt()
+    {
+        var player = game.Main.DebugPlayer!;
+        game.Hud.CloseDismissablePanels();
+        // West from the spawn into the timber homestead's east wall (x 15).
+        var ground = new HeightField(WorldConfig.WorldSize, WorldConfig.WorldHeight, WorldConfig.WorldSeed).GetSurfaceHeight(Village.SpawnX, Village.SpawnZ);
+        player.GlobalPosition = new Vector3((float)Village.SpawnX, ground + 1.7f, (float)Village.SpawnZ);
+        player.SetLook(Mathf.Pi / 2, 0);
+        Hold(Key.W, frames: 100);
+        var atWall = player.GlobalPosition;
+        Assert.True(atWall.X < 16.5f, $"at {atWall}");
+
+        Input.ParseInputEvent(new InputEventMouseMotion { Relative = new Vector2(Mathf.Pi / 4 / GameSettings.MouseSensitivity, 0) });
+        game.RunFrames(1);
+        Hold(Key.S, frames: 30);
+
+        Assert.True(player.GlobalPosition.X - atWall.X > 0.5f, $"from {atWall} to {player.GlobalPosition}");
+    }
+
+    [Fact]
     public void AnotherPairsDuelEndLeavesOurDuelGoing()
     {
         var socket = MainField<GameSocket>("_socket");
@@ -229,6 +249,14 @@ public class MainTests(MainFixture game)
             Input.ParseInputEvent(new InputEventKey { Keycode = Key.Space, Pressed = false });
         }
         Input.ParseInputEvent(new InputEventKey { Keycode = Key.W, Pressed = false });
+        game.RunFrames(1);
+    }
+
+    private void Hold(Key key, int frames)
+    {
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
+        game.RunFrames(frames);
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = false });
         game.RunFrames(1);
     }
 
