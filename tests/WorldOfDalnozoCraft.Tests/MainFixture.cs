@@ -62,11 +62,12 @@ public sealed class MainFixture : IDisposable
         for (var i = 0; i < count; i++) OnTreeThread(() => Tree.RunFrame(Frame));
     }
 
-    /// <summary>A key pressed and released as the keyboard sends it, one frame each.</summary>
-    public void PressKey(Key key)
+    /// <summary>A key pressed as the keyboard sends it, held for <paramref name="frames"/> frames, then
+    /// released for one.</summary>
+    public void PressKey(Key key, int frames = 1)
     {
         Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
-        RunFrames(1);
+        RunFrames(frames);
         Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = false });
         RunFrames(1);
     }

@@ -134,10 +134,7 @@ public class MainTests(MainFixture game)
         game.PressKey(Key.Quoteleft);
         var start = game.Main.DebugPlayer!.GlobalPosition;
 
-        Input.ParseInputEvent(new InputEventKey { Keycode = Key.W, Pressed = true });
-        game.RunFrames(30);
-        Input.ParseInputEvent(new InputEventKey { Keycode = Key.W, Pressed = false });
-        game.RunFrames(1);
+        game.PressKey(Key.W, frames: 30);
 
         var moved = game.Main.DebugPlayer.GlobalPosition - start;
         Assert.True(new Vector2(moved.X, moved.Z).Length() > 1, $"moved {moved}");
@@ -171,13 +168,13 @@ public class MainTests(MainFixture game)
         var ground = new HeightField(WorldConfig.WorldSize, WorldConfig.WorldHeight, WorldConfig.WorldSeed).GetSurfaceHeight(Village.SpawnX, Village.SpawnZ);
         player.GlobalPosition = new Vector3((float)Village.SpawnX, ground + 1.7f, (float)Village.SpawnZ);
         player.SetLook(Mathf.Pi / 2, 0);
-        Hold(Key.W, frames: 100);
+        game.PressKey(Key.W, frames: 100);
         var atWall = player.GlobalPosition;
         Assert.True(atWall.X < 16.5f, $"at {atWall}");
 
         Input.ParseInputEvent(new InputEventMouseMotion { Relative = new Vector2(Mathf.Pi / 4 / GameSettings.MouseSensitivity, 0) });
         game.RunFrames(1);
-        Hold(Key.S, frames: 30);
+        game.PressKey(Key.S, frames: 30);
 
         Assert.True(player.GlobalPosition.X - atWall.X > 0.5f, $"from {atWall} to {player.GlobalPosition}");
     }
@@ -249,14 +246,6 @@ public class MainTests(MainFixture game)
             Input.ParseInputEvent(new InputEventKey { Keycode = Key.Space, Pressed = false });
         }
         Input.ParseInputEvent(new InputEventKey { Keycode = Key.W, Pressed = false });
-        game.RunFrames(1);
-    }
-
-    private void Hold(Key key, int frames)
-    {
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
-        game.RunFrames(frames);
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = false });
         game.RunFrames(1);
     }
 
