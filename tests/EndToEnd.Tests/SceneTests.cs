@@ -52,8 +52,10 @@ public class SceneTests
         {
             Assert.Equal(0, run.Exit(TimeSpan.FromMinutes(8)));
             Assert.Contains("=== AUTOTEST PASSED ===", run.Output);
-            Assert.Matches(@"duel test done -> rounds=[1-9]\d* stillDueling=False", run.Output);
-            Assert.Matches(@"party test done -> partyId=(?!\(none\))\S+", run.Output);
         }
+        // The two run on their own timers: between them they fight one duel to its end and form one party.
+        var both = first.Output + "\n" + second.Output;
+        Assert.Matches(@"duel test done -> rounds=[1-9]\d* stillDueling=False", both);
+        Assert.Matches(@"party test done -> partyId=(?!\(none\))\S+", both);
     }
 }
